@@ -25,7 +25,7 @@ return false;
 /// expected to hit the passenger cars then.
 /// </summary>
 public static int TicksRemaining(GameConfig config,SimSnapshot state,EnemyState enemy){
-if(config==null||state==null||enemy==null||!enemy.alive||state.status!=RunStatus.Fueling||state.preparing||state.journeyReady||enemy.position.x<state.collapsedColumns||!InPassengerRange(config,enemy.position,state.trainOffset))return -1;
+if(config==null||state==null||enemy==null||!enemy.alive||state.status!=RunStatus.Playing||state.preparing||state.journeyReady||enemy.position.x<state.collapsedColumns||!InPassengerRange(config,enemy.position,state.trainOffset))return -1;
 int interval=Mathf.Max(1,config.enemyAttackTicks);
 // Never 0: on a tick that is a multiple of the interval, a full interval remains. With interval 4
 // and tick 10, this gives 2.

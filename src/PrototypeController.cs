@@ -328,8 +328,8 @@ namespace EmberRail
                 else ShowSettings(true);
             }
             // R restarts only after the run has ended.
-            if(Input.GetKeyDown(KeyCode.R)&&Simulation.State.status!=RunStatus.Active)Restart();
-            if(Paused||SettingsOpen||TutorialVisible||TutorialGuideBlocksTime||RecoveryChoiceOpen||Simulation.State.status!=RunStatus.Active)return;
+            if(Input.GetKeyDown(KeyCode.R)&&Simulation.State.status!=RunStatus.Playing)Restart();
+            if(Paused||SettingsOpen||TutorialVisible||TutorialGuideBlocksTime||RecoveryChoiceOpen||Simulation.State.status!=RunStatus.Playing)return;
 
             // The frame delta is capped at .1 s before playback speed and the departure ramp
             // apply. At speed 3 a half-second hitch therefore advances only .3 s.
@@ -431,7 +431,7 @@ namespace EmberRail
                 CheckTutorialEvents();
                 // Both final values are read before Phase changes, because VisualTrainOffset and
                 // VisualCollapseFront branch on Phase.
-                if(Simulation.State.status!=RunStatus.Active)
+                if(Simulation.State.status!=RunStatus.Playing)
                 {finalVisualOffset=VisualTrainOffset;
                     finalCollapseFront=VisualCollapseFront;
                     Phase=JourneyPhase.Complete;elapsed=0;return;}
@@ -465,7 +465,7 @@ namespace EmberRail
             Debug.Log("EMBER_RAIL_EVENT stop="+Simulation.State.stopIndex+" tick="+Simulation.State.tick+" "+lastLoggedEvent);
         }
 
-        public void TogglePause() { if(Simulation.State.status==RunStatus.Active && Phase!=JourneyPhase.MainMenu && Phase!=JourneyPhase.Preparation) Paused=!Paused; }
+        public void TogglePause() { if(Simulation.State.status==RunStatus.Playing && Phase!=JourneyPhase.MainMenu && Phase!=JourneyPhase.Preparation) Paused=!Paused; }
         public void ToggleNetwork() { if (CanConfigure) NetworkVisible=!NetworkVisible; }
         public void SetSpeed(float value)
         {
@@ -1040,7 +1040,7 @@ namespace EmberRail
                 && Phase != JourneyPhase.FuelEmergency
                 && Phase != JourneyPhase.JourneyEvent
                 && Phase != JourneyPhase.Departure && Phase != JourneyPhase.Arrival)
-                || Simulation.State.status!=RunStatus.Active)return;
+                || Simulation.State.status!=RunStatus.Playing)return;
             savedRun=new JourneySave{mode=CurrentMode,
                 phase=resumePhase ?? Phase,
                 route=RouteSignature(),resume=Simulation.CaptureCheckpoint(),
@@ -1074,7 +1074,7 @@ namespace EmberRail
         }
         void OnRouteFinished()
         {
-            if (CurrentMode == RunMode.MapPreview || Simulation.State.status==RunStatus.Active) return;
+            if (CurrentMode == RunMode.MapPreview || Simulation.State.status==RunStatus.Playing) return;
             // A lost tutorial keeps its save, so the player can retry. A roguelike run's save is
             // wiped on any ending.
             if (IsTutorial && Simulation.State.status != RunStatus.Won) return;
@@ -1087,7 +1087,7 @@ namespace EmberRail
             UpdateTutorialGuide();
             // The guide refreshes every tick. Popups are checked only when nothing else is
             // showing.
-            if(!IsTutorial||TutorialVisible||TutorialGuideVisible||Phase!=JourneyPhase.Stop||Simulation.State.status!=RunStatus.Active)return;
+            if(!IsTutorial||TutorialVisible||TutorialGuideVisible||Phase!=JourneyPhase.Stop||Simulation.State.status!=RunStatus.Playing)return;
             var state=Simulation.State;
             if(state.stopIndex>0){var plants=state.plants;if(plants.Exists(p=>p.alive&&p.kind==PlantKind.Carrot)&&!seenTutorials.Contains("carrot-fields"))ShowTutorial("carrot-fields","Видишь грядки? Проведи через созревшую морковь любого автоматона — получим новые карты морковок.","world");}
             if(state.stopIndex!=0)return;
@@ -1231,7 +1231,7 @@ namespace EmberRail
                 Phase=JourneyPhase.FuelEmergency;Paused=false;NetworkVisible=false;SettingsOpen=TutorialVisible=WorkshopOpen=false;SelectedCardId=-1;
                 SaveProgress();
             }
-            else if (Simulation.State.status!=RunStatus.Active) StartFuelFailure();
+            else if (Simulation.State.status!=RunStatus.Playing) StartFuelFailure();
         }
         public bool BurnRobotForFuel(int robotId)
         {
@@ -1353,7 +1353,7 @@ namespace EmberRail
         public string TutorialGuideFocus{get;private set;}="";
         public string TutorialGuideText{get;private set;}="";
         public bool TutorialGuideVisible=>IsTutorial && !TutorialVisible && !SettingsOpen
-            && Simulation.State.status==RunStatus.Active && CanConfigure && !string.IsNullOrEmpty(guideKey);
+            && Simulation.State.status==RunStatus.Playing && CanConfigure && !string.IsNullOrEmpty(guideKey);
         public bool TutorialGuideBlocksTime=>TutorialGuideVisible && guideStopsTime;
         string guideKey="";
         bool guideStopsTime;
@@ -1458,7 +1458,7 @@ namespace EmberRail
             ClearTutorialGuide();
             // The guide is rebuilt from scratch on every call. The order of the checks below sets
             // its priority.
-            if(!IsTutorial || TutorialVisible||SettingsOpen||!CanConfigure||Simulation.State.status!=RunStatus.Active)return;
+            if(!IsTutorial || TutorialVisible||SettingsOpen||!CanConfigure||Simulation.State.status!=RunStatus.Playing)return;
             var state=Simulation.State;
             RobotState worker=state.robots.Find(r=>r.kind==RobotKind.Worker && !r.lost);
             if(Phase==JourneyPhase.Stop && state.stopIndex==0 && worker!=null

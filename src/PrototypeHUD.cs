@@ -206,7 +206,7 @@ namespace EmberRail
 		/// Crawler and Cultivator carry no cargo, which is also why their cargo cells are not
 		/// drawn.
 		/// </summary>
-		private static bool UnsupportedPack(CardState card, RobotState robot) { return card != null && robot != null && card.kind == CardKind.Upgrade && card.upgrade == UpgradeKind.BackpackPlusOne && (robot.kind == RobotKind.Crawler || robot.kind == RobotKind.Cultivator); }
+		private static bool UnsupportedPack(CardState card, RobotState robot) { return card != null && robot != null && card.kind == CardKind.Upgrade && card.upgrade == UpgradeKind.ExpandedPack && (robot.kind == RobotKind.Crawler || robot.kind == RobotKind.Cultivator); }
 		/// <summary>
 		/// The checks run in the same order as the install rules, so the message names the first
 		/// reason the selected card does not fit this node.
@@ -463,14 +463,14 @@ namespace EmberRail
 			// An empty socket shows a КАРТА label instead of a glyph. Any other command without
 			// its own drawing falls through to a text glyph.
 			if (command == CommandKind.Empty) { Text(new Rect(center.x-21f, center.y-9f, 42f, 18f), "КАРТА", 9, Muted, TextAnchor.MiddleCenter); return; }
-			Text(new Rect(center.x-20f, center.y-16f, 40f, 32f), NodeGlyph(command), command == CommandKind.Carrot ? 18 : 22, color, TextAnchor.MiddleCenter);
+			Text(new Rect(center.x-20f, center.y-16f, 40f, 32f), NodeGlyph(command), command == CommandKind.PlantCarrot ? 18 : 22, color, TextAnchor.MiddleCenter);
 		}
 
 		private void DrawUpgradeIcon(Vector2 center, UpgradeKind upgrade, Color color, float scale)
 		{
 			if (upgrade == UpgradeKind.LongLens) { Disc(new Rect(center.x-12f*scale, center.y-12f*scale, 24f*scale, 24f*scale), color); Disc(new Rect(center.x-9f*scale, center.y-9f*scale, 18f*scale, 18f*scale), Panel); DrawLine(center + new Vector2(-16f,0f)*scale, center + new Vector2(16f,0f)*scale, color, 1f); DrawLine(center + new Vector2(0f,-16f)*scale, center + new Vector2(0f,16f)*scale, color, 1f); return; }
 			if (upgrade == UpgradeKind.LearningModule) { Frame(new Rect(center.x-14f*scale, center.y-11f*scale, 28f*scale, 22f*scale), color); DrawLine(center + Vector2.up*12f*scale, center + Vector2.down*12f*scale, color, 2f); for (int i=-1;i<=1;i++) { DrawLine(center + new Vector2(-10f,i*5f)*scale, center + new Vector2(-4f,i*5f)*scale, color, 1f); DrawLine(center + new Vector2(4f,i*5f)*scale, center + new Vector2(10f,i*5f)*scale, color, 1f); } return; }
-			if (upgrade == UpgradeKind.BackpackPlusOne) { Box(new Rect(center.x-11f*scale, center.y-10f*scale, 22f*scale, 24f*scale), color); Box(new Rect(center.x-7f*scale, center.y-6f*scale, 14f*scale, 5f*scale), Panel); DrawLine(center + new Vector2(-5f,-10f)*scale, center + new Vector2(-5f,-15f)*scale, color, 2f); DrawLine(center + new Vector2(-5f,-15f)*scale, center + new Vector2(5f,-15f)*scale, color, 2f); DrawLine(center + new Vector2(5f,-15f)*scale, center + new Vector2(5f,-10f)*scale, color, 2f); return; }
+			if (upgrade == UpgradeKind.ExpandedPack) { Box(new Rect(center.x-11f*scale, center.y-10f*scale, 22f*scale, 24f*scale), color); Box(new Rect(center.x-7f*scale, center.y-6f*scale, 14f*scale, 5f*scale), Panel); DrawLine(center + new Vector2(-5f,-10f)*scale, center + new Vector2(-5f,-15f)*scale, color, 2f); DrawLine(center + new Vector2(-5f,-15f)*scale, center + new Vector2(5f,-15f)*scale, color, 2f); DrawLine(center + new Vector2(5f,-15f)*scale, center + new Vector2(5f,-10f)*scale, color, 2f); return; }
 			DrawLine(center + new Vector2(-9f,13f)*scale, center + new Vector2(8f,-13f)*scale, color, 4f*scale); Box(new Rect(center.x + 1f*scale, center.y - 13f*scale, 15f*scale, 10f*scale), color);
 		}
 
@@ -2233,7 +2233,7 @@ namespace EmberRail
 			// "remove-pack" points at an installed backpack's ×, at the same offset as the remove
 			// button in DrawUpgradeSlots.
 			if (controller.TutorialGuideFocus == "upgrade" && slot == Mathf.Min(robot.upgrades.Count, controller.Simulation.Config.upgradeSlots - 1)) guideTargetRect = rect;
-			if (controller.TutorialGuideFocus == "remove-pack" && slot < robot.upgrades.Count && robot.upgrades[slot] == UpgradeKind.BackpackPlusOne) guideTargetRect = new Rect(rect.xMax - 23f, rect.y + 1f, 22f, 20f);
+			if (controller.TutorialGuideFocus == "remove-pack" && slot < robot.upgrades.Count && robot.upgrades[slot] == UpgradeKind.ExpandedPack) guideTargetRect = new Rect(rect.xMax - 23f, rect.y + 1f, 22f, 20f);
 		}
 
 		/// <summary>

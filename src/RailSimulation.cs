@@ -1390,7 +1390,7 @@ namespace EmberRail
         /// Upgrade cards use nodeId as a slot and follow their own edit rules, so they are handled
         /// before CanEdit.
         /// </summary>
-        public bool PlayCard(int cardId, int nodeId)
+        public bool PlayCard(int cardId, int nodeId = -1)
         {
             var robot = State.robot;
             if (robot == null || robot.id < 0 || robot.lost) return false;
@@ -1704,7 +1704,7 @@ namespace EmberRail
             brain.activeNode = id; brain.currentPath.Add(id);
             var node = brain.nodes[id];
             runtime.rewarded |= node.reward;
-            Sound(node.reward ? GameSoundCue.RewardNode : GameSoundCue.ActivateNode, robot);
+            Sound(node.reward ? GameSoundCue.Reward : GameSoundCue.Network, robot);
             // Passing a reward node uses up the carrot applied to it and grants 1 XP.
             if (node.reward) { var card = State.cards.Find(c => c.kind == CardKind.Carrot && c.id == node.appliedRewardCardId); if (card != null) card.carrotUsed = true; GainExperience(robot, 1); }
             Execute(robot, node.command);
@@ -2039,7 +2039,7 @@ namespace EmberRail
             if (robot.targetKind == TargetKind.Furnace) { UnloadFurnace(robot); return; }
             var tree = State.trees.Find(t => t.id == robot.targetId); if (tree == null || !tree.alive) return;
             tree.health -= Math.Max(1, Config.attackDamage);
-            Sound(tree.resource == ResourceKind.Coal ? GameSoundCue.MineCoal : GameSoundCue.FellTree, robot, tree.position);
+            Sound(tree.resource == ResourceKind.Coal ? GameSoundCue.Coal : GameSoundCue.Wood, robot, tree.position);
             robot.action = tree.resource == ResourceKind.Coal ? "Добываю уголь" : "Удар по дереву";
             if (tree.health > 0) return;
             tree.alive = false;

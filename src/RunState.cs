@@ -3,32 +3,14 @@ using UnityEngine;
 
 namespace EmberRail {
 
-/// <summary>
-/// Unity serializes enum fields by their integer value, so inserting or reordering members changes
-/// what existing assets and serialized states read back.
-/// </summary>
-public enum RunMode { Tutorial, Campaign, Roguelike, Sandbox }
-/// <summary>
-/// Attack timing predicts enemy strikes only while the status is Fueling.
-/// </summary>
-public enum RunStatus { Fueling, Departed, Arrived, Boarding, Constructing, Journey, GameOver, OutOfFuel, Complete }
-public enum RobotKind { Worker, Miner, Hauler, Crawler, Cultivator, Roller }
-public enum CommandKind { Idle, Chop, Attack, Mine, Haul, Shot, Plant, Push }
-public enum UpgradeKind { Condenser, Axe, Throttle, Matches, SafeBoarding, Pickaxe, Pack, Toolbox, Tracks, Lamp, Operator, ExtraTruck, Marshal, Kit, Automation, RearHook }
-public enum CardKind { Command, Upgrade, Construction, Truce, Senior }
-public enum TargetKind { None, Wood, Rock, Enemy }
-public enum ResourceKind { Wood, Coal, Rock }
-public enum PlantKind { Carrot, Tree }
-public enum MapObjectKind { Wood, Coal, Rock, Nest }
-
 [System.Serializable]
 public sealed class CardState {
-public int id;public CardKind kind;public CommandKind command=CommandKind.Idle;public UpgradeKind upgrade;public int earnedAtTick;public bool carrotUsed;public int ownerRobotId=-1;
+public int id;public CardKind kind;public CommandKind command=CommandKind.Empty;public UpgradeKind upgrade;public int earnedAtTick;public bool carrotUsed;public int ownerRobotId=-1;
 }
 
 [System.Serializable]
 public sealed class BrainNode {
-public int id,column,row;public bool authoredLayout;public Vector2 layoutPosition;public string label;public CommandKind command=CommandKind.Idle;public bool reward;public bool desiredReward;public bool fixedCommand;public bool editableCommand;public CommandKind desiredCommand=CommandKind.Idle;public string sourceId="";public string designNotes="";public int[] next=System.Array.Empty<int>();public int rewardCardId=-1;public int commandCardId=-1;public int appliedRewardCardId=-1;
+public int id,column,row;public bool authoredLayout;public Vector2 layoutPosition;public string label;public CommandKind command=CommandKind.Empty;public bool reward;public bool desiredReward;public bool fixedCommand;public bool editableCommand;public CommandKind desiredCommand=CommandKind.Empty;public string sourceId="";public string designNotes="";public int[] next=System.Array.Empty<int>();public int rewardCardId=-1;public int commandCardId=-1;public int appliedRewardCardId=-1;
 }
 
 [System.Serializable]
@@ -48,7 +30,7 @@ public int id;public RobotKind kind=RobotKind.Worker;public string displayName="
 
 [System.Serializable]
 public sealed class SimSnapshot {
-public RunMode runMode;public int runSeed;public int wagonActionsUsed;public int constructionRevision;public float fuelCapacityBonus;public bool fuelEmergency;public bool journeyEventPending;public bool journeyEventResolved;public RunStatus status=RunStatus.Fueling;public int tick, timeLeft, hull;public int trainOffset, carrotsAvailable, felledTrees, enemiesDefeated, collapsedColumns;
+public RunMode runMode;public int runSeed;public int wagonActionsUsed;public int constructionRevision;public float fuelCapacityBonus;public bool fuelEmergency;public bool journeyEventPending;public bool journeyEventResolved;public RunStatus status=RunStatus.Playing;public int tick, timeLeft, hull;public int trainOffset, carrotsAvailable, felledTrees, enemiesDefeated, collapsedColumns;
 /// <summary>
 /// TotalFuel is computed on each read and is not stored; only heat and bonusFuel are kept.
 /// </summary>

@@ -294,7 +294,7 @@ namespace EmberRail
                 RailSimulation insufficient = MechanicalSimulation(deadline); insufficient.Step();
                 // With heat 2, below the departure requirement, the run must still be Active with
                 // no fuel emergency right after the deadline tick.
-                Require(insufficient.State.status == RunStatus.Active && insufficient.State.departing && !insufficient.State.fuelEmergency, "Deadline checked fuel before evacuation");
+                Require(insufficient.State.status == RunStatus.Playing && insufficient.State.departing && !insufficient.State.fuelEmergency, "Deadline checked fuel before evacuation");
                 messages.Add("auto-depart timing / insufficient reserve loss");
                 CheckCollapse(c, created); messages.Add("deadline collapse and train advance together / early departure preserves ground / swallowed actors / boarding survives");
                 CheckMovingBoarding(c, created); messages.Add("boarding targets current moving platform / old cell rejected / riders carried once / current rear hitch");
@@ -331,7 +331,7 @@ namespace EmberRail
                 // guard caps the loop at 1000 iterations, so a stalled run ends here and fails the
                 // Won check rather than hanging. It is also reported as the tick count.
                 int guard = 0;
-                while (rigCheck.State.status == RunStatus.Active && guard++ < 1000)
+                while (rigCheck.State.status == RunStatus.Playing && guard++ < 1000)
                 {
                     // When a journey is ready, travel is completed instead of stepping.
                     if (rigCheck.State.journeyReady) rigCheck.CompleteTravel();

@@ -7,10 +7,8 @@ namespace EmberRail
     /// <summary>
     /// Runtime mechanical checks of the rail simulation.
     /// </summary>
-    public static class SimulationChecks
+    public static partial class SimulationChecks
     {
-        static int injectedCardId;
-
         static void CheckChangingTargets(GameConfig config)
         {
             var sim = MechanicalSimulation(config);
@@ -428,8 +426,8 @@ namespace EmberRail
         static int Give(RailSimulation sim, CardKind kind, CommandKind command = CommandKind.Empty,
             UpgradeKind upgrade = UpgradeKind.ExpandedPack)
         {
-            // Card ids come from a static counter that is never reset, so they keep rising across
-            // every check in one process.
+            // Card ids come from a static counter that SimulationChecks.Run resets to 100000, so
+            // they keep rising across the checks of one run.
             var card = new CardState { id = injectedCardId++, kind = kind, command = command,
                 upgrade = upgrade };
             sim.State.cards.Add(card);
@@ -443,7 +441,7 @@ namespace EmberRail
             // to 7. Tests can then rely on a fixed default intent before overriding it.
             foreach (var robot in sim.State.robots)
                 foreach (var brain in robot.presets)
-                    PinIntent(robot, brain, robot.kind == RobotKind.Runner ? 7 :
+                    PinIntent(robot, brain, robot.kind == RobotKind.Worker ? 7 :
                         robot.kind == RobotKind.Miner ? 5 : 7);
             return sim;
         }
@@ -452,7 +450,7 @@ namespace EmberRail
         {
             // Runner routes to 8 follow a different branch (3, 10, 9, 8). Every other runner
             // terminal is reached through 1, 4, 5.
-            if (robot.kind == RobotKind.Runner)
+            if (robot.kind == RobotKind.Worker)
                 PinPath(robot, brain, terminal == 8
                     ? new[] { 3, 10, 9, 8 }
                     : new[] { 1, 4, 5, terminal });

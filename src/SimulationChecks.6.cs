@@ -293,7 +293,7 @@ namespace EmberRail
         /// with maxHeat 20, fuel 24 gives heat 20 and bonus 4, while fuel 10 gives heat 10 and
         /// bonus 0. Cargo is emptied so leftover loads cannot affect fuel totals.
         /// </summary>
-        static void PreparingFixture(RailSimulation sim, float fuel) { sim.State.journeyReady = sim.State.preparing = sim.State.travelPaid = true; sim.State.wagonActionUsed = false; sim.State.wagonActionsUsed = 0; sim.State.heat = Math.Min(sim.Config.maxHeat, fuel); sim.State.bonusFuel = Math.Max(0f, fuel - sim.Config.maxHeat); foreach (RobotState r in sim.State.robots) { r.boarded = true; r.cargo = r.cargoCoal = 0; } }
+        static void PreparingFixture(RailSimulation sim, float fuel = 0) { sim.State.journeyReady = sim.State.preparing = sim.State.travelPaid = true; sim.State.wagonActionUsed = false; sim.State.wagonActionsUsed = 0; sim.State.heat = Math.Min(sim.Config.maxHeat, fuel); sim.State.bonusFuel = Math.Max(0f, fuel - sim.Config.maxHeat); foreach (RobotState r in sim.State.robots) { r.boarded = true; r.cargo = r.cargoCoal = 0; } }
     }
 
 }

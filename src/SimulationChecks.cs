@@ -349,7 +349,7 @@ namespace EmberRail
             Require(sim.Depart(), "Campaign fixture lacked departure fuel");
             // Caps the wait at 100 ticks and stops early if the run ends, so a fixture that never
             // becomes ready fails instead of looping.
-            int safety = 100; while (!sim.State.journeyReady && sim.State.status == RunStatus.Running && safety-- > 0) sim.Step();
+            int safety = 100; while (!sim.State.journeyReady && sim.State.status == RunStatus.Playing && safety-- > 0) sim.Step();
             Require(sim.State.journeyReady, "Campaign fixture never reached preparation boundary");
         }
 

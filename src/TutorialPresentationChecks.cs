@@ -157,11 +157,10 @@ namespace EmberRail
                         else
                         {
                             // Buy an optional second crew at the second stop only when fuel covers the
-                            // robot and both travel costs and a free robot card is in hand; otherwise
+                            // robot and both travel costs; otherwise
                             // spend spare fuel on hull repair.
                             if (state.stopIndex == 1 && controller.Simulation.ConstructionOffers.Contains(RobotKind.Hauler)
-                                && state.TotalFuel >= controller.Simulation.Config.robotCost + controller.Simulation.TravelCost + controller.Simulation.RobotTravelCost(RobotKind.Hauler)
-                                && state.cards.Exists(c => c.kind == CardKind.Robot && c.ownerRobotId < 0))
+                                && state.TotalFuel >= controller.Simulation.Config.robotCost + controller.Simulation.TravelCost + controller.Simulation.RobotTravelCost(RobotKind.Hauler))
                                 Require(controller.BuildRobot(RobotKind.Hauler), "Affordable optional automaton purchase rejected");
                             else if (state.hull < 75 && state.TotalFuel >=
                                 controller.Simulation.Config.repairCost + NextStopCarryNeeded()) Require(controller.RepairPassengerCar(), "Repair rejected");
@@ -274,7 +273,7 @@ namespace EmberRail
             float carried = 0f;
             foreach (var placement in maps[next].objects)
             {
-                if (placement.kind == MapObjectKind.Wood) carried += controller.Simulation.Config.woodHeat;
+                if (placement.kind == MapObjectKind.Tree) carried += controller.Simulation.Config.woodHeat;
                 if (placement.kind == MapObjectKind.Coal) carried += controller.Simulation.Config.coalHeat;
             }
             // Example: TravelCost 12 with two wood at 3 and one coal at 5 on the next map gives 1.
