@@ -3121,6 +3121,29 @@ namespace EmberRail
             }
         }
 
+        /// <summary>
+        /// Offers three distinct models drawn from the run's seed and the construction revision,
+        /// which it advances; the simulation's random state is left alone, so a restored checkpoint
+        /// repeats the same offers. A new set always holds a model that the replaced set lacked.
+        /// While the tutorial's free Miner kit stands, the Miner is the only offer.
+        /// </summary>
+        void RefreshConstructionOffers()
+        {
+            var previous = State.constructionOffers ?? new List<RobotKind>();
+            State.constructionRevision++;
+            if (FreeMinerKit) { State.constructionOffers = new List<RobotKind> { RobotKind.Miner }; return; }
+            var random = new System.Random(unchecked(State.runSeed * 7919 + State.constructionRevision * 104729));
+            var pool = new List<RobotKind>();
+            for (var kind = RobotKind.Worker; kind <= RobotKind.Roller; kind++) pool.Add(kind);
+            List<RobotKind> offers;
+            do
+            {
+                for (int i = pool.Count - 1; i > 0; i--) { int j = random.Next(i + 1); (pool[i], pool[j]) = (pool[j], pool[i]); }
+                offers = pool.GetRange(0, 3);
+            } while (previous.Count > 0 && offers.TrueForAll(previous.Contains));
+            State.constructionOffers = offers;
+        }
+
         bool IsConstructionOffered(RobotKind kind)
         {
             if (!IsRoguelike && !Config.tutorialMode) return true;

@@ -158,6 +158,13 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.finished);
         }
 
+        /// <summary>Ends the run as Unity's player does: OnApplicationQuit, then PlayerPrefs are saved.</summary>
+        public static void Shutdown()
+        {
+            foreach (Behaviour b in Ordered()) SendMessage(b, "OnApplicationQuit");
+            PlayerPrefs.Save();
+        }
+
         internal static void Quit(int code) { QuitRequested = true; ExitCode = code; }
     }
 

@@ -1,0 +1,77 @@
+// The start: does what the Unity scene and player did. It builds the scene's one GameObject with
+// the controller, HUD and world view, sets the controller's serialized fields before its Awake, runs
+// the stand-in's frame loop and reads commands from standard input.
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+
+namespace EmberRail.Player
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var scene = new GameObject("Ember Rail");
+            scene.SetActive(false);
+            var controller = scene.AddComponent<PrototypeController>();
+            scene.AddComponent<PrototypeHUD>();
+            scene.AddComponent<PrototypeWorldView>();
+            controller.config = ScriptableObject.CreateInstance<GameConfig>();
+            controller.config.tutorialMode = true;
+            controller.config.maps = TutorialRoute.Load();
+            controller.art = PlaceholderArt.Create();
+            PlaceholderAudio.Register();
+            Host.IsPlaying = true;
+            scene.SetActive(true);
+
+            string line;
+            while (!Host.QuitRequested && (line = Console.In.ReadLine()) != null) Execute(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            while (!Host.QuitRequested) Host.RunFrame();
+            Host.Shutdown();
+            Console.Out.Flush();
+            return Host.ExitCode;
+        }
+
+        static void Frames(int count) { for (int i = 0; i < count && !Host.QuitRequested; i++) Host.RunFrame(); }
+        static float Number(string[] words, int index, float fallback) { return words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback; }
+
+        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, quit.</summary>
+        static void Execute(string[] words)
+        {
+            if (words.Length == 0) return;
+            switch (words[0])
+            {
+                case "key":
+                    var key = Enum.Parse<KeyCode>(words[1]);
+                    Input.QueueKey(key, true);
+                    Frames((int)Number(words, 2, 1));
+                    Input.QueueKey(key, false);
+                    break;
+                case "click":
+                    Input.QueueMove(Number(words, 1, 0), Number(words, 2, 0));
+                    Press((int)Number(words, 3, 0), () => { });
+                    break;
+                case "drag":
+                    float x1 = Number(words, 1, 0), y1 = Number(words, 2, 0), x2 = Number(words, 3, 0), y2 = Number(words, 4, 0);
+                    Input.QueueMove(x1, y1);
+                    Press((int)Number(words, 5, 0), () => { for (int i = 1; i <= 10; i++) { Input.QueueMove(x1 + (x2 - x1) * i / 10f, y1 + (y2 - y1) * i / 10f); Frames(1); } });
+                    break;
+                case "scroll": Input.QueueScroll(Number(words, 1, 1)); Frames(1); break;
+                case "wait": Frames((int)Number(words, 1, 1)); break;
+                case "screen": Console.Out.Write(GUI.Describe()); Console.Out.WriteLine("end screen"); Console.Out.Flush(); break;
+                case "quit": Application.Quit(0); break;
+                default: Console.Error.WriteLine("Unknown command: " + string.Join(" ", words)); break;
+            }
+        }
+
+        static void Press(int button, Action whileHeld)
+        {
+            Input.QueueButton(button, true);
+            Frames(1);
+            whileHeld();
+            Input.QueueButton(button, false);
+            Frames(1);
+        }
+    }
+}
