@@ -53,7 +53,7 @@ namespace UnityEngine
         {
             if (Event.current == null || Event.current.type != EventType.Repaint) return;
             Vector3 a = matrix.MultiplyPoint3x4(new Vector3(rect.xMin, rect.yMin, 0f)), b = matrix.MultiplyPoint3x4(new Vector3(rect.xMax, rect.yMax, 0f));
-            drawing.Add(new Drawn { rect = Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y)), text = text ?? "", button = button, enabled = enabled });
+            drawing.Add(new Drawn { rect = new Rect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Abs(b.x - a.x), Mathf.Abs(b.y - a.y)), text = text ?? "", button = button, enabled = enabled });
         }
 
         public static void Label(Rect position, string text, GUIStyle style) { controlId++; Record(position, text, false); }
