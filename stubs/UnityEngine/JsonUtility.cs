@@ -106,6 +106,12 @@ namespace UnityEngine
             return shapes.GetOrAdd(type, buildShape);
         }
 
+        /// <summary>The fields that Unity serializes for a type, as ToJson writes them; Instantiate copies these.</summary>
+        internal static IEnumerable<FieldInfo> SerializedFields(Type type)
+        {
+            foreach (Member m in Describe(type).Members) yield return m.Field;
+        }
+
         static TypeShape BuildShape(Type type)
         {
             // Walk the hierarchy from the most basic type down so base fields come first; the
