@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine, written for this project: the Mathf float helpers and the Random number source.
+// Stand-in for Unity's engine, written for this project: the Mathf float helpers.
 namespace UnityEngine
 {
     public static class Mathf
@@ -60,18 +60,5 @@ namespace UnityEngine
         public static float Sqrt(float f) => (float)System.Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)System.Math.Pow(f, p);
         public static float Exp(float power) => (float)System.Math.Exp(power);
-    }
-
-    public static class Random
-    {
-        static System.Random generator = new System.Random();
-
-        public static void InitState(int seed) { generator = new System.Random(seed); }
-        // In [0, 1].
-        public static float value => (float)(generator.Next(0, 0x1000001) / (double)0x1000000);
-        // Max is inclusive for floats.
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        // Max is exclusive for ints; an empty range gives min.
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? generator.Next(minInclusive, maxExclusive) : minInclusive;
     }
 }
