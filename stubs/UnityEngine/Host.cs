@@ -53,10 +53,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
         static int ExecutionOrder(Component c)
         {
+            if (orders.TryGetValue(c.GetType(), out int order)) return order;
             var attribute = (DefaultExecutionOrder)Attribute.GetCustomAttribute(c.GetType(), typeof(DefaultExecutionOrder));
-            return attribute == null ? 0 : attribute.order;
+            return orders[c.GetType()] = attribute == null ? 0 : attribute.order;
         }
 
         internal static void RefreshActivation(GameObject go, Component only = null)
