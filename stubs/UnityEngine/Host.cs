@@ -25,6 +25,8 @@ namespace UnityEngine
         internal static IEnumerable<GameObject> Objects => objects.ToArray();
         internal static int NextSerial() { return ++serial; }
         internal static void Register(GameObject go) { objects.Add(go); }
+        /// <summary>Runs after the end-of-frame coroutines, before destruction (ScreenCapture writes here).</summary>
+        internal static event Action EndOfFrame;
 
         static MethodInfo Method(Type type, string name)
         {
@@ -148,6 +150,7 @@ namespace UnityEngine
             Call("LateUpdate");
             GUI.RunOnGUI(Ordered().Where(b => b.started && Has(b, "OnGUI")).ToList(), events);
             ResumeCoroutines(true);
+            EndOfFrame?.Invoke();
             foreach (Object target in pendingDestroy.ToArray()) DestroyNow(target);
             pendingDestroy.Clear();
         }

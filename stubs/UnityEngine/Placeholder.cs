@@ -1,8 +1,4 @@
 namespace UnityEngine {
-public class Renderer : Component {} public class MeshRenderer : Renderer {} public class SpriteRenderer : Renderer {} public class LineRenderer : Renderer {} public class MeshFilter : Component {}
-public class Camera : Behaviour {} public class Light : Behaviour {} public class AudioSource : Behaviour {} public class AudioListener : Behaviour {}
-public class AudioClip : Object {} public class Material : Object {} public class Mesh : Object {} public class Shader : Object {} public class Sprite : Object {} public class Texture : Object {} public class Texture2D : Texture {} public class RenderTexture : Texture {}
-public sealed class MaterialPropertyBlock {}
-public static class ScreenCapture {}
+public class AudioSource : Behaviour {} public class AudioListener : Behaviour {}
+public class AudioClip : Object {}
 }
-namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly } }
