@@ -881,8 +881,8 @@ namespace EmberRail
                     for (int i = 0; i < brain.nodes.Count; i++)
                     {
                         var node = brain.nodes[i];
-                        if (node == null || node.id != i || node.next == null || node.command < CommandKind.Empty || node.command > CommandKind.RollReturn ||
-                            node.desiredCommand < CommandKind.Empty || node.desiredCommand > CommandKind.RollReturn) return false;
+                        if (node == null || node.id != i || node.next == null || node.command < CommandKind.Start || node.command > CommandKind.Sweep ||
+                            node.desiredCommand < CommandKind.Start || node.desiredCommand > CommandKind.Sweep) return false;
                         foreach (int next in node.next) if (next < 0 || next >= brain.nodes.Count || brain.nodes[next] == null) return false;
                     }
                     // BeginCycle stops after nodes.Count steps, so a cycle could end a route on a
