@@ -858,7 +858,7 @@ namespace EmberRail
                 float.IsInfinity(state.bonusFuel) || state.heat < 0f || state.bonusFuel < 0f ||
                 (state.preparing && (!state.journeyReady || !state.travelPaid)) || state.robotsLost < 0 ||
                 state.robotsLost > state.lostRobots.Count || (state.recoveryKitUsed && !state.recoveryKitUnlocked)) return false;
-            if (state.runMode < RunMode.Tutorial || state.runMode > RunMode.Roguelike || state.stopIndex < 0 ||
+            if (state.runMode < RunMode.Tutorial || state.runMode > RunMode.MapPreview || state.stopIndex < 0 ||
                 state.passengerCars < 1 || state.passengerCars > 2 || state.wagonActionsUsed < 0 ||
                 state.wagonActionsUsed > state.passengerCars || state.constructionOffers == null || state.constructionOffers.Count > 3 || state.constructionRevision < 0 ||
                 (state.journeyEventPending && (state.journeyEventResolved || !state.preparing || !state.travelPaid)) ||

@@ -426,8 +426,8 @@ namespace EmberRail
         static int Give(RailSimulation sim, CardKind kind, CommandKind command = CommandKind.Empty,
             UpgradeKind upgrade = UpgradeKind.ExpandedPack)
         {
-            // Card ids come from a static counter that SimulationChecks.Run resets to 100000, so
-            // they keep rising across the checks of one run.
+            // Card ids come from a static counter that starts at 100000, above the simulation's own
+            // card ids, and that SimulationChecks.Run resets; they keep rising across its checks.
             var card = new CardState { id = injectedCardId++, kind = kind, command = command,
                 upgrade = upgrade };
             sim.State.cards.Add(card);

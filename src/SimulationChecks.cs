@@ -4,7 +4,7 @@ namespace EmberRail
 {
     public static partial class SimulationChecks
     {
-        private static int injectedCardId;
+        private static int injectedCardId = 100000;
         public static string RunAudio(GameConfig source)
         {
             var owned = new System.Collections.Generic.List<Object>();
