@@ -10,11 +10,13 @@ namespace EmberRail.Player
 {
     public static class Program
     {
+        static PrototypeController controller;
+
         public static int Main(string[] args)
         {
             var scene = new GameObject("Ember Rail");
             scene.SetActive(false);
-            var controller = scene.AddComponent<PrototypeController>();
+            controller = scene.AddComponent<PrototypeController>();
             scene.AddComponent<PrototypeHUD>();
             scene.AddComponent<PrototypeWorldView>();
             controller.config = ScriptableObject.CreateInstance<GameConfig>();
@@ -60,9 +62,27 @@ namespace EmberRail.Player
                 case "scroll": Input.QueueScroll(Number(words, 1, 1)); Frames(1); break;
                 case "wait": Frames((int)Number(words, 1, 1)); break;
                 case "screen": Console.Out.Write(GUI.Describe()); Console.Out.WriteLine("end screen"); Console.Out.Flush(); break;
+                case "state": Console.Out.WriteLine(State()); Console.Out.Flush(); break;
                 case "quit": Application.Quit(0); break;
                 default: Console.Error.WriteLine("Unknown command: " + string.Join(" ", words)); break;
             }
+        }
+
+        /// <summary>A few public facts of the controller and the simulation, one line.</summary>
+        static string State()
+        {
+            var c = controller;
+            SimSnapshot s = c.Simulation.State;
+            var robots = new System.Text.StringBuilder();
+            foreach (RobotState r in s.robots) robots.Append(r.kind).Append('#').Append(r.id).Append('[').Append(string.Join(",", r.upgrades)).Append("] ");
+            var cards = new System.Text.StringBuilder();
+            foreach (CardState card in s.cards) cards.Append(card.id).Append(':').Append(card.kind == CardKind.Upgrade ? card.upgrade.ToString() : card.kind == CardKind.Command ? card.command.ToString() : card.kind.ToString()).Append(' ');
+            var nodes = new System.Text.StringBuilder();
+            foreach (BrainNode n in s.robot.brain.nodes) if (n.desiredCommand != CommandKind.Empty || n.desiredReward) nodes.Append(n.id).Append(':').Append(n.desiredCommand).Append(n.desiredReward ? "+carrot " : " ");
+            return string.Format(CultureInfo.InvariantCulture,
+                "state phase={0} mode={1} stop={2} status={3} paused={4} network={5} workshop={6} settings={7} robot={8} preset={9} card={10} fuel={11:0.#} hull={12} actions={13} cars={14} kit={15} offers={16} robots={17} cards={18} nodes={19}",
+                c.Phase, c.CurrentMode, s.stopIndex, s.status, c.Paused, c.NetworkVisible, c.WorkshopOpen, c.SettingsOpen, s.selectedRobotIndex, s.robot.activePreset, c.SelectedCardId,
+                s.TotalFuel, s.hull, s.wagonActionsUsed, s.passengerCars, s.recoveryKitUsed, string.Join(",", s.constructionOffers), robots.ToString().Trim(), cards.ToString().Trim(), nodes.ToString().Trim());
         }
 
         static void Press(int button, Action whileHeld)

@@ -1023,9 +1023,9 @@ namespace EmberRail
 				if (node.desiredCommand == CommandKind.Empty) DrawLine(center + new Vector2(-13f,13f), center + new Vector2(13f,-13f), Red, 2f);
 				else { Rect replacement = new Rect(center.x + 4f, center.y + radius - 7f, 24f, 22f); Box(replacement, Panel); Frame(replacement, CommandBlue); DrawCommandSymbol(replacement.center, node.desiredCommand, CommandBlue, .44f); }
 			}
-			// Only nodes with a command get a carrot, a hit area and a remove button. Clicks on
-			// empty nodes are not handled in this method.
-			if (node.command != CommandKind.Empty)
+			// Nodes with a command, and the editable command slots, get a carrot, a hit area and a
+			// remove button.
+			if (node.command != CommandKind.Empty || node.editableCommand)
             {
 				bool regularNode = !node.fixedCommand;
 				Rect carrotRect = regularNode ? new Rect(center.x + 18f, center.y - 27f, 23f, 28f) : new Rect(center.x + 19f, center.y - 39f, 29f, 35f);
