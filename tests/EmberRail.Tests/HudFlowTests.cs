@@ -1,0 +1,136 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace EmberRail.Tests
+{
+    /// <summary>Runs of the game played through the HUD, as a player clicks it (issue 7).</summary>
+    public class HudFlowTests
+    {
+        /// <summary>The start's `state` line, read after a screen so that it has been printed.</summary>
+        static string State(Start game)
+        {
+            game.Send("state");
+            game.Screen();
+            return game.Output.Split('\n').Last(l => l.StartsWith("state "));
+        }
+
+        static string Fact(Start game, string name) => Regex.Match(State(game), name + "=(\\S*)").Groups[1].Value;
+
+        /// <summary>How many nodes of the selected robot's network hold a command or a carrot.</summary>
+        static int Nodes(Start game) => Fact(game, "nodes").Length == 0 ? 0 : State(game).Substring(State(game).IndexOf("nodes=") + 6).Split(' ').Length;
+
+        /// <summary>Clicks the middle of the drawn text that reads exactly this (a card's title).</summary>
+        static Start ClickCard(Start game, string title)
+        {
+            Start.Item card = game.Screen().Last(i => i.Text == title);
+            return game.Send($"click {card.CenterX:0} {card.CenterY:0}");
+        }
+
+        static Start Roguelike(string home = null, params string[] flags)
+        {
+            var game = new Start(home, flags);
+            game.Send("wait 3");
+            game.Click("СЛУЧАЙНЫЙ МАРШРУТ").Send("wait 300");
+            Assert.Equal("Stop", Fact(game, "phase"));
+            return game;
+        }
+
+        [Fact]
+        public void NetworksAndCards()
+        {
+            using var game = Roguelike();
+            game.Click("×3");
+            for (int i = 0; i < 12 && !game.Screen().Exists(i => i.Text == "Шаг"); i++) game.Send("wait 300");
+            game.Send("key Space");
+            Assert.Contains("4:Move", State(game));
+
+            ClickCard(game, "Шаг");                       // a command card, then an empty command slot
+            Assert.Equal("4", Fact(game, "card"));
+            Start.Item slot = game.Screen().Last(i => i.Text == "КАРТА");
+            int before = Nodes(game);
+            game.Send($"click {slot.CenterX:0} {slot.CenterY:0}");
+            Assert.Equal("-1", Fact(game, "card"));
+            Assert.Equal(before + 1, Nodes(game));                     // the slot now holds Move
+            game.Send($"click {slot.CenterX:0} {slot.CenterY:0} 1");   // a right click takes it back
+            Assert.Equal(before, Nodes(game));
+
+            game.Send("click 552 716");                // no card: the node's carrot toggles
+            Assert.Contains("1:Move+carrot", State(game));
+            ClickCard(game, "Шаг").Send("key Escape");       // Escape drops the card, not opening settings
+            Assert.Equal("-1", Fact(game, "card"));
+            Assert.Equal("False", Fact(game, "settings"));
+            game.Send("key Tab");
+            Assert.Equal("False", Fact(game, "network"));
+            Assert.Null(game.Find("СБОРКА"));
+            game.Send("key Tab").Click("II");
+            Assert.Equal("1", Fact(game, "preset"));
+            Assert.Contains("СБОРКА II", game.Find("СБОРКА").Text);
+        }
+
+        [Fact]
+        public void FuelEmergencyEndsTheJourney()
+        {
+            using var game = Roguelike();
+            game.Click("СВИСТОК").Click("ОТПРАВИТЬ ПОЕЗД").Send("wait 600");
+            Assert.NotNull(game.Find("НЕ ХВАТАЕТ ТОПЛИВА"));
+            game.Click("ЗАВЕРШИТЬ ПУТЬ").Send("wait 900");
+            Assert.NotNull(game.Find("КОНЕЦ ПУТЕШЕСТВИЯ"));
+            game.Click("В ГЛАВНОЕ МЕНЮ").Send("wait 3");
+            Assert.Equal("MainMenu", Fact(game, "phase"));
+        }
+
+        [Fact]
+        public void RoguelikeAutosaveContinuesAfterRestart()
+        {
+            string home;
+            using (var game = Roguelike())
+            {
+                home = game.Home;
+                game.Send("key Space").Send("wait 700");   // over 10 s of configuring
+                game.Send("click 552 716");               // a carrot on the first node
+                game.Send("wait 700").Send("quit").End();
+                Assert.Equal(0, game.ExitCode);
+            }
+            using (var again = new Start(home))
+            {
+                again.Send("wait 3").Click("ПРОДОЛЖИТЬ МАРШРУТ").Send("wait 5");
+                string state = State(again);
+                Assert.Contains("phase=Stop mode=Roguelike stop=0", state);
+                Assert.Contains("1:Move+carrot", state);
+            }
+            using var unsaved = Roguelike(null, "--jam-no-save");
+            unsaved.Send("key Space").Send("wait 700").Send("quit").End();
+            Assert.False(File.Exists(Path.Combine(unsaved.Home, ".config", "EmberRail", "PlayerPrefs.json")));
+        }
+
+        [Fact]
+        public void SettingsAreKeptAndQuit()
+        {
+            string home;
+            using (var game = new Start())
+            {
+                home = game.Home;
+                game.Send("wait 3").Click("НАСТРОЙКИ");
+                game.Click("ВЫКЛЮЧЕНО").Click("ВЫКЛЮЧЕН");
+                game.Send("click 800 201").Send("click 980 253").Send("click 890 305").Send("drag 800 357 990 357");
+                var screen = game.Screen().Select(i => i.Text).ToList();
+                Assert.Equal(new[] { "5%", "95%", "50%", "100%" }, screen.Where(t => t.EndsWith("%")));
+                Assert.Contains("ВКЛЮЧЁН", screen);
+                game.Click("ГОТОВО");
+                Assert.Equal("False", Fact(game, "settings"));
+                game.Click("СЛУЧАЙНЫЙ МАРШРУТ").Send("wait 300").Click("МЕНЮ").Click("В ГЛАВНОЕ МЕНЮ").Send("wait 3");
+                Assert.Equal("MainMenu", Fact(game, "phase"));
+                game.Send("quit").End();
+            }
+            using var again = new Start(home);
+            again.Send("wait 3").Click("НАСТРОЙКИ");
+            var kept = again.Screen().Select(i => i.Text).ToList();
+            Assert.Equal(new[] { "5%", "95%", "50%", "100%" }, kept.Where(t => t.EndsWith("%")));
+            Assert.Contains("ВКЛЮЧЕНО", kept);
+            again.Click("ВЫХОД ИЗ ИГРЫ").End(60);
+            Assert.Equal(0, again.ExitCode);
+        }
+    }
+}
