@@ -69,7 +69,13 @@ namespace UnityEngine
         static int pendingWidth = -1, pendingHeight = -1;
         public static int width { get; private set; } = 1600;
         public static int height { get; private set; } = 900;
-        public static bool fullScreen { get; set; }
+        /// <summary>Kept across starts, as Unity's player keeps its screen mode beside the PlayerPrefs.</summary>
+        public static bool fullScreen
+        {
+            get { return PlayerPrefs.GetInt(FullscreenKey, 0) != 0; }
+            set { if (fullScreen != value) PlayerPrefs.SetInt(FullscreenKey, value ? 1 : 0); }
+        }
+        const string FullscreenKey = "Screenmanager Fullscreen mode";
 
         public static void SetResolution(int width, int height, bool fullscreen) { pendingWidth = width; pendingHeight = height; fullScreen = fullscreen; }
         public static void SetResolution(int width, int height, FullScreenMode mode) { SetResolution(width, height, mode != FullScreenMode.Windowed); }

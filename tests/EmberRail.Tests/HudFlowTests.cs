@@ -129,6 +129,7 @@ namespace EmberRail.Tests
             var kept = again.Screen().Select(i => i.Text).ToList();
             Assert.Equal(new[] { "5%", "95%", "50%", "100%" }, kept.Where(t => t.EndsWith("%")));
             Assert.Contains("ВКЛЮЧЕНО", kept);
+            Assert.Contains("ВКЛЮЧЁН", kept);
             again.Click("ВЫХОД ИЗ ИГРЫ").End(60);
             Assert.Equal(0, again.ExitCode);
         }

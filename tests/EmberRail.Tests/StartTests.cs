@@ -49,24 +49,11 @@ namespace EmberRail.Tests
         }
 
         [Fact]
-        public void SettingsKeepAVolumeAcrossStartsAndExitQuits()
+        public void ExitOnTheMenuEndsTheProgram()
         {
-            string home;
-            using (var first = new Start())
-            {
-                home = first.Home;
-                first.Send("wait 3").Click("НАСТРОЙКИ").Send("wait 2");
-                Assert.NotNull(first.Find("ГОТОВО"));
-                first.Send("click 940 201\nwait 2");
-                Assert.Contains(first.Screen(), i => i.Text == "75%" && i.Y == 180);
-                first.Click("ГОТОВО").Send("wait 2\nquit").End();
-                Assert.Equal(0, first.ExitCode);
-            }
-            using var second = new Start(home);
-            second.Send("wait 3").Click("НАСТРОЙКИ").Send("wait 2");
-            Assert.Contains(second.Screen(), i => i.Text == "75%" && i.Y == 180);
-            second.Click("ГОТОВО").Send("wait 2").Click("ВЫХОД").End(60);
-            Assert.Equal(0, second.ExitCode);
+            using var start = new Start();
+            start.Send("wait 3").Click("ВЫХОД").End(60);
+            Assert.Equal(0, start.ExitCode);
         }
 
         [Fact]
