@@ -36,7 +36,7 @@ namespace EmberRail.Player
         static void Frames(int count) { for (int i = 0; i < count && !Host.QuitRequested; i++) Host.RunFrame(); }
         static float Number(string[] words, int index, float fallback) { return words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback; }
 
-        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, quit.</summary>
+        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, audio, quit.</summary>
         static void Execute(string[] words)
         {
             if (words.Length == 0) return;
@@ -61,8 +61,28 @@ namespace EmberRail.Player
                 case "wait": Frames((int)Number(words, 1, 1)); break;
                 case "screen": Console.Out.Write(GUI.Describe()); Console.Out.WriteLine("end screen"); Console.Out.Flush(); break;
                 case "quit": Application.Quit(0); break;
+                case "audio": Console.Out.Write(DescribeAudio()); Console.Out.WriteLine("end audio"); Console.Out.Flush(); break;
                 default: Console.Error.WriteLine("Unknown command: " + string.Join(" ", words)); break;
             }
+        }
+
+        /// <summary>Each AudioSource of the scene (name, clip, playing, volume, loop, tab-separated) and
+        /// the public counters of PrototypeAudio and PrototypeMusic.</summary>
+        static string DescribeAudio()
+        {
+            var text = new System.Text.StringBuilder();
+            var sound = UnityEngine.Object.FindFirstObjectByType<PrototypeAudio>();
+            var music = UnityEngine.Object.FindFirstObjectByType<PrototypeMusic>();
+            if (sound)
+            {
+                foreach (AudioSource source in sound.GetComponentsInChildren<AudioSource>())
+                    text.AppendLine(string.Join("\t", "source", source.name, source.clip ? source.clip.name : "-", source.isPlaying,
+                        source.volume.ToString("0.#####", CultureInfo.InvariantCulture), source.loop));
+                text.AppendLine(FormattableString.Invariant($"sound played={sound.PlayedCues} dropped={sound.DroppedCues} active={sound.ActiveVoices} sources={sound.SourceCount} movement={sound.MovementBlend:0.###}"));
+            }
+            if (music)
+                text.AppendLine(FormattableString.Invariant($"music context={music.PlaybackContext} ready={music.PlaybackReady} journey={music.JourneyWeight:0.###} stop={music.StopWeight:0.###} starts={music.Starts} loops={music.Loops}"));
+            return text.ToString();
         }
 
         static void Press(int button, Action whileHeld)
