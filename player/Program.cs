@@ -38,7 +38,7 @@ namespace EmberRail.Player
         static void Frames(int count) { for (int i = 0; i < count && !Host.QuitRequested; i++) Host.RunFrame(); }
         static float Number(string[] words, int index, float fallback) { return words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback; }
 
-        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, quit.</summary>
+        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, audio, quit.</summary>
         static void Execute(string[] words)
         {
             if (words.Length == 0) return;
@@ -64,6 +64,7 @@ namespace EmberRail.Player
                 case "screen": Console.Out.Write(GUI.Describe()); Console.Out.WriteLine("end screen"); Console.Out.Flush(); break;
                 case "state": Console.Out.WriteLine(State()); Console.Out.Flush(); break;
                 case "quit": Application.Quit(0); break;
+                case "audio": Console.Out.Write(DescribeAudio()); Console.Out.WriteLine("end audio"); Console.Out.Flush(); break;
                 default: Console.Error.WriteLine("Unknown command: " + string.Join(" ", words)); break;
             }
         }
@@ -83,6 +84,25 @@ namespace EmberRail.Player
                 "state phase={0} mode={1} stop={2} status={3} paused={4} network={5} workshop={6} settings={7} robot={8} preset={9} card={10} fuel={11:0.#} hull={12} actions={13} cars={14} kit={15} offers={16} robots={17} cards={18} nodes={19}",
                 c.Phase, c.CurrentMode, s.stopIndex, s.status, c.Paused, c.NetworkVisible, c.WorkshopOpen, c.SettingsOpen, s.selectedRobotIndex, s.robot.activePreset, c.SelectedCardId,
                 s.TotalFuel, s.hull, s.wagonActionsUsed, s.passengerCars, s.recoveryKitUsed, string.Join(",", s.constructionOffers), robots.ToString().Trim(), cards.ToString().Trim(), nodes.ToString().Trim());
+        }
+
+        /// <summary>Each AudioSource of the scene (name, clip, playing, volume, loop, tab-separated) and
+        /// the public counters of PrototypeAudio and PrototypeMusic.</summary>
+        static string DescribeAudio()
+        {
+            var text = new System.Text.StringBuilder();
+            var sound = UnityEngine.Object.FindFirstObjectByType<PrototypeAudio>();
+            var music = UnityEngine.Object.FindFirstObjectByType<PrototypeMusic>();
+            if (sound)
+            {
+                foreach (AudioSource source in sound.GetComponentsInChildren<AudioSource>())
+                    text.AppendLine(string.Join("\t", "source", source.name, source.clip ? source.clip.name : "-", source.isPlaying,
+                        source.volume.ToString("0.#####", CultureInfo.InvariantCulture), source.loop));
+                text.AppendLine(FormattableString.Invariant($"sound played={sound.PlayedCues} dropped={sound.DroppedCues} active={sound.ActiveVoices} sources={sound.SourceCount} movement={sound.MovementBlend:0.###}"));
+            }
+            if (music)
+                text.AppendLine(FormattableString.Invariant($"music context={music.PlaybackContext} ready={music.PlaybackReady} journey={music.JourneyWeight:0.###} stop={music.StopWeight:0.###} starts={music.Starts} loops={music.Loops}"));
+            return text.ToString();
         }
 
         static void Press(int button, Action whileHeld)
