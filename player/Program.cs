@@ -4,15 +4,18 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using UnityEngine;
 
 namespace EmberRail.Player
 {
     public static class Program
     {
+        static GameObject scene;
+
         public static int Main(string[] args)
         {
-            var scene = new GameObject("Ember Rail");
+            scene = new GameObject("Ember Rail");
             scene.SetActive(false);
             var controller = scene.AddComponent<PrototypeController>();
             scene.AddComponent<PrototypeHUD>();
@@ -36,7 +39,7 @@ namespace EmberRail.Player
         static void Frames(int count) { for (int i = 0; i < count && !Host.QuitRequested; i++) Host.RunFrame(); }
         static float Number(string[] words, int index, float fallback) { return words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback; }
 
-        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, quit.</summary>
+        /// <summary>key NAME [N], click X Y [B], drag X1 Y1 X2 Y2 [B], scroll DY, wait N, screen, world, quit.</summary>
         static void Execute(string[] words)
         {
             if (words.Length == 0) return;
@@ -60,9 +63,48 @@ namespace EmberRail.Player
                 case "scroll": Input.QueueScroll(Number(words, 1, 1)); Frames(1); break;
                 case "wait": Frames((int)Number(words, 1, 1)); break;
                 case "screen": Console.Out.Write(GUI.Describe()); Console.Out.WriteLine("end screen"); Console.Out.Flush(); break;
+                case "world": Console.Out.Write(DescribeWorld()); Console.Out.WriteLine("end world"); Console.Out.Flush(); break;
                 case "quit": Application.Quit(0); break;
                 default: Console.Error.WriteLine("Unknown command: " + string.Join(" ", words)); break;
             }
+        }
+
+        /// <summary>The camera, the selected robot, the state's robots, enemies, trees and rocks, and each
+        /// visual of the world view's simulation visuals: active, position, the top of its renderers and
+        /// the screen point (from the top left) of their middle.</summary>
+        static string DescribeWorld()
+        {
+            var text = new StringBuilder();
+            void Line(string format, params object[] values) { text.AppendLine(string.Format(CultureInfo.InvariantCulture, format, values)); }
+            var controller = scene.GetComponent<PrototypeController>();
+            var camera = Camera.main;
+            if (camera) Line("camera {0:0.###} {1:0.###} {2:0.###} {3:0.###} {4:0.###} {5:0.###}", camera.transform.position.x, camera.transform.position.y, camera.transform.position.z, camera.transform.forward.x, camera.transform.forward.y, camera.transform.forward.z);
+            var state = controller.Simulation?.State;
+            if (state == null) return text.ToString();
+            Line("phase {0} selected {1}", controller.Phase, controller.RobotSelected ? state.selectedRobotIndex : -1);
+            for (int i = 0; i < state.robots.Count; i++) Line("robot {0} {1} {2} {3} {4}", i, state.robots[i].id, state.robots[i].position.x, state.robots[i].position.y, state.robots[i].displayName);
+            foreach (var enemy in state.enemies) Line("enemy {0} {1} {2} {3}", enemy.id, enemy.position.x, enemy.position.y, enemy.alive);
+            foreach (var tree in state.trees) Line("tree {0} {1} {2} {3}", tree.id, tree.position.x, tree.position.y, tree.alive);
+            foreach (var rock in state.rocks) Line("rock {0} {1}", rock.x, rock.y);
+            foreach (Transform root in scene.transform)
+            {
+                if (!root || root.gameObject.name != "Simulation visuals") continue;
+                foreach (Transform actor in root)
+                {
+                    if (!actor) continue;
+                    Vector3 middle = actor.position, top = actor.position;
+                    var renderers = actor.GetComponentsInChildren<Renderer>();
+                    if (renderers.Length > 0)
+                    {
+                        var bounds = renderers[0].bounds;
+                        foreach (var renderer in renderers) bounds.Encapsulate(renderer.bounds);
+                        middle = bounds.center; top = bounds.max;
+                    }
+                    Vector3 screen = camera ? camera.WorldToScreenPoint(middle) : Vector3.zero;
+                    Line("actor {0} {1:0.###} {2:0.###} {3:0.###} {4:0.###} {5:0} {6:0} {7}", actor.gameObject.activeInHierarchy, actor.position.x, actor.position.y, actor.position.z, top.y, screen.x, Screen.height - screen.y, actor.gameObject.name);
+                }
+            }
+            return text.ToString();
         }
 
         static void Press(int button, Action whileHeld)
