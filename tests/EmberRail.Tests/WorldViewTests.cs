@@ -66,6 +66,7 @@ namespace EmberRail.Tests
             start.Click("СЛУЧАЙНЫЙ МАРШРУТ");
             World first = null;
             bool moved = false, enemy = false, felled = false;
+            var fallen = new HashSet<string>();
             for (int i = 0; i < 60 && !(moved && enemy && felled); i++)
             {
                 start.Send("wait 45");
@@ -91,9 +92,11 @@ namespace EmberRail.Tests
                 {
                     var a = world.Actor("Tree " + t[1]) ?? world.Actor("Coal " + t[1]);
                     Assert.True(a != null && a[1] == "True" && a[2] == t[2] && a[4] == t[3], "Tree " + t[1] + "\n" + start.Tail());
-                    // Standing art reaches above 0.5; a felled tree leaves its stump.
-                    Assert.True(F(a[5]) > 0.5f == (t[4] == "True"), string.Join(" ", a) + " alive " + t[4]);
-                    felled |= t[4] == "False";
+                    // Standing art reaches above 0.5; a tree felled by the last reading has fallen
+                    // (in under half a second) and left its stump.
+                    if (t[4] == "True" || fallen.Contains(t[1])) Assert.True(F(a[5]) > 0.5f == (t[4] == "True"), string.Join(" ", a) + " alive " + t[4]);
+                    felled |= fallen.Contains(t[1]);
+                    if (t[4] == "False") fallen.Add(t[1]);
                 }
                 foreach (var r in world.Of("rock"))
                 {
