@@ -116,11 +116,10 @@ namespace EmberRail.Tests
             WaitForStop(start);
             var world = Read(start.Send("key Space"));
             Assert.Equal(0, world.Selected);
-            var miner = world.Actor(world.Of("robot").First(r => r[1] == "1")[5] + " " + world.Of("robot").First(r => r[1] == "1")[2]);
-            start.Send(Click(miner));
+            var robots = world.Of("robot").Select(r => world.Actor(r[5] + " " + r[2])).ToList();
+            start.Send(Click(robots[1]));
             Assert.Equal(1, Read(start).Selected);
             // Ground far from both robots, within the world's part of the screen.
-            var robots = world.Of("robot").Select(r => world.Actor(r[5] + " " + r[2])).ToList();
             var ground = new[] { (1000f, 300f), (500f, 450f), (1150f, 480f), (450f, 150f) }
                 .First(p => robots.All(a => MathF.Abs(F(a[6]) - p.Item1) + MathF.Abs(F(a[7]) - p.Item2) > 150f));
             start.Send(string.Format(CultureInfo.InvariantCulture, "click {0} {1} 0", ground.Item1, ground.Item2));
