@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -11,6 +12,8 @@ namespace EmberRail.Tests
             Start run = Start.Run("", flags);
             Assert.True(run.ExitCode == 0 && run.Output.Contains(marker + " "), run.Tail());
             Assert.DoesNotContain("FAILED", run.Output);
+            // Fixtures do not save: an untouched settings slider must not write the volumes either.
+            Assert.False(File.Exists(Path.Combine(run.Home, ".config", "EmberRail", "PlayerPrefs.json")), run.Tail());
         }
 
         [Fact] public void Rogue() => Passes("EMBER_RAIL_JOURNEY_V09_OK", "--jam-rogue-check");
