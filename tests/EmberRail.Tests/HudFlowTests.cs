@@ -37,6 +37,26 @@ namespace EmberRail.Tests
             return game;
         }
 
+        /// <summary>Plays at ×3 and puts carrots on nodes 1 and 5 of preset I, the route that leads
+        /// the Worker to the trees and the furnace (the tutorial guide's wood route).</summary>
+        static Start SteerToWood(Start game)
+        {
+            Start.Item fast = game.Screen().Last(i => i.Kind == "button" && i.Text == "×3");
+            return game.Send($"click {fast.CenterX:0} {fast.CenterY:0}").Send("click 552 716").Send("click 980 714");
+        }
+
+        /// <summary>Runs the game in steps of these frames until the condition holds, at most this many steps.</summary>
+        static void WaitFor(Start game, System.Func<bool> done, int frames, int steps = 60)
+        {
+            for (int i = 0; i < steps && !done(); i++) game.Send($"wait {frames}");
+            Assert.True(done(), State(game) + "\n" + game.Tail());
+        }
+
+        static float Fuel(Start game) => float.Parse(Fact(game, "fuel"), System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>The upgrade cards in the hand: their kind line reads МОДУЛЬ above the module slots.</summary>
+        static System.Collections.Generic.List<Start.Item> Modules(Start game) => game.Screen().Where(i => i.Text == "МОДУЛЬ" && i.Y < 700).ToList();
+
         [Fact]
         public void NetworksAndCards()
         {
@@ -131,6 +151,74 @@ namespace EmberRail.Tests
             Assert.Contains("ВКЛЮЧЕНО", kept);
             again.Click("ВЫХОД ИЗ ИГРЫ").End(60);
             Assert.Equal(0, again.ExitCode);
+        }
+        [Fact]
+        public void ModulesInstallRemoveAndReplace()
+        {
+            using var game = SteerToWood(Roguelike());
+            WaitFor(game, () => Modules(game).Count >= 2, 60);
+            game.Send("key Space");
+            string Title(Start.Item card) => game.Screen().First(i => i.X == card.X && i.Y > card.Y && i.Y < 640).Text;
+            string first = Title(Modules(game)[0]), second = Title(Modules(game)[1]);
+            Start Pick(int index) => game.Send($"click {Modules(game)[index].CenterX:0} {Modules(game)[index].CenterY + 20:0}");
+            Pick(0).Send("click 84 859");                          // the card, then the first module slot
+            string installed = Fact(game, "robots");
+            Assert.Matches("^Worker#0\\[\\w+\\]$", installed);
+            Assert.Equal(new[] { second }, Modules(game).Select(Title));
+            game.Send("click 84 859 1");                           // a right click takes it off
+            Assert.Equal("Worker#0[]", Fact(game, "robots"));
+            Assert.Equal(2, Modules(game).Count);
+            Pick(Modules(game).FindIndex(m => Title(m) == first)).Send("click 84 859");
+            Assert.Equal(installed, Fact(game, "robots"));
+            Pick(0).Send("click 84 859");                          // the other card replaces it
+            Assert.NotEqual(installed, Fact(game, "robots"));
+            Assert.Equal(new[] { first }, Modules(game).Select(Title));
+        }
+
+        [Fact]
+        public void DepartureAndPassengerWorkshop()
+        {
+            using var game = SteerToWood(Roguelike());
+            WaitFor(game, () => Fuel(game) >= 14, 120);
+            game.Click("СВИСТОК");
+            Assert.NotNull(game.Find("ВОЗВРАЩАЕТСЯ"));
+            game.Click("ОТПРАВИТЬ ПОЕЗД");
+            WaitFor(game, () => Fact(game, "phase") == "Preparation", 60, 30);
+            float fuel = Fuel(game);
+            game.Click("ДЕЙСТВИЯ ВАГОНА");
+            Assert.Equal("True", Fact(game, "workshop"));
+            game.Click("РАЗОБРАТЬ").Click("РАЗОБРАТЬ АВТОМАТОНА");  // salvage keeps the action
+            Assert.Equal("", Fact(game, "robots"));
+            Assert.Equal(fuel + 4, Fuel(game));
+            game.Click("СОЗДАТЬ").Click("Работяга").Click("СОЗДАТЬ АВТОМАТОНА");
+            Assert.Equal("Worker#1[]", Fact(game, "robots"));
+            Assert.Equal(fuel - 4, Fuel(game));
+            Assert.Equal("1", Fact(game, "actions"));
+            game.Click("ПОЧИНИТЬ");                                  // the one action is spent
+            Assert.False(game.Find("ПОЧИНИТЬ ·").Enabled);
+            game.Click("‹ ДЕЙСТВИЯ").Click("РАСШИРИТЬ ПЕЧЬ");
+            Assert.False(game.Find("РАСШИРИТЬ ·").Enabled);
+            game.Click("ЗАКРЫТЬ");
+            Assert.Equal("False", Fact(game, "workshop"));
+            game.Click("ПРОДОЛЖИТЬ ПУТЬ");
+            WaitFor(game, () => State(game).Contains("phase=Stop mode=Roguelike stop=1"), 60, 30);
+        }
+
+        [Fact]
+        public void BurningTheRobotPaysTheFareAndTheKitReplacesIt()
+        {
+            using var game = SteerToWood(Roguelike());
+            WaitFor(game, () => Fuel(game) >= 6, 60);                 // short of the fare of 10 by less than a burn's 4
+            game.Click("ОТПРАВИТЬ ПОЕЗД");
+            WaitFor(game, () => Fact(game, "phase") != "Stop" && Fact(game, "phase") != "Departure", 60, 30);
+            Assert.Equal("FuelEmergency", Fact(game, "phase"));
+            game.Click("СЖЕЧЬ");
+            WaitFor(game, () => Fact(game, "phase") == "Preparation", 60, 30);
+            Assert.Equal("", Fact(game, "robots"));
+            game.Click("АВАРИЙНЫЙ КОМПЛЕКТ");
+            Assert.Equal("Worker#1[]", Fact(game, "robots"));
+            Assert.Equal("True", Fact(game, "kit"));
+            Assert.Null(game.Find("АВАРИЙНЫЙ КОМПЛЕКТ"));              // once a run
         }
     }
 }
