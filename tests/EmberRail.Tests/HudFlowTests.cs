@@ -41,8 +41,14 @@ namespace EmberRail.Tests
         /// the Worker to the trees and the furnace (the tutorial guide's wood route).</summary>
         static Start SteerToWood(Start game)
         {
+            return Fast(game).Send("click 552 716").Send("click 980 714");
+        }
+
+        /// <summary>Clicks the ×3 speed button (the hand's stack counts read ×3 too).</summary>
+        static Start Fast(Start game)
+        {
             Start.Item fast = game.Screen().Last(i => i.Kind == "button" && i.Text == "×3");
-            return game.Send($"click {fast.CenterX:0} {fast.CenterY:0}").Send("click 552 716").Send("click 980 714");
+            return game.Send($"click {fast.CenterX:0} {fast.CenterY:0}");
         }
 
         /// <summary>Runs the game in steps of these frames until the condition holds, at most this many steps.</summary>
@@ -61,7 +67,7 @@ namespace EmberRail.Tests
         public void NetworksAndCards()
         {
             using var game = Roguelike();
-            game.Click("×3");
+            Fast(game);
             for (int i = 0; i < 12 && !game.Screen().Exists(i => i.Text == "Шаг"); i++) game.Send("wait 300");
             game.Send("key Space");
             Assert.Contains("4:Move", State(game));
