@@ -227,5 +227,70 @@ namespace EmberRail.Tests
             Assert.Equal("True", Fact(game, "kit"));
             Assert.Null(game.Find("АВАРИЙНЫЙ КОМПЛЕКТ"));              // once a run
         }
+        /// <summary>Runs the game until the screen reads this text, then clicks the points given.</summary>
+        static Start Until(Start game, string text, params string[] clicks)
+        {
+            WaitFor(game, () => game.Find(text) != null, 30, 200);
+            foreach (string point in clicks) game.Send("click " + point);
+            return game.Send("wait 2");
+        }
+
+        /// <summary>Plays the tutorial's first three stops as its guide asks (the moves of the tutorial
+        /// check's bot), up to the passenger wagon event on the leg after stop index 2, and quits there.</summary>
+        static string TutorialToTheWagonEvent()
+        {
+            using var game = new Start();
+            game.Send("wait 3").Click("ОБУЧЕНИЕ");
+            Until(game, "Сначала возьми карту морковки", "552 716", "980 714");    // wood: carrots on nodes 1 and 5
+            Fast(game);
+            Until(game, "ДАЛЬШЕ").Click("ДАЛЬШЕ");
+            Until(game, "на сборку II", "1352 763", "544 838", "989 836");          // combat: preset II, nodes 3 and 9
+            Until(game, "Верни сборку I", "1352 711");
+            Until(game, "Жми свисток").Click("СВИСТОК");
+            Until(game, "Отправляй поезд").Click("ОТПРАВИТЬ ПОЕЗД");
+            Until(game, "Открой действия").Click("ДЕЙСТВИЯ ВАГОНА");
+            Until(game, "Собери Шахтёра").Click("СОБРАТЬ ИЗ КОМПЛЕКТА");
+            ClickCard(Until(game, "Возьми рюкзак"), "Рюкзак +1").Send("click 84 859");
+            ClickCard(game, "Острый топор").Send("click 200 859");
+            game.Click("ШАХТЁР");
+            ClickCard(game, "Рюкзак +1").Send("click 84 859").Click("ПРОДОЛЖИТЬ ПУТЬ");
+            Until(game, "Уголь даёт три жара").Click("ДАЛЬШЕ");
+            Until(game, "Видишь грядки").Click("ДАЛЬШЕ");
+            // The Miner: carrots on nodes 1, 3 and coal (5) in preset I, 1, 3 and the nest (6) in preset II.
+            game.Send("click 634 714").Send("click 928 714").Send("click 1221 711");
+            game.Send("click 1352 763").Send("click 634 714").Send("click 928 714").Send("click 1221 773").Send("click 1352 711");
+            void Board()
+            {
+                WaitFor(game, () => Fuel(game) >= 20, 120);
+                game.Click("СВИСТОК").Send("click 140 177");                          // the Miner, then the Worker's В ПОЕЗД
+                WaitFor(game, () => game.Screen().Count(i => i.Text == "На борту") == 2, 120);
+                game.Click("ОТПРАВИТЬ ПОЕЗД");
+            }
+            Board();
+            Until(game, "На перегоне у вагона").Click("ДАЛЬШЕ").Click("ПРОДОЛЖИТЬ ПУТЬ");
+            Until(game, "Пусти Шахтёра").Click("ДАЛЬШЕ").Send("click 1221 711").Send("click 1221 834");  // the Miner breaks the rocks
+            Board();
+            Until(game, "ЕЩЁ ОДИН ВАГОН");
+            Assert.Contains("phase=JourneyEvent mode=Tutorial stop=2", State(game));
+            game.Send("quit").End();
+            return game.Home;
+        }
+
+        [Fact]
+        public void JourneyEventAttachesOrPassesTheWagon()
+        {
+            string home = TutorialToTheWagonEvent(), copy = home + "-pass";
+            Directory.CreateDirectory(Path.Combine(copy, ".config", "EmberRail"));
+            File.Copy(Path.Combine(home, ".config", "EmberRail", "PlayerPrefs.json"), Path.Combine(copy, ".config", "EmberRail", "PlayerPrefs.json"));
+            foreach (var (start, choice, cars) in new[] { (home, "ПРИЦЕПИТЬ ВАГОН", "2"), (copy, "ПРОЕХАТЬ МИМО", "1") })
+            {
+                using var game = new Start(start);
+                game.Send("wait 3").Click("ПРОДОЛЖИТЬ ОБУЧЕНИЕ").Send("wait 5");
+                Assert.Equal("JourneyEvent", Fact(game, "phase"));
+                game.Click(choice).Send("wait 5");
+                Assert.Equal("Preparation", Fact(game, "phase"));
+                Assert.Equal(cars, Fact(game, "cars"));
+            }
+        }
     }
 }
