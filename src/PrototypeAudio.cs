@@ -31,7 +31,7 @@ namespace EmberRail
         private float railClock;
         private float puffClock;
         private float hornClock = -100f;
-        private float duck;
+        private float duck = 1f;
         private int railVariation;
         private readonly Dictionary<GameSoundCue, float> lastCue = new();
         private readonly Dictionary<GameSoundCue, int> variations = new();

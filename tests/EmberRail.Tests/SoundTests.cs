@@ -124,23 +124,13 @@ namespace EmberRail.Tests
             Assert.DoesNotContain(stop.Sources, s => s.Name.StartsWith("Music · Journey") && s.Playing);
         }
 
-        [Fact]
-        public void MusicCheckPasses()
+        [Theory]
+        [InlineData("--jam-audio-gain-check", "EMBER_RAIL_AUDIO_GAIN_OK")]
+        [InlineData("--jam-music-check", "EMBER_RAIL_MUSIC_PLAYBACK_OK")]
+        public void AudioFixturePasses(string flag, string marker)
         {
-            Start run = Start.Run("", "--jam-music-check");
-            Assert.True(run.ExitCode == 0 && run.Output.Contains("EMBER_RAIL_MUSIC_PLAYBACK_OK"), run.Tail());
-        }
-
-        /// <summary>On the steady 1/60 s clock the menu's movement blend and the whistle duck rise
-        /// together from 0 at start-up, so the rumble still trails its target when the check reads
-        /// it; every step before that assertion must have held, and only the rumble may differ.</summary>
-        [Fact]
-        public void AudioGainCheckFailsOnlyOnTheStartUpRumble()
-        {
-            Start run = Start.Run("", "--jam-audio-gain-check");
-            var failures = run.Output.Split('\n').Where(l => l.StartsWith("EMBER_RAIL_AUDIO_GAIN_FAILED")).ToList();
-            Assert.True(run.ExitCode == 1 && failures.Count == 1, run.Tail());
-            Assert.Matches(@"^EMBER_RAIL_AUDIO_GAIN_FAILED Opening settings changed menu volume or wheel cadence: rumble=0\.3\d*/0\.32299966 fire=(\S+)/\1 horn=(\S+)/\2 motion=(\S+)/\3 ", failures[0]);
+            Start run = Start.Run("", flag);
+            Assert.True(run.ExitCode == 0 && run.Output.Contains(marker), run.Tail());
         }
 
         /// <summary>Without an audio device the mix is silence, so the check's mixer-level assertion
