@@ -292,5 +292,60 @@ namespace EmberRail.Tests
                 Assert.Equal(cars, Fact(game, "cars"));
             }
         }
+
+        [Fact]
+        public void TutorialResultRetriesTheStopOrGoesToTheMenu()
+        {
+            using var game = new Start();
+            game.Send("wait 3").Click("ОБУЧЕНИЕ");
+            Until(game, "Сначала возьми карту морковки");
+            string arrival = State(game);
+            foreach (string choice in new[] { "ПОВТОРИТЬ СТОЯНКУ", "В ГЛАВНОЕ МЕНЮ" })
+            {
+                game.Send("click 552 716").Click("ОТПРАВИТЬ ПОЕЗД");      // a carrot, then a departure short of the fare
+                Until(game, "НЕ ХВАТАЕТ ТОПЛИВА").Click("ЗАВЕРШИТЬ ПУТЬ");
+                WaitFor(game, () => game.Find(choice)?.Enabled == true, 30, 60);
+                Assert.Contains("status=Lost", State(game));
+                game.Click(choice);
+                if (choice == "В ГЛАВНОЕ МЕНЮ") break;
+                WaitFor(game, () => Fact(game, "phase") == "Stop", 30, 30);
+                Assert.Equal(arrival, State(game));                       // the arrival's stop, fuel, hull and network
+            }
+            game.Send("wait 3");
+            Assert.Equal("MainMenu", Fact(game, "phase"));
+        }
+
+        [Fact]
+        public void WorkshopRepairsTheWagonOrExpandsTheStore()
+        {
+            string home, copy;
+            using (var game = SteerToWood(Roguelike()))
+            {
+                WaitFor(game, () => Fuel(game) >= 14, 120);               // the enemies wear the hull meanwhile
+                game.Click("ОТПРАВИТЬ ПОЕЗД");
+                WaitFor(game, () => Fact(game, "phase") == "Preparation", 60, 30);
+                game.Send("quit").End();
+                home = game.Home; copy = home + "-expand";
+            }
+            Directory.CreateDirectory(Path.Combine(copy, ".config", "EmberRail"));
+            File.Copy(Path.Combine(home, ".config", "EmberRail", "PlayerPrefs.json"), Path.Combine(copy, ".config", "EmberRail", "PlayerPrefs.json"));
+            using (var game = new Start(home))
+            {
+                game.Send("wait 3").Click("ПРОДОЛЖИТЬ МАРШРУТ").Send("wait 5");
+                int hull = int.Parse(Fact(game, "hull"));
+                float fuel = Fuel(game);
+                Assert.True(hull < 100 && fuel >= 4, State(game));
+                game.Click("ДЕЙСТВИЯ ВАГОНА").Click("ПОЧИНИТЬ").Click("ПОЧИНИТЬ ·");
+                Assert.Equal(System.Math.Min(100, hull + 50).ToString(), Fact(game, "hull"));
+                Assert.Equal(fuel - 4, Fuel(game));
+                Assert.Equal("1", Fact(game, "actions"));          // the one wagon action is spent
+            }
+            using var other = new Start(copy);
+            other.Send("wait 3").Click("ПРОДОЛЖИТЬ МАРШРУТ").Send("wait 5");
+            Assert.EndsWith("/ 20", other.Find("ЖАР ").Text);
+            other.Click("ДЕЙСТВИЯ ВАГОНА").Click("РАСШИРИТЬ ПЕЧЬ").Click("РАСШИРИТЬ ·").Click("ЗАКРЫТЬ");
+            Assert.EndsWith("/ 25", other.Find("ЖАР ").Text);
+            Assert.Equal("1", Fact(other, "actions"));
+        }
     }
 }
