@@ -16,6 +16,7 @@ namespace EmberRail.Tests
         [Fact] public void RunCommandEditing() => Assert.StartsWith("EMBER_RAIL_COMMAND_EDITING_OK", SimulationChecks.RunCommandEditing(Config()));
         [Fact] public void RunCrewCapacityOffers() => Assert.StartsWith("EMBER_RAIL_CREW_OFFERS_OK", SimulationChecks.RunCrewCapacityOffers(Config()));
         [Fact] public void RunEquipmentJourney() => Assert.StartsWith("EMBER_RAIL_EQUIPMENT_JOURNEY_OK", SimulationChecks.RunEquipmentJourney(Config()));
+        [Fact] public void RunSpecialists() => Assert.StartsWith("EMBER_RAIL_SPECIALISTS_OK", SimulationChecks.RunSpecialists(Config()));
         [Fact] public void EnemyTiming() => Assert.StartsWith("EMBER_RAIL_ENEMY_TIMING_OK", EnemyTimingChecks.Run(Config()));
         [Fact] public void JourneyMotion() => Assert.StartsWith("EMBER_RAIL_JOURNEY_MOTION_OK", JourneyMotionChecks.Run());
         [Fact] public void TutorialTiming() => Assert.StartsWith("EMBER_RAIL_TUTORIAL_TIMING_OK", TutorialTimingChecks.Run());
