@@ -115,7 +115,6 @@ namespace EmberRail.Player
         {
             var text = new StringBuilder();
             void Line(string format, params object[] values) { text.AppendLine(string.Format(CultureInfo.InvariantCulture, format, values)); }
-            var controller = scene.GetComponent<PrototypeController>();
             var camera = Camera.main;
             if (camera) Line("camera {0:0.###} {1:0.###} {2:0.###} {3:0.###} {4:0.###} {5:0.###}", camera.transform.position.x, camera.transform.position.y, camera.transform.position.z, camera.transform.forward.x, camera.transform.forward.y, camera.transform.forward.z);
             var state = controller.Simulation?.State;
