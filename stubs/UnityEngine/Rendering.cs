@@ -105,15 +105,10 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { values.Set(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { values.Set(nameID, value); }
         /// <summary>Stored as a float, as Unity's SetInt does.</summary>
-        public void SetInt(string name, int value) { values.Set(Shader.PropertyToID(name), (float)value); }
         public void SetInt(int nameID, int value) { values.Set(nameID, (float)value); }
-        public void SetColor(string name, Color value) { values.Set(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { values.Set(nameID, value); }
-        public void SetVector(string name, Vector4 value) { values.Set(Shader.PropertyToID(name), value); }
         public void SetVector(int nameID, Vector4 value) { values.Set(nameID, value); }
-        public void SetTexture(string name, Texture value) { values.Set(Shader.PropertyToID(name), value); }
         public void SetTexture(int nameID, Texture value) { values.Set(nameID, value); }
-        public void SetVectorArray(string name, Vector4[] values) { SetVectorArray(Shader.PropertyToID(name), values); }
         public void SetVectorArray(int nameID, Vector4[] values) { this.values.Set(nameID, values == null ? null : (Vector4[])values.Clone()); }
     }
 
