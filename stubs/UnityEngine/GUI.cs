@@ -90,7 +90,6 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
         /// <summary>Host API of this stand-in: the last Repaint's labels and buttons, one a line.</summary>

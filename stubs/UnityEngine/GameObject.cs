@@ -19,7 +19,6 @@ namespace UnityEngine
             components.Add(transform);
             Host.Register(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (Type t in types) AddComponent(t); }
 
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
@@ -45,7 +44,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (Component c in components) if (!c.destroyed && c is T t) return t; return default; }
-        public T[] GetComponents<T>() { var list = new List<T>(); foreach (Component c in components) if (!c.destroyed && c is T t) list.Add(t); return list.ToArray(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { T[] all = GetComponentsInChildren<T>(includeInactive); return all.Length > 0 ? all[0] : default; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -90,7 +88,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return Host.StartCoroutine(this, routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-        public void StopAllCoroutines() { Host.StopCoroutines(this); }
     }
 
     public class Transform : Component, IEnumerable
@@ -103,11 +100,8 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) { return children[index]; }
         public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
 
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (ReferenceEquals(newParent, parentTransform)) return;
@@ -149,13 +143,9 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) { return localToWorldMatrix.MultiplyPoint3x4(point); }
         public Vector3 TransformVector(Vector3 vector) { return localToWorldMatrix.MultiplyVector(vector); }
-        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public Vector3 InverseTransformPoint(Vector3 point) { return worldToLocalMatrix.MultiplyPoint3x4(point); }
 
         /// <summary>Turns the forward axis toward the target, with the up axis as close to worldUp as it can be.</summary>
         public void LookAt(Vector3 target, Vector3 worldUp)
@@ -169,7 +159,6 @@ namespace UnityEngine
             Vector3 u = Vector3.Cross(f, r);
             rotation = FromBasis(r, u, f);
         }
-        public void LookAt(Vector3 target) { LookAt(target, Vector3.up); }
 
         static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
         {

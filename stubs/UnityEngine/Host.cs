@@ -124,8 +124,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner) { foreach (Coroutine c in coroutines) if (c.owner == owner) c.stopped = true; }
-
         static List<Behaviour> Ordered()
         {
             var list = new List<Behaviour>();
