@@ -183,7 +183,7 @@ namespace UnityEngine
             return Kind.Unsupported;
         }
 
-        static bool IsSerializableComposite(Type type)
+        internal static bool IsSerializableComposite(Type type)
         {
             if (type.IsPrimitive || type.IsPointer || type.IsByRef || type.IsArray || type.IsInterface ||
                 type.IsAbstract || type.ContainsGenericParameters || typeof(Delegate).IsAssignableFrom(type))

@@ -79,7 +79,7 @@ namespace UnityEngine
                 foreach (object item in (IList)value) list.Add(CopyValue(item, element, depth));
                 return list;
             }
-            if (!type.IsDefined(typeof(SerializableAttribute), false) || depth > 10) return value;
+            if (!JsonUtility.IsSerializableComposite(type) || depth > 10) return value;
             object copy = type.IsValueType ? value : Activator.CreateInstance(type, true);
             if (!type.IsValueType) CopySerialized(value, copy, depth);
             return copy;
