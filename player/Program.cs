@@ -108,7 +108,7 @@ namespace EmberRail.Player
             return text.ToString();
         }
 
-        /// <summary>The camera, the selected robot, the state's robots, enemies, trees and rocks, and each
+        /// <summary>The camera, the selected robot, the count of live meshes, the state's robots, enemies, trees and rocks, and each
         /// visual of the world view's simulation visuals: active, position, the top of its renderers and
         /// the screen point (from the top left) of their middle.</summary>
         static string DescribeWorld()
@@ -120,6 +120,7 @@ namespace EmberRail.Player
             var state = controller.Simulation?.State;
             if (state == null) return text.ToString();
             Line("phase {0} selected {1}", controller.Phase, controller.RobotSelected ? state.selectedRobotIndex : -1);
+            Line("meshes {0}", Host.Live<Mesh>());
             for (int i = 0; i < state.robots.Count; i++) Line("robot {0} {1} {2} {3} {4}", i, state.robots[i].id, state.robots[i].position.x, state.robots[i].position.y, state.robots[i].displayName);
             foreach (var enemy in state.enemies) Line("enemy {0} {1} {2} {3}", enemy.id, enemy.position.x, enemy.position.y, enemy.alive);
             foreach (var tree in state.trees) Line("tree {0} {1} {2} {3}", tree.id, tree.position.x, tree.position.y, tree.alive);

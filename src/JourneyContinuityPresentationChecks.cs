@@ -102,9 +102,9 @@ namespace EmberRail
             controller.TogglePause(); yield return new WaitForEndOfFrame();
             CheckBerths();
             if (failed) yield break;
-            // state is still the live snapshot, so the counts compare against the simulation's
-            // current roster.
-            if (!Check(state.robots.Count == sim.State.robots.Count && maxArrivalSpeedError < .3f, "Arrival changed velocity or lost a rider")) yield break;
+            // One berth was recorded for each rider before departure, so the arrived roster must
+            // hold as many.
+            if (!Check(berths.Count == sim.State.robots.Count && maxArrivalSpeedError < .3f, "Arrival changed velocity or lost a rider")) yield break;
             ScreenCapture.CaptureScreenshot(Path.Combine(directory, "05-arrived-same-berths.png"));
             yield return new WaitForSecondsRealtime(.2f); monitoring = false;
             Debug.Log("EMBER_RAIL_CONTINUITY_OK dep=" + MeanSpeed(JourneyPhase.Departure).ToString("F3") + " travel=" + MeanSpeed(JourneyPhase.Travel).ToString("F3")

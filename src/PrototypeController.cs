@@ -822,9 +822,12 @@ namespace EmberRail
             // must never stop an already fatal moment.
             if(UpdateFuelFailure(delta))return true;
             // MapPreview uses no menu, preparation or autosave. Only settings and the emergency
-            // and event screens pause it.
+            // and event screens pause it; Escape closes settings here too.
             if (CurrentMode == RunMode.MapPreview)
+            {
+                if (SettingsOpen && Input.GetKeyDown(KeyCode.Escape)) { ShowSettings(false); return true; }
                 return SettingsOpen || Phase==JourneyPhase.FuelEmergency || Phase==JourneyPhase.JourneyEvent;
+            }
             // The menu and preparation backdrops keep the train scrolling at the captured cruise
             // speed.
             if (Phase==JourneyPhase.MainMenu || Phase==JourneyPhase.Preparation

@@ -519,6 +519,9 @@ namespace EmberRail
             }
             UpdateHandView(state);
             UpdateExperienceView(state);
+            // Escape closes robot details and drops the selected card at any time, even while
+            // other panels are open or no crew is on board.
+            if (Input.GetKeyDown(KeyCode.Escape)) { robotDetailsOpen = false; controller.CancelCard(); }
             if (!HasCrew(state))
             {
                 observedBrain = null;
@@ -551,9 +554,6 @@ namespace EmberRail
             {
                 introDismissed = true;
             }
-            // Escape closes robot details and drops the selected card at any time, even while
-            // other panels are open.
-            if (Input.GetKeyDown(KeyCode.Escape)) { robotDetailsOpen = false; controller.CancelCard(); }
         }
 
         private void OnGUI()

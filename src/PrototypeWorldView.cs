@@ -270,7 +270,7 @@ namespace EmberRail
                 cameraYaw = 0f;
                 // Backs off 3 units for each wagon past the first: 3 passenger cars give 16 + 6 =
                 // 22 with the default distance.
-                cameraDistance = defaultCameraDistance + 3 * (Mathf.Max(1, Config.passengerCars) - 1);
+                cameraDistance = defaultCameraDistance + 3 * (Mathf.Max(1, visualPassengerCars) - 1);
                 cameraCompositionOffset = 0f;
                 cameraTarget = TrainVisualCenter() + Vector3.right * controller.FailureCameraLead;
                 ApplyCamera();
@@ -423,7 +423,13 @@ namespace EmberRail
         private void RebuildActors(SimSnapshot state)
         {
             EnsureBoard();
-            if (dynamicRoot != null) Destroy(dynamicRoot.gameObject);
+            if (dynamicRoot != null)
+            {
+                // The old visuals' own meshes go with them; the cached threat numerals stay.
+                foreach (var filter in dynamicRoot.GetComponentsInChildren<MeshFilter>(true))
+                    if (!threatNumberMeshes.ContainsValue(filter.sharedMesh) && ownedAssets.Remove(filter.sharedMesh)) Destroy(filter.sharedMesh);
+                Destroy(dynamicRoot.gameObject);
+            }
             enemies.Clear(); trees.Clear(); robots.Clear(); nests.Clear(); rocks.Clear();
             billboards.Clear(); plants.Clear(); shots.Clear(); enemyThreats.Clear();
             dynamicRoot = NewRoot("Simulation visuals", transform, Vector3.zero);

@@ -1194,8 +1194,9 @@ namespace EmberRail
                 }
                 robot.brain = robot.presets[robot.activePreset];
             }
-            // Runs after positions are settled and before Crawlers are moved to roofs.
-            RememberLegacyCapacity();
+            // Runs after positions are settled and before Crawlers are moved to roofs. The set is
+            // rebuilt for each stop, so a crew that shrank within its limits stops sharing cells.
+            legacySharedRiders.Clear(); RememberLegacyCapacity();
             PreferCrawlerRoofs();
             EnsureSelectedRobot();
             // Map content is placed after the robots. LoadAuthoredMap throws on invalid placement.

@@ -25,7 +25,7 @@ namespace EmberRail
             sim.State.heat = 24f; sim.State.robots[1].boarded = true; sim.State.robot.position = sim.State.furnace + Vector2Int.down; sim.State.robot.cargo = 3; PinIntent(sim, 7); Step(sim, 4);
             Require(sim.State.heat == 25f && sim.State.robot.cargo == 2, "Expanded storage still unloaded at the original20 limit or overflow destroyed cargo");
             GameConfig roguelike = Copy(source, owned); roguelike.runMode = RunMode.Roguelike; roguelike.tutorialMode = false; roguelike.robotTravelHeatCost = 1f; roguelike.extraPassengerTravelHeatCost = 4f;
-            RailSimulation multi = new RailSimulation(roguelike); PreparingFixture(multi, 40f); multi.State.journeyEventPending = true; float baseTravel = multi.TravelCost;
+            RailSimulation multi = new RailSimulation(roguelike); try { PreparingFixture(multi, 40f); multi.State.journeyEventPending = true; float baseTravel = multi.TravelCost;
             Require(!multi.CanExpandFuelCapacity(out _), "Workshop action bypassed a pending journey event");
             // A second carriage must raise TravelCost by exactly extraPassengerTravelHeatCost (4)
             // and grant a second action. TotalFuel must stay at 40, so nothing is charged for the
@@ -35,7 +35,8 @@ namespace EmberRail
             // With two actions, wagonActionUsed stays false until the last one is spent.
             Require(multi.ExpandFuelCapacity() && multi.WagonActionsRemaining == 1 && !multi.State.wagonActionUsed, "First of two wagon actions incorrectly closed the workshop");
             // The repair must lift hull from 40 to 90 using only the second action.
-            multi.State.hull = 40; Require(multi.RepairPassengerCar() && multi.State.hull == 90 && multi.WagonActionsRemaining == 0 && multi.State.wagonActionUsed, "Second passenger wagon could not perform an independent repair");
+            multi.State.hull = 40; Require(multi.RepairPassengerCar() && multi.State.hull == 90 && multi.WagonActionsRemaining == 0 && multi.State.wagonActionUsed, "Second passenger wagon could not perform an independent repair"); }
+            finally { multi.ReleaseGeneratedMaps(); }
         }
 
         public static string RunEquipmentJourney(GameConfig source)

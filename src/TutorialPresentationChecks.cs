@@ -80,14 +80,18 @@ namespace EmberRail
                     retryChecked = true;
                     return;
                 }
+                // A lesson or guide step is captured on one frame and acted on in the next, so the
+                // end-of-frame capture still shows it.
                 if (controller.TutorialVisible)
                 {
-                    Capture("lesson-" + controller.Simulation.State.stopIndex + "-" + controller.TutorialFocus);
+                    var lesson = "lesson-" + controller.Simulation.State.stopIndex + "-" + controller.TutorialFocus;
+                    if (!captured.Contains(lesson)) { Capture(lesson); return; }
                     controller.DismissTutorial();
                 }
                 if (controller.TutorialGuideVisible)
                 {
-                    Capture("guide-" + controller.Simulation.State.stopIndex + "-" + controller.TutorialGuideFocus + "-" + controller.TutorialGuideNode);
+                    var guide = "guide-" + controller.Simulation.State.stopIndex + "-" + controller.TutorialGuideFocus + "-" + controller.TutorialGuideNode;
+                    if (!captured.Contains(guide)) { Capture(guide); return; }
                     // On "continue" the guide is closed rather than followed, leaving departure to
                     // the preparation branch below.
                     if (controller.TutorialGuideFocus == "continue") controller.SkipTutorialGuide();
@@ -206,8 +210,9 @@ namespace EmberRail
                     var index = state.robots.IndexOf(robot);
                     if (robot.boarded || robot.evacuating) continue;
                     // The configured set is never cleared, so each robot id is configured once per
-                    // run, at the stop where it first appears.
-                    if (configured.Add(robot.id)) Configure(index, robot.kind);
+                    // run, at the stop where it first appears. A Worker is configured once more
+                    // (key ~id) at its first later stop, where its backup plan is set up.
+                    if (configured.Add(robot.id) || (robot.kind == RobotKind.Worker && state.stopIndex > 0 && configured.Add(~robot.id))) Configure(index, robot.kind);
                     EquipEarnedCommands(index, robot);
                     // Holds the preset index to select: 0 is the default plan, 1 the alternate.
                     var safe = 0;

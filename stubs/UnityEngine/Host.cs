@@ -25,6 +25,10 @@ namespace UnityEngine
         internal static IEnumerable<GameObject> Objects => objects.ToArray();
         internal static int NextSerial() { return ++serial; }
         internal static void Register(GameObject go) { objects.Add(go); }
+        static readonly Dictionary<Type, int> live = new Dictionary<Type, int>();
+        internal static void Count(Object target, int change) { live.TryGetValue(target.GetType(), out int n); live[target.GetType()] = n + change; }
+        /// <summary>How many objects of type T were made and are not destroyed yet.</summary>
+        public static int Live<T>() where T : Object { live.TryGetValue(typeof(T), out int n); return n; }
         /// <summary>Runs after the end-of-frame coroutines, before destruction (ScreenCapture writes here).</summary>
         internal static event Action EndOfFrame;
 
@@ -86,6 +90,7 @@ namespace UnityEngine
         internal static void DestroyNow(Object target)
         {
             if (target.destroyed) return;
+            Count(target, -1);
             switch (target)
             {
                 case GameObject go:

@@ -14,6 +14,7 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName = "";
 
+        public Object() { Host.Count(this, 1); }
         public string name { get { return objectName; } set { objectName = value ?? ""; } }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() { return instanceId; }

@@ -64,6 +64,12 @@ namespace EmberRail.Tests
             Assert.NotNull(start.Find("ГОТОВО"));
             start.Send("key Escape\nwait 2");
             Assert.Null(start.Find("ГОТОВО"));
+            // A map preview run (the journey fixture's) has no menu, and Escape closes its settings too.
+            using var preview = new Start(null, "--jam-journey-check", "--jam-silent");
+            preview.Send("wait 2\nkey Escape\nwait 2");
+            Assert.NotNull(preview.Find("ГОТОВО"));
+            preview.Send("key Escape\nwait 2");
+            Assert.Null(preview.Find("ГОТОВО"));
         }
     }
 }

@@ -163,6 +163,23 @@ namespace EmberRail.Tests
         }
 
         [Fact]
+        public void ContinuingASavedRunFreesTheMeshesOfTheVisualsItReplaces()
+        {
+            using var start = new Start();
+            start.Send("wait 3");
+            start.Click("СЛУЧАЙНЫЙ МАРШРУТ");
+            WaitForStop(start);
+            start.Send("key Space");
+            var meshes = new List<int>();
+            for (int i = 0; i < 3; i++)
+            {
+                start.Click("МЕНЮ").Click("В ГЛАВНОЕ МЕНЮ").Send("wait 3").Click("ПРОДОЛЖИТЬ МАРШРУТ").Send("wait 5");
+                meshes.Add(int.Parse(Read(start).Of("meshes").First()[1]));
+            }
+            Assert.Equal(meshes[1], meshes[2]);
+        }
+
+        [Fact]
         public void ArtCheckPasses()
         {
             var start = Start.Run("", "--jam-art-check", "--jam-silent", "--jam-no-save");
