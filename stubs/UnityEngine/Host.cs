@@ -98,7 +98,7 @@ namespace UnityEngine
                     foreach (Component c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
                     go.transform.parent?.children.Remove(go.transform);
                     go.destroyed = true;
-                    go.transform.destroyed = true;
+                    Count(go.transform, -1); go.transform.destroyed = true;
                     objects.Remove(go);
                     break;
                 case Transform t:
