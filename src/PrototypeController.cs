@@ -368,9 +368,9 @@ namespace EmberRail
                     // When CompleteTravel returns true, the train arrives at the next stop. When
                     // it returns false, the result is either a fuel emergency or the end of the
                     // route.
-                    bool journeyFinished=Simulation.CompleteTravel();
+                    bool arrived=Simulation.CompleteTravel();
                     LogEvent();
-                    if(journeyFinished)
+                    if(arrived)
                     {
                         Phase=JourneyPhase.Arrival;
                         arrivalElapsed=elapsed=departureElapsed=travelElapsed=departurePaceClock=0f;
