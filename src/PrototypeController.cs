@@ -636,11 +636,10 @@ namespace EmberRail
                 && PrototypeHUD.RecoveryButtonRect.Contains(gui))
                 return true;
             if(PrototypeHUD.RosterArea.Contains(gui))return true;
-            bool handOpen=NetworkVisible;
             // Screen y is flipped into GUI space, where the origin is at the top. The 76-unit top
             // band always counts as UI. The lower limit is the card dock when the hand shows, 650
             // when the network is open without a hand, and 830 otherwise.
-            if(gui.y<76f||gui.y>=(handOpen ? (HandVisible ? PrototypeHUD.CardDock.y : 650f) : 830f))
+            if(gui.y<76f||gui.y>=(NetworkVisible ? (HandVisible ? PrototypeHUD.CardDock.y : 650f) : 830f))
                 return true;
             return false;
         }
@@ -1092,7 +1091,7 @@ namespace EmberRail
             // showing.
             if(!IsTutorial||TutorialVisible||TutorialGuideVisible||Phase!=JourneyPhase.Stop||Simulation.State.status!=RunStatus.Playing)return;
             var state=Simulation.State;
-            if(state.stopIndex>0){var plants=state.plants;if(plants.Exists(p=>p.alive&&p.kind==PlantKind.Carrot)&&!seenTutorials.Contains("carrot-fields"))ShowTutorial("carrot-fields","Видишь грядки? Проведи через созревшую морковь любого автоматона — получим новые карты морковок.","world");}
+            if(state.stopIndex>0){if(state.plants.Exists(p=>p.alive&&p.kind==PlantKind.Carrot)&&!seenTutorials.Contains("carrot-fields"))ShowTutorial("carrot-fields","Видишь грядки? Проведи через созревшую морковь любого автоматона — получим новые карты морковок.","world");}
             if(state.stopIndex!=0)return;
             if(state.robot.cargo>0&&!seenTutorials.Contains("first-cargo"))ShowTutorial("first-cargo","Первые дрова есть. Полный рюкзак Работяга отнесёт к печи сам. Дерево даёт один жар; отметка на шкале — цена дороги.","fuel");
         }
