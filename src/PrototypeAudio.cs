@@ -270,11 +270,11 @@ namespace EmberRail
             float busLimit = Mathf.Min(1f, 1.1f / Mathf.Max(0.01f, requested));
             foreach (Voice voice in voices)
             {
-                float loaded = voice.train ? palette.trainGain * lowerGain : palette.effectsGain;
-                loaded *= controller.EffectsVolume * wantedGain;
+                float groupGain = voice.train ? palette.trainGain * lowerGain : palette.effectsGain;
+                groupGain *= controller.EffectsVolume * wantedGain;
                 if (voice.network)
-                    loaded *= palette.networkGain;
-                float target = voice.gain * voice.spatialGain * loaded * (voice.train ? duck : busLimit);
+                    groupGain *= palette.networkGain;
+                float target = voice.gain * voice.spatialGain * groupGain * (voice.train ? duck : busLimit);
                 voice.source.volume = Mathf.MoveTowards(voice.source.volume, target, dt * 9f);
             }
         }
@@ -329,7 +329,7 @@ namespace EmberRail
             if (clips == null || clips.Length == 0 || !focused)
                 return;
             float now = Time.unscaledTime;
-            if (lastCue.TryGetValue(kind, out float was) && now - was < interval)
+            if (lastCue.TryGetValue(kind, out float lastPlayed) && now - lastPlayed < interval)
             {
                 DroppedCues++;
                 return;
@@ -420,10 +420,10 @@ namespace EmberRail
         {
             if (!initialized)
                 return;
-            SoundCueClips event_ = palette.Find(cue);
-            if (event_ == null)
+            SoundCueClips entry = palette.Find(cue);
+            if (entry == null)
                 return;
-            PlayCue(cue, event_.clips, event_.gain, event_.minInterval, event_.priority, event_.pitchVariation, 0f, 1f, false);
+            PlayCue(cue, entry.clips, entry.gain, entry.minInterval, entry.priority, entry.pitchVariation, 0f, 1f, false);
         }
 
         internal void Audition(SimulationSoundEvent sound)
@@ -530,9 +530,9 @@ namespace EmberRail
                 // Clip data is requested here, and UpdateLayer waits until it reports Loaded.
                 if (layers[index].clip.loadState == AudioDataLoadState.Unloaded)
                     layers[index].clip.LoadAudioData();
-                for (int index2 = 0; index2 < 2; index2++)
+                for (int voiceIndex = 0; voiceIndex < 2; voiceIndex++)
                 {
-                    GameObject child = new("Music · " + (index == 0 ? "Journey" : "Stop") + " · " + (index2 == 0 ? "A" : "B"));
+                    GameObject child = new("Music · " + (index == 0 ? "Journey" : "Stop") + " · " + (voiceIndex == 0 ? "A" : "B"));
                     child.transform.SetParent(transform, false);
                     AudioSource source = child.AddComponent<AudioSource>();
                     source.clip = layers[index].clip;
@@ -543,7 +543,7 @@ namespace EmberRail
                     source.priority = 30;
                     source.spatialBlend = 0f;
                     source.dopplerLevel = 0f;
-                    layers[index].voices[index2] = new Voice { source = source };
+                    layers[index].voices[voiceIndex] = new Voice { source = source };
                 }
             }
             initialized = true;
