@@ -36,8 +36,8 @@ int forwardLimit=Mathf.Clamp(state.tick+untilAttack-config.stopTicks,0,config.wi
 if(enemy.position.x<forwardLimit)return -1;
 // Train movement by the attack: the whole wait when departing, otherwise only the ticks beyond
 // stopTicks. For example, 252 minus 251 gives 1.
-int reachingAttack=state.departing?untilAttack:Mathf.Max(0,state.tick+untilAttack-Mathf.Max(config.stopTicks,state.tick+1));
-if(!InPassengerRange(config,enemy.position,state.trainOffset+reachingAttack))return -1;
+int shiftByAttack=state.departing?untilAttack:Mathf.Max(0,state.tick+untilAttack-Mathf.Max(config.stopTicks,state.tick+1));
+if(!InPassengerRange(config,enemy.position,state.trainOffset+shiftByAttack))return -1;
 return untilAttack;
 }
 
