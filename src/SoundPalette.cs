@@ -28,7 +28,7 @@ namespace EmberRail
         /// Falls back to the generic Step cue's clips when a robot kind has no clips of its own.
         /// The result is an empty array rather than null when neither exists.
         /// </summary>
-        public AudioClip[] StepClips(RobotKind kind) { var page = footsteps.Find(item => item != null && item.kind == kind); return page != null && page.clips != null && page.clips.Length > 0 ? page.clips : Find(GameSoundCue.Step)?.clips ?? Array.Empty<AudioClip>(); }
+        public AudioClip[] StepClips(RobotKind kind) { var steps = footsteps.Find(item => item != null && item.kind == kind); return steps != null && steps.clips != null && steps.clips.Length > 0 ? steps.clips : Find(GameSoundCue.Step)?.clips ?? Array.Empty<AudioClip>(); }
         public AudioClip[] railClacks = Array.Empty<AudioClip>(); public AudioClip[] steamPuffs = Array.Empty<AudioClip>();
         [Header("Relative mix gains (SFX / ambience controls are in settings)")]
         [Range(0, 1)] public float trainGain = .85f;
