@@ -627,7 +627,7 @@ namespace EmberRail
                 (Screen.height-Input.mousePosition.y)/Mathf.Max(1,Screen.height)*900f);
             if(TutorialGuideVisible)
             {
-                // v0.94: the guide is ambient on left; right map/cards stay clickable.
+                // The guide is ambient on left; right map/cards stay clickable.
                 if(PrototypeHUD.TutorialGuidePanelRect.Contains(gui)
                     || (TutorialGuideCanSkip && PrototypeHUD.TutorialGuideSkipRect.Contains(gui)))
                     return true;
