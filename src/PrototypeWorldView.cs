@@ -687,9 +687,9 @@ namespace EmberRail
         /// one of the three bodies. With nest art both dormant and open use the same sprite, and
         /// the sealed look reuses the rock variant for that cell.
         /// </summary>
-        private void CreateNest(NestState state)
+        private void CreateNest(NestState nest)
         {
-            var root = NewRoot("Nest " + state.id, dynamicRoot, Cell(state.position));
+            var root = NewRoot("Nest " + nest.id, dynamicRoot, Cell(nest.position));
             Shadow(root, 0.48f);
             var artwork = controller.art;
             var closedMesh = new ShapeMesh();
@@ -708,18 +708,18 @@ namespace EmberRail
                 ? SpriteBillboard("Open nest art", root, artwork.nest, 0.95f, 0.9f)
                 : BillboardMesh("Open breach", root, openMesh)).transform;
             var nestRock = RockArtwork(
-                state.position, controller.Simulation.State.stopIndex);
+                nest.position, controller.Simulation.State.stopIndex);
             var sealedRock = (nestRock != null
                 ? SpriteBillboard("Permanently sealed nest art", root, nestRock, 0.97f, 1.25f)
                 : BillboardMesh("Permanently sealed breach", root, RockMesh(true))).transform;
             var indicator = GroundOutline("Open nest pulse", root, new Color(0.92f, 0.92f, 0.92f, 0.7f), 0.46f);
             indicator.localPosition = Vector3.up * 0.012f;
-            SetCellColumn(root.GetComponentsInChildren<Renderer>(true), state.position.x);
-            nests[state.id] = new NestVisual {
+            SetCellColumn(root.GetComponentsInChildren<Renderer>(true), nest.position.x);
+            nests[nest.id] = new NestVisual {
                 dormant = closed, opened = opened, sealedRock = sealedRock,
                 openIndicator = indicator,
                 indicatorRenderer = indicator.GetComponent<Renderer>(),
-                sealedPermanently = state.sealedPermanently
+                sealedPermanently = nest.sealedPermanently
             };
         }
 
@@ -790,12 +790,12 @@ namespace EmberRail
                 return MenuRobotPosition(state, robot);
             var position = Cell(robot.position);
             bool platform = TrainLayout.IsPlatform(Config, robot.position, state.trainOffset);
-            bool specialist = TrainLayout.IsTrain(Config, robot.position, state.trainOffset);
+            bool onTrain = TrainLayout.IsTrain(Config, robot.position, state.trainOffset);
             bool rearHitch = robot.kind == RobotKind.Hauler && robot.position == TrainLayout.RearHitch(Config, state.trainOffset);
             if ((platform || rearHitch || robot.boarded)) position.y = DeckHeight;
             // A crawler on the platform stands 0.04 above the deck. Elsewhere on the train it
             // stands on a roof, locomotive or passenger.
-            if (robot.kind == RobotKind.Crawler && specialist) position.y = platform ? DeckHeight + 0.04f : CrawlerRoofHeight(robot.position.x, state.trainOffset);
+            if (robot.kind == RobotKind.Crawler && onTrain) position.y = platform ? DeckHeight + 0.04f : CrawlerRoofHeight(robot.position.x, state.trainOffset);
             // Adds (visual offset - simulated offset). When the train is drawn 0.3 behind its
             // simulated position, a riding robot is drawn 0.3 behind its cell too.
             if (RobotRidesTrain(state, robot)) position.x += controller.VisualTrainOffset - state.trainOffset;
@@ -803,16 +803,16 @@ namespace EmberRail
             // each other. Three robots on one cell sit at 0, 120 and 240 degrees.
             if (HasTrainBerth(state, robot))
             {
-                int first = 0, total = 0;
+                int slot = 0, total = 0;
                 foreach (var other in state.robots)
                 {
                     if (!HasTrainBerth(state, other) || other.position != robot.position) continue;
-                    if (other.id < robot.id) first++;
+                    if (other.id < robot.id) slot++;
                     total++;
                 }
                 if (total > 1)
                 {
-                    float angle = first * Mathf.PI * 2f / total;
+                    float angle = slot * Mathf.PI * 2f / total;
                     position.x += Mathf.Cos(angle) * 0.24f;
                     position.z += Mathf.Sin(angle) * 0.24f;
                 }
