@@ -1884,14 +1884,14 @@ namespace EmberRail
         {
             var art = controller.art;
             if (art == null || !art.enableTrainVolume || sprite == null) return null;
-            Mesh aperture = type == 2 ? art.locomotiveVolume
+            Mesh volumeMesh = type == 2 ? art.locomotiveVolume
                 : type == 1 ? art.passengerVolume : null;
-            if (aperture == null) return null;
+            if (volumeMesh == null) return null;
             var size = TrainArtSize(sprite);
             float depth = Mathf.Clamp(art.trainVolumeDepth, 0.2f, 1.2f);
             var body = NewRoot(name + " extruded silhouette", root, Vector3.zero);
             body.localScale = new Vector3(size.x, size.y, depth);
-            body.gameObject.AddComponent<MeshFilter>().sharedMesh = aperture;
+            body.gameObject.AddComponent<MeshFilter>().sharedMesh = volumeMesh;
             var solid = body.gameObject.AddComponent<MeshRenderer>();
             if (trainVolumeInkMaterial == null)
             {
@@ -1924,10 +1924,10 @@ namespace EmberRail
             renderer.receiveShadows = false;
             // A separate block, so clearing the shared properties field does not wipe the outline
             // values.
-            var properties = new MaterialPropertyBlock();
-            properties.SetFloat("_OutlineWidth", art.trainVolumeOutlineWidth);
-            properties.SetColor("_OutlineColor", art.trainVolumeOutlineColor);
-            renderer.SetPropertyBlock(properties);
+            var outlineProperties = new MaterialPropertyBlock();
+            outlineProperties.SetFloat("_OutlineWidth", art.trainVolumeOutlineWidth);
+            outlineProperties.SetColor("_OutlineColor", art.trainVolumeOutlineColor);
+            renderer.SetPropertyBlock(outlineProperties);
         }
 
         /// <summary>
@@ -1941,11 +1941,11 @@ namespace EmberRail
             float scale = size.x / Mathf.Max(0.01f, source.size.x);
             sideRoot.localScale = Vector3.one * scale;
             sideRoot.localPosition = new Vector3(-source.center.x * scale, -source.min.y * scale, 0);
-            var art = sideRoot.gameObject.AddComponent<SpriteRenderer>();
-            art.sprite = sprite;
-            art.sharedMaterial = trainPaperMaterial;
-            art.shadowCastingMode = ShadowCastingMode.Off;
-            art.receiveShadows = false;
+            var renderer = sideRoot.gameObject.AddComponent<SpriteRenderer>();
+            renderer.sprite = sprite;
+            renderer.sharedMaterial = trainPaperMaterial;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
         }
 
         private void InitializeJourneyMaterials()
@@ -1973,9 +1973,9 @@ namespace EmberRail
                 }
             int columns = kind == 1 ? 1 : 4;
             int column = index % columns;
-            int center = kind == 2 ? TrainLayout.PassengerStart(Config, 0)
+            int start = kind == 2 ? TrainLayout.PassengerStart(Config, 0)
                 : kind == 1 ? TrainLayout.RearHitch(Config, 0).x : TrainLayout.PlatformStart(Config, 0);
-            var position = Cell(new Vector2Int(center + column + Mathf.Max(0, (columns - total) / 2),
+            var position = Cell(new Vector2Int(start + column + Mathf.Max(0, (columns - total) / 2),
                 TrainLayout.RailY(Config))) + Vector3.up * (kind == 2 ? crawlerPassengerRoof : DeckHeight);
             // Counts robots in this robot's column. With 6 robots in 4 columns, column 0 holds
             // indices 0 and 4, so rows = (6+4-1-0)/4 = 2, while column 3 gets (6+3-3)/4 = 1.
