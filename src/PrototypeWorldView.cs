@@ -2019,13 +2019,13 @@ namespace EmberRail
             // headlightWidth and drops to world y 0.13 at the far end. Only centre vertices carry
             // alpha (0.72, 0.25, 0), so edges and tip fade out. With a lamp at 0.87 the middle
             // drops 0.37.
-            for (int arc = 0; arc < 3; arc++)
+            for (int section = 0; section < 3; section++)
             {
-                float t = arc * 0.5f;
+                float t = section * 0.5f;
                 float width = Mathf.Lerp(0.055f, headlightWidth, t);
-                float lift = authoredTrain ? lampAnchor.position.y : fallbackLampPoint.y;
-                float drop = Mathf.Lerp(0f, 0.13f - lift, t);
-                float alpha = arc == 0 ? 0.72f : arc == 1 ? 0.25f : 0f;
+                float lampHeight = authoredTrain ? lampAnchor.position.y : fallbackLampPoint.y;
+                float drop = Mathf.Lerp(0f, 0.13f - lampHeight, t);
+                float alpha = section == 0 ? 0.72f : section == 1 ? 0.25f : 0f;
                 for (int side = -1; side <= 1; side++)
                 {
                     vertices.Add(new Vector3(t * headlightLength, drop, side * width));
@@ -2081,17 +2081,17 @@ namespace EmberRail
             for (int i = 0; i < journeyDustCount; i++)
             {
                 float seed = Mathf.Repeat(i * 0.618034f + 0.19f, 1f);
-                bool layerTwo = i % 5 == 0;
-                float z = rail + (layerTwo ? -5.5f - seed * 3f : 4f + seed * 9f);
+                bool cameraSide = i % 5 == 0;
+                float z = rail + (cameraSide ? -5.5f - seed * 3f : 4f + seed * 9f);
                 float height = 0.15f + Mathf.Repeat(i * 0.397f, 1f) * 2.6f;
                 var point = NewRoot("Quiet drifting speck " + i, dustRoot,
                     new Vector3(trainCenter, height, z));
-                float size = layerTwo ? 0.055f + seed * 0.055f : 0.025f + seed * 0.04f;
+                float size = cameraSide ? 0.055f + seed * 0.055f : 0.025f + seed * 0.04f;
                 MakeGlowDisc(point, size, new Color(0.68f, 0.78f, 0.78f,
-                    journeyDustOpacity * (layerTwo ? 0.7f : 1f)));
+                    journeyDustOpacity * (cameraSide ? 0.7f : 1f)));
                 // Seeds span 0..44 to match the 44-unit wrap in UpdateJourneyEffects.
                 journeyDust.Add(new JourneyDust { root = point, seed = seed * 44f,
-                    depth = z, height = height, parallax = layerTwo ? 1.3f : 0.45f + seed * 0.25f });
+                    depth = z, height = height, parallax = cameraSide ? 1.3f : 0.45f + seed * 0.25f });
             }
             for (int layer = 0; layer < 2; layer++)
             {
