@@ -100,11 +100,11 @@ namespace EmberRail
         [SerializeField] private Color trainGroundLightColor = new Color(1f, 0.78f, 0.46f);
         [SerializeField] private Color automatonGroundLightColor = new Color(0.82f, 0.94f, 1f);
         /// <summary>
-        /// Length must equal GroundRobotLights. The shader array is filled up to that count and the
+        /// Length must equal MaxGroundRobotLights. The shader array is filled up to that count and the
         /// rest zeroed.
         /// </summary>
-        private readonly Vector4[] groundRobotLights = new Vector4[8];
-        private const int GroundRobotLights = 8;
+        private readonly Vector4[] groundRobotLights = new Vector4[MaxGroundRobotLights];
+        private const int MaxGroundRobotLights = 8;
         private Texture2D groundEnclosure;
         private bool[] groundBlockers;
         private Color32[] groundEnclosurePixels;
@@ -2444,17 +2444,17 @@ namespace EmberRail
         private void UpdateGroundLighting(SimSnapshot state)
         {
             UpdateGroundEnclosure(state);
-            int robotLight = 0;
+            int robotLightCount = 0;
             foreach (var robot in state.robots)
             {
-                if (robotLight == GroundRobotLights) break;
+                if (robotLightCount == MaxGroundRobotLights) break;
                 if (!robots.TryGetValue(robot.id, out var visual) || !visual.root.gameObject.activeInHierarchy)
                     continue;
                 var position = visual.root.position;
-                groundRobotLights[robotLight++] = new Vector4(
+                groundRobotLights[robotLightCount++] = new Vector4(
                     position.x, position.z, automatonLightRadius, automatonGroundLight);
             }
-            for (int i = robotLight; i < GroundRobotLights; i++) groundRobotLights[i] = Vector4.zero;
+            for (int i = robotLightCount; i < MaxGroundRobotLights; i++) groundRobotLights[i] = Vector4.zero;
 
             var passenger = TrainLayout.PassengerStart(Config, 0) + controller.VisualTrainOffset;
             // Packs passenger start x, train start x + 11 (both moved by the visual offset), the
@@ -2462,11 +2462,11 @@ namespace EmberRail
             var trainLight = new Vector4(passenger,
                 TrainLayout.StartX(Config) + controller.VisualTrainOffset + 11f,
                 TrainLayout.RailY(Config), trainLightRadius);
-            SetGroundLightMaterial(groundMaterial, trainLight, robotLight);
-            SetGroundLightMaterial(trainGroundMaterial, trainLight, robotLight);
+            SetGroundLightMaterial(groundMaterial, trainLight, robotLightCount);
+            SetGroundLightMaterial(trainGroundMaterial, trainLight, robotLightCount);
             // Actor paper gets the train and robot lights but not the enclosure texture, light
             // spill or headlight, which only apply to terrain.
-            SetGroundLightMaterial(paperMaterial, trainLight, robotLight, false);
+            SetGroundLightMaterial(paperMaterial, trainLight, robotLightCount, false);
         }
 
         private void SetGroundLightMaterial(Material material, Vector4 trainLight, int lightCount, bool terrain = true)
