@@ -1546,7 +1546,7 @@ namespace EmberRail
             return x >= TrainLayout.PlatformStart(Config, offset) ? crawlerLocomotiveRoof : crawlerPassengerRoof;
         }
 
-        private PrototypeWorldView.ShapeMesh SpecialistMesh(RobotKind kind)
+        private ShapeMesh SpecialistMesh(RobotKind kind)
         {
             var mesh = new ShapeMesh();
             if (kind == RobotKind.Crawler)
@@ -1644,7 +1644,7 @@ namespace EmberRail
             }
         }
 
-        private PrototypeWorldView.ShapeMesh PlantMesh(PlantKind kind)
+        private ShapeMesh PlantMesh(PlantKind kind)
         {
             var mesh = new ShapeMesh();
             if (kind == PlantKind.Tree)
