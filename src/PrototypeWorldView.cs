@@ -100,11 +100,11 @@ namespace EmberRail
         [SerializeField] private Color trainGroundLightColor = new Color(1f, 0.78f, 0.46f);
         [SerializeField] private Color automatonGroundLightColor = new Color(0.82f, 0.94f, 1f);
         /// <summary>
-        /// Length must equal GroundRobotLights. The shader array is filled up to that count and the
+        /// Length must equal MaxGroundRobotLights. The shader array is filled up to that count and the
         /// rest zeroed.
         /// </summary>
-        private readonly Vector4[] groundRobotLights = new Vector4[8];
-        private const int GroundRobotLights = 8;
+        private readonly Vector4[] groundRobotLights = new Vector4[MaxGroundRobotLights];
+        private const int MaxGroundRobotLights = 8;
         private Texture2D groundEnclosure;
         private bool[] groundBlockers;
         private Color32[] groundEnclosurePixels;
@@ -687,9 +687,9 @@ namespace EmberRail
         /// one of the three bodies. With nest art both dormant and open use the same sprite, and
         /// the sealed look reuses the rock variant for that cell.
         /// </summary>
-        private void CreateNest(NestState state)
+        private void CreateNest(NestState nest)
         {
-            var root = NewRoot("Nest " + state.id, dynamicRoot, Cell(state.position));
+            var root = NewRoot("Nest " + nest.id, dynamicRoot, Cell(nest.position));
             Shadow(root, 0.48f);
             var artwork = controller.art;
             var closedMesh = new ShapeMesh();
@@ -708,18 +708,18 @@ namespace EmberRail
                 ? SpriteBillboard("Open nest art", root, artwork.nest, 0.95f, 0.9f)
                 : BillboardMesh("Open breach", root, openMesh)).transform;
             var nestRock = RockArtwork(
-                state.position, controller.Simulation.State.stopIndex);
+                nest.position, controller.Simulation.State.stopIndex);
             var sealedRock = (nestRock != null
                 ? SpriteBillboard("Permanently sealed nest art", root, nestRock, 0.97f, 1.25f)
                 : BillboardMesh("Permanently sealed breach", root, RockMesh(true))).transform;
             var indicator = GroundOutline("Open nest pulse", root, new Color(0.92f, 0.92f, 0.92f, 0.7f), 0.46f);
             indicator.localPosition = Vector3.up * 0.012f;
-            SetCellColumn(root.GetComponentsInChildren<Renderer>(true), state.position.x);
-            nests[state.id] = new NestVisual {
+            SetCellColumn(root.GetComponentsInChildren<Renderer>(true), nest.position.x);
+            nests[nest.id] = new NestVisual {
                 dormant = closed, opened = opened, sealedRock = sealedRock,
                 openIndicator = indicator,
                 indicatorRenderer = indicator.GetComponent<Renderer>(),
-                sealedPermanently = state.sealedPermanently
+                sealedPermanently = nest.sealedPermanently
             };
         }
 
@@ -790,12 +790,12 @@ namespace EmberRail
                 return MenuRobotPosition(state, robot);
             var position = Cell(robot.position);
             bool platform = TrainLayout.IsPlatform(Config, robot.position, state.trainOffset);
-            bool specialist = TrainLayout.IsTrain(Config, robot.position, state.trainOffset);
+            bool onTrain = TrainLayout.IsTrain(Config, robot.position, state.trainOffset);
             bool rearHitch = robot.kind == RobotKind.Hauler && robot.position == TrainLayout.RearHitch(Config, state.trainOffset);
             if ((platform || rearHitch || robot.boarded)) position.y = DeckHeight;
             // A crawler on the platform stands 0.04 above the deck. Elsewhere on the train it
             // stands on a roof, locomotive or passenger.
-            if (robot.kind == RobotKind.Crawler && specialist) position.y = platform ? DeckHeight + 0.04f : CrawlerRoofHeight(robot.position.x, state.trainOffset);
+            if (robot.kind == RobotKind.Crawler && onTrain) position.y = platform ? DeckHeight + 0.04f : CrawlerRoofHeight(robot.position.x, state.trainOffset);
             // Adds (visual offset - simulated offset). When the train is drawn 0.3 behind its
             // simulated position, a riding robot is drawn 0.3 behind its cell too.
             if (RobotRidesTrain(state, robot)) position.x += controller.VisualTrainOffset - state.trainOffset;
@@ -803,16 +803,16 @@ namespace EmberRail
             // each other. Three robots on one cell sit at 0, 120 and 240 degrees.
             if (HasTrainBerth(state, robot))
             {
-                int first = 0, total = 0;
+                int slot = 0, total = 0;
                 foreach (var other in state.robots)
                 {
                     if (!HasTrainBerth(state, other) || other.position != robot.position) continue;
-                    if (other.id < robot.id) first++;
+                    if (other.id < robot.id) slot++;
                     total++;
                 }
                 if (total > 1)
                 {
-                    float angle = first * Mathf.PI * 2f / total;
+                    float angle = slot * Mathf.PI * 2f / total;
                     position.x += Mathf.Cos(angle) * 0.24f;
                     position.z += Mathf.Sin(angle) * 0.24f;
                 }
@@ -1546,7 +1546,7 @@ namespace EmberRail
             return x >= TrainLayout.PlatformStart(Config, offset) ? crawlerLocomotiveRoof : crawlerPassengerRoof;
         }
 
-        private PrototypeWorldView.ShapeMesh SpecialistMesh(RobotKind kind)
+        private ShapeMesh SpecialistMesh(RobotKind kind)
         {
             var mesh = new ShapeMesh();
             if (kind == RobotKind.Crawler)
@@ -1644,7 +1644,7 @@ namespace EmberRail
             }
         }
 
-        private PrototypeWorldView.ShapeMesh PlantMesh(PlantKind kind)
+        private ShapeMesh PlantMesh(PlantKind kind)
         {
             var mesh = new ShapeMesh();
             if (kind == PlantKind.Tree)
@@ -1884,14 +1884,14 @@ namespace EmberRail
         {
             var art = controller.art;
             if (art == null || !art.enableTrainVolume || sprite == null) return null;
-            Mesh aperture = type == 2 ? art.locomotiveVolume
+            Mesh volumeMesh = type == 2 ? art.locomotiveVolume
                 : type == 1 ? art.passengerVolume : null;
-            if (aperture == null) return null;
+            if (volumeMesh == null) return null;
             var size = TrainArtSize(sprite);
             float depth = Mathf.Clamp(art.trainVolumeDepth, 0.2f, 1.2f);
             var body = NewRoot(name + " extruded silhouette", root, Vector3.zero);
             body.localScale = new Vector3(size.x, size.y, depth);
-            body.gameObject.AddComponent<MeshFilter>().sharedMesh = aperture;
+            body.gameObject.AddComponent<MeshFilter>().sharedMesh = volumeMesh;
             var solid = body.gameObject.AddComponent<MeshRenderer>();
             if (trainVolumeInkMaterial == null)
             {
@@ -1924,10 +1924,10 @@ namespace EmberRail
             renderer.receiveShadows = false;
             // A separate block, so clearing the shared properties field does not wipe the outline
             // values.
-            var properties = new MaterialPropertyBlock();
-            properties.SetFloat("_OutlineWidth", art.trainVolumeOutlineWidth);
-            properties.SetColor("_OutlineColor", art.trainVolumeOutlineColor);
-            renderer.SetPropertyBlock(properties);
+            var outlineProperties = new MaterialPropertyBlock();
+            outlineProperties.SetFloat("_OutlineWidth", art.trainVolumeOutlineWidth);
+            outlineProperties.SetColor("_OutlineColor", art.trainVolumeOutlineColor);
+            renderer.SetPropertyBlock(outlineProperties);
         }
 
         /// <summary>
@@ -1941,11 +1941,11 @@ namespace EmberRail
             float scale = size.x / Mathf.Max(0.01f, source.size.x);
             sideRoot.localScale = Vector3.one * scale;
             sideRoot.localPosition = new Vector3(-source.center.x * scale, -source.min.y * scale, 0);
-            var art = sideRoot.gameObject.AddComponent<SpriteRenderer>();
-            art.sprite = sprite;
-            art.sharedMaterial = trainPaperMaterial;
-            art.shadowCastingMode = ShadowCastingMode.Off;
-            art.receiveShadows = false;
+            var renderer = sideRoot.gameObject.AddComponent<SpriteRenderer>();
+            renderer.sprite = sprite;
+            renderer.sharedMaterial = trainPaperMaterial;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
         }
 
         private void InitializeJourneyMaterials()
@@ -1973,9 +1973,9 @@ namespace EmberRail
                 }
             int columns = kind == 1 ? 1 : 4;
             int column = index % columns;
-            int center = kind == 2 ? TrainLayout.PassengerStart(Config, 0)
+            int start = kind == 2 ? TrainLayout.PassengerStart(Config, 0)
                 : kind == 1 ? TrainLayout.RearHitch(Config, 0).x : TrainLayout.PlatformStart(Config, 0);
-            var position = Cell(new Vector2Int(center + column + Mathf.Max(0, (columns - total) / 2),
+            var position = Cell(new Vector2Int(start + column + Mathf.Max(0, (columns - total) / 2),
                 TrainLayout.RailY(Config))) + Vector3.up * (kind == 2 ? crawlerPassengerRoof : DeckHeight);
             // Counts robots in this robot's column. With 6 robots in 4 columns, column 0 holds
             // indices 0 and 4, so rows = (6+4-1-0)/4 = 2, while column 3 gets (6+3-3)/4 = 1.
@@ -2019,13 +2019,13 @@ namespace EmberRail
             // headlightWidth and drops to world y 0.13 at the far end. Only centre vertices carry
             // alpha (0.72, 0.25, 0), so edges and tip fade out. With a lamp at 0.87 the middle
             // drops 0.37.
-            for (int arc = 0; arc < 3; arc++)
+            for (int section = 0; section < 3; section++)
             {
-                float t = arc * 0.5f;
+                float t = section * 0.5f;
                 float width = Mathf.Lerp(0.055f, headlightWidth, t);
-                float lift = authoredTrain ? lampAnchor.position.y : fallbackLampPoint.y;
-                float drop = Mathf.Lerp(0f, 0.13f - lift, t);
-                float alpha = arc == 0 ? 0.72f : arc == 1 ? 0.25f : 0f;
+                float lampHeight = authoredTrain ? lampAnchor.position.y : fallbackLampPoint.y;
+                float drop = Mathf.Lerp(0f, 0.13f - lampHeight, t);
+                float alpha = section == 0 ? 0.72f : section == 1 ? 0.25f : 0f;
                 for (int side = -1; side <= 1; side++)
                 {
                     vertices.Add(new Vector3(t * headlightLength, drop, side * width));
@@ -2081,17 +2081,17 @@ namespace EmberRail
             for (int i = 0; i < journeyDustCount; i++)
             {
                 float seed = Mathf.Repeat(i * 0.618034f + 0.19f, 1f);
-                bool layerTwo = i % 5 == 0;
-                float z = rail + (layerTwo ? -5.5f - seed * 3f : 4f + seed * 9f);
+                bool cameraSide = i % 5 == 0;
+                float z = rail + (cameraSide ? -5.5f - seed * 3f : 4f + seed * 9f);
                 float height = 0.15f + Mathf.Repeat(i * 0.397f, 1f) * 2.6f;
                 var point = NewRoot("Quiet drifting speck " + i, dustRoot,
                     new Vector3(trainCenter, height, z));
-                float size = layerTwo ? 0.055f + seed * 0.055f : 0.025f + seed * 0.04f;
+                float size = cameraSide ? 0.055f + seed * 0.055f : 0.025f + seed * 0.04f;
                 MakeGlowDisc(point, size, new Color(0.68f, 0.78f, 0.78f,
-                    journeyDustOpacity * (layerTwo ? 0.7f : 1f)));
+                    journeyDustOpacity * (cameraSide ? 0.7f : 1f)));
                 // Seeds span 0..44 to match the 44-unit wrap in UpdateJourneyEffects.
                 journeyDust.Add(new JourneyDust { root = point, seed = seed * 44f,
-                    depth = z, height = height, parallax = layerTwo ? 1.3f : 0.45f + seed * 0.25f });
+                    depth = z, height = height, parallax = cameraSide ? 1.3f : 0.45f + seed * 0.25f });
             }
             for (int layer = 0; layer < 2; layer++)
             {
@@ -2444,17 +2444,17 @@ namespace EmberRail
         private void UpdateGroundLighting(SimSnapshot state)
         {
             UpdateGroundEnclosure(state);
-            int robotLight = 0;
+            int robotLightCount = 0;
             foreach (var robot in state.robots)
             {
-                if (robotLight == GroundRobotLights) break;
+                if (robotLightCount == MaxGroundRobotLights) break;
                 if (!robots.TryGetValue(robot.id, out var visual) || !visual.root.gameObject.activeInHierarchy)
                     continue;
                 var position = visual.root.position;
-                groundRobotLights[robotLight++] = new Vector4(
+                groundRobotLights[robotLightCount++] = new Vector4(
                     position.x, position.z, automatonLightRadius, automatonGroundLight);
             }
-            for (int i = robotLight; i < GroundRobotLights; i++) groundRobotLights[i] = Vector4.zero;
+            for (int i = robotLightCount; i < MaxGroundRobotLights; i++) groundRobotLights[i] = Vector4.zero;
 
             var passenger = TrainLayout.PassengerStart(Config, 0) + controller.VisualTrainOffset;
             // Packs passenger start x, train start x + 11 (both moved by the visual offset), the
@@ -2462,11 +2462,11 @@ namespace EmberRail
             var trainLight = new Vector4(passenger,
                 TrainLayout.StartX(Config) + controller.VisualTrainOffset + 11f,
                 TrainLayout.RailY(Config), trainLightRadius);
-            SetGroundLightMaterial(groundMaterial, trainLight, robotLight);
-            SetGroundLightMaterial(trainGroundMaterial, trainLight, robotLight);
+            SetGroundLightMaterial(groundMaterial, trainLight, robotLightCount);
+            SetGroundLightMaterial(trainGroundMaterial, trainLight, robotLightCount);
             // Actor paper gets the train and robot lights but not the enclosure texture, light
             // spill or headlight, which only apply to terrain.
-            SetGroundLightMaterial(paperMaterial, trainLight, robotLight, false);
+            SetGroundLightMaterial(paperMaterial, trainLight, robotLightCount, false);
         }
 
         private void SetGroundLightMaterial(Material material, Vector4 trainLight, int lightCount, bool terrain = true)
