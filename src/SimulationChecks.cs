@@ -359,8 +359,8 @@ namespace EmberRail
             config.initialHeat = 26f; config.xpPerCard = 24; config.maxRobots = 3; config.robotCost = 8;
             config.repairCost = 4; config.repairAmount = 50;
             config.enemySpawnTicks = 19; config.maxEnemies = 4;
-            var l1 = Map("Первый урок", owned); l1.enemySpawnTicks = 28; l1.maxEnemies = 1;
-            config.maps = new[] { l1, Map("Второй урок", owned), Map("Третий урок", owned), Map("Четвёртый урок", owned) };
+            var firstLesson = Map("Первый урок", owned); firstLesson.enemySpawnTicks = 28; firstLesson.maxEnemies = 1;
+            config.maps = new[] { firstLesson, Map("Второй урок", owned), Map("Третий урок", owned), Map("Четвёртый урок", owned) };
             var sim = MechanicalSimulation(config);
             Require(sim.State.robots.Count == 1 && sim.State.robot.kind == RobotKind.Worker && config.enemySpawnTicks == 28
                 && config.maxEnemies == 1, "Tutorial did not start with lone worker/map threat overrides");
@@ -445,16 +445,16 @@ namespace EmberRail
                 "Repair/paid fuel did not persist");
             // With initial heat 10, the travel cost of 10 leaves exactly 0. This shows the
             // mandatory miner needs no fuel at all.
-            var mineralConfig = Copy(config, owned); mineralConfig.initialHeat = 10;
-            var mineralTrain = MechanicalSimulation(mineralConfig); ReadyForPreparation(mineralTrain);
-            mineralTrain.BeginPreparation(); Require(mineralTrain.State.TotalFuel == 0 && mineralTrain.BuildRobot(RobotKind.Miner) && mineralTrain.CompleteTravel(),
+            var lowFuelConfig = Copy(config, owned); lowFuelConfig.initialHeat = 10;
+            var lowFuelTrain = MechanicalSimulation(lowFuelConfig); ReadyForPreparation(lowFuelTrain);
+            lowFuelTrain.BeginPreparation(); Require(lowFuelTrain.State.TotalFuel == 0 && lowFuelTrain.BuildRobot(RobotKind.Miner) && lowFuelTrain.CompleteTravel(),
                 "Free mandatory miner cannot be built at zero remaining heat");
             // 13 - 10 leaves 3, which is below both the robot cost 8 and the repair cost 4. Every
             // attempt must fail without spending fuel or using the wagon action.
-            mineralTrain.State.heat = 13; mineralTrain.State.hull = 30; ReadyForPreparation(mineralTrain); mineralTrain.BeginPreparation();
-            Require(!mineralTrain.CanBuildRobot(RobotKind.Worker, out _) && !mineralTrain.CanRepairPassengerCar(out _)
-                && !mineralTrain.BuildRobot(RobotKind.Worker) && !mineralTrain.RepairPassengerCar()
-                && mineralTrain.State.TotalFuel == 3 && !mineralTrain.State.wagonActionUsed, "Unaffordable action mutated fuel/usage");
+            lowFuelTrain.State.heat = 13; lowFuelTrain.State.hull = 30; ReadyForPreparation(lowFuelTrain); lowFuelTrain.BeginPreparation();
+            Require(!lowFuelTrain.CanBuildRobot(RobotKind.Worker, out _) && !lowFuelTrain.CanRepairPassengerCar(out _)
+                && !lowFuelTrain.BuildRobot(RobotKind.Worker) && !lowFuelTrain.RepairPassengerCar()
+                && lowFuelTrain.State.TotalFuel == 3 && !lowFuelTrain.State.wagonActionUsed, "Unaffordable action mutated fuel/usage");
         }
     }
 }
