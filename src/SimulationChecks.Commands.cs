@@ -34,9 +34,9 @@ namespace EmberRail
             // leave live state byte-for-byte as captured.
             Require(!sim.RestoreCheckpoint("{invalid") && !sim.RestoreCheckpoint("{}") && sim.CaptureCheckpoint() == invalidTarget, "Invalid checkpoint replaced live state");
 
-            GameConfig tc = Copy(source, owned); tc.tutorialMode = true; tc.initialHeat = 25f;
-            tc.maps = new[] { Map("Сохранение подготовки", owned), Map("После подготовки", owned) };
-            var prepared = MechanicalSimulation(tc); ReadyForPreparation(prepared); prepared.BeginPreparation();
+            GameConfig tutorialConfig = Copy(source, owned); tutorialConfig.tutorialMode = true; tutorialConfig.initialHeat = 25f;
+            tutorialConfig.maps = new[] { Map("Сохранение подготовки", owned), Map("После подготовки", owned) };
+            var prepared = MechanicalSimulation(tutorialConfig); ReadyForPreparation(prepared); prepared.BeginPreparation();
             prepared.BuildRobot(RobotKind.Miner); prepared.SelectRobot(1); prepared.SelectPreset(1); prepared.SetCarrot(7, true);
             string preparation = prepared.CaptureCheckpoint(); prepared.CompleteTravel(); Step(prepared, 9);
             // Heat starts at 25 and must read 15 after restore. The paid, action-used, crew and
@@ -223,7 +223,7 @@ namespace EmberRail
             Require(!sim.GetAvailableCards().Exists(c => c.id == first), "Legacy shared fresh carrot appeared in hand");
             sim.SetCarrot(3, false); sim.SelectPreset(0);
             Require(sim.State.robot.brain.nodes[1].desiredReward && !sim.GetAvailableCards().Exists(c => c.id == first), "Removing one legacy fresh binding released the still-assigned card");
-            string one = sim.CaptureCheckpoint(); Require(sim.RestoreCheckpoint(one) && sim.CaptureCheckpoint() == one, "Partially removed legacy bindings changed on reload");
+            string partialRemoval = sim.CaptureCheckpoint(); Require(sim.RestoreCheckpoint(partialRemoval) && sim.CaptureCheckpoint() == partialRemoval, "Partially removed legacy bindings changed on reload");
             // Only removing the final binding returns the card, and it returns exactly once.
             // Removing it again must not add a copy.
             int cards = sim.State.cards.Count; sim.SetCarrot(1, false); Require(sim.GetAvailableCards().FindAll(c => c.id == first).Count == 1 && sim.State.cards.Count == cards && sim.SetCarrot(1, false) && sim.State.cards.Count == cards, "Last fresh legacy binding did not refund exactly one physical item");
