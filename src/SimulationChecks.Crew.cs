@@ -161,15 +161,15 @@ namespace EmberRail
                 rejected.Contains("крышах"), "Physical roof limit incorrect");
             // A cargo-carrying robot returns next to the berth while the platform is full. After
             // one step it must still be unboarded and its cargo uncredited.
-            RobotState departed = new RobotState
+            RobotState returning = new RobotState
             {
                 id = 999, kind = RobotKind.Worker, position = berth + Vector2Int.up,
                 evacuating = true, cargo = 1
             };
-            simulation.State.robots.Add(departed);
+            simulation.State.robots.Add(returning);
             simulation.State.preparing = simulation.State.journeyReady = false;
             simulation.Step();
-            Require(!departed.boarded && departed.cargo == 1,
+            Require(!returning.boarded && returning.cargo == 1,
                 "An occupied platform accepted a new shared rider or credited its cargo");
 
             // A recalled Crawler must leave the platform lane and board a
