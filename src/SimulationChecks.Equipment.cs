@@ -96,9 +96,9 @@ namespace EmberRail
             // The dictionary stores only the lateral offset from the train origin, with
             // trainOffset 25 left out. After travel each robot must sit at the new origin plus
             // that offset, so the push distance is dropped and the authored berth kept.
-            Dictionary<int, Vector2Int> absolute = new Dictionary<int, Vector2Int>(); for (int i = 0; i < state.robots.Count; i++) { RobotState robot = state.robots[i]; robot.boarded = true; robot.position = new Vector2Int(TrainLayout.StartX(config) + state.trainOffset + authoredLateral[i], TrainLayout.RailY(config)); absolute[robot.id] = new Vector2Int(authoredLateral[i], 0); }
+            Dictionary<int, Vector2Int> lateralOffsets = new Dictionary<int, Vector2Int>(); for (int i = 0; i < state.robots.Count; i++) { RobotState robot = state.robots[i]; robot.boarded = true; robot.position = new Vector2Int(TrainLayout.StartX(config) + state.trainOffset + authoredLateral[i], TrainLayout.RailY(config)); lateralOffsets[robot.id] = new Vector2Int(authoredLateral[i], 0); }
             state.travelPaid = true; string saved = sim.CaptureCheckpoint(); Require(sim.RestoreCheckpoint(saved) && sim.CompleteTravel(), "Saved crew cannot continue to next map");
-            foreach (RobotState robot in sim.State.robots) { Require(robot.position - new Vector2Int(TrainLayout.StartX(config), TrainLayout.RailY(config)) == absolute[robot.id], "Journey rearranged berth for " + robot.kind + " id=" + robot.id); Require(!robot.boarded && !robot.evacuating, "New stop kept evacuation state"); }
+            foreach (RobotState robot in sim.State.robots) { Require(robot.position - new Vector2Int(TrainLayout.StartX(config), TrainLayout.RailY(config)) == lateralOffsets[robot.id], "Journey rearranged berth for " + robot.kind + " id=" + robot.id); Require(!robot.boarded && !robot.evacuating, "New stop kept evacuation state"); }
             // Index 6 is the last robot built, the second Crawler.
             Require(sim.State.robots[0].position != sim.State.robots[6].position, "Crawler occupied a platform passenger's berth");
         }
@@ -110,10 +110,10 @@ namespace EmberRail
             RailSimulation run = MechanicalSimulation(fixtureConfig); run.SelectRobot(2); RobotState hauler = run.State.robot;
             Require(run.State.robots.Count == 3 && hauler.kind == RobotKind.Hauler && hauler.position == TrainLayout.RearHitch(fixtureConfig, 0) && !hauler.boarded && run.CargoCapacity == 4, "Optional hauler did not start active on its separate rear hitch");
             Require(hauler.presets.Count == 2 && hauler.brain.nodes[7].fixedCommand && hauler.brain.nodes[8].fixedCommand, "Hauler lacks two independent presets/fixed outputs");
-            int oversizedPack = Give(run, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.ExpandedPack), wrongModule = Give(run, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.EfficientAxe), compatiblePack = Give(run, CardKind.Command, CommandKind.Ranged, UpgradeKind.ExpandedPack);
+            int oversizedPack = Give(run, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.ExpandedPack), wrongModule = Give(run, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.EfficientAxe), rangedCommand = Give(run, CardKind.Command, CommandKind.Ranged, UpgradeKind.ExpandedPack);
             // The pack lifts hauler capacity from 4 to 5. The axe must be refused, while the
             // ranged command card fits slot 2 and can be removed.
-            Require(run.PlayCard(oversizedPack, -1) && run.CargoCapacity == 5 && !run.PlayCard(wrongModule, -1) && run.PlayCard(compatiblePack, 2) && run.RemoveCommand(2), "Hauler rejected universal shot/pack or accepted a worker-only axe");
+            Require(run.PlayCard(oversizedPack, -1) && run.CargoCapacity == 5 && !run.PlayCard(wrongModule, -1) && run.PlayCard(rangedCommand, 2) && run.RemoveCommand(2), "Hauler rejected universal shot/pack or accepted a worker-only axe");
             Require(run.SetCarrot(7, true), "Hauler rejected push reward");
             Vector2Int firstRoamer = run.State.robots[0].position, secondRoamer = run.State.robots[1].position, furnaceBefore = run.State.furnace;
             // haulerNodeTicks 2 means the first tick leaves node 0 active and the second advances
@@ -133,7 +133,7 @@ namespace EmberRail
             // Each case puts a different occupant on one rail cell: rock, tree, enemy, nest, or
             // boarded robot. The extra enemy off the rail tests that a blocked push does not fall
             // back to charging it.
-            foreach (int blocker in new[] { 0, 1, 2, 3, 4 }) { RailSimulation blocked = MechanicalSimulation(fixtureConfig); blocked.SelectRobot(2); blocked.SetCarrot(7, true); Vector2Int bad = new Vector2Int(fixtureMap.trainStartX + 12, fixtureMap.railY); if (blocker == 0) blocked.State.rocks.Add(bad); if (blocker == 1) blocked.State.trees.Add(new TreeState { id = 100, position = bad }); if (blocker == 2) blocked.State.enemies.Add(new EnemyState { id = 100, position = bad }); if (blocker == 3) blocked.State.nests.Add(new NestState { id = 100, position = bad }); if (blocker == 4) { blocked.State.robots[0].position = bad; blocked.State.robots[0].boarded = true; } blocked.State.enemies.Add(new EnemyState { id = 101, position = new Vector2Int(2, 3) }); Step(blocked, 10);
+            foreach (int blocker in new[] { 0, 1, 2, 3, 4 }) { RailSimulation blocked = MechanicalSimulation(fixtureConfig); blocked.SelectRobot(2); blocked.SetCarrot(7, true); Vector2Int railCell = new Vector2Int(fixtureMap.trainStartX + 12, fixtureMap.railY); if (blocker == 0) blocked.State.rocks.Add(railCell); if (blocker == 1) blocked.State.trees.Add(new TreeState { id = 100, position = railCell }); if (blocker == 2) blocked.State.enemies.Add(new EnemyState { id = 100, position = railCell }); if (blocker == 3) blocked.State.nests.Add(new NestState { id = 100, position = railCell }); if (blocker == 4) { blocked.State.robots[0].position = railCell; blocked.State.robots[0].boarded = true; } blocked.State.enemies.Add(new EnemyState { id = 101, position = new Vector2Int(2, 3) }); Step(blocked, 10);
                 // plannedPath[4] still pointing at node 7 shows the push intent was kept, not
                 // swapped for a charge.
                 Require(blocked.State.trainOffset == 0 && blocked.State.robot.brain.plannedPath[4] == 7 && blocked.State.robot.action == "Путь поезда перекрыт" && blocked.State.enemiesDefeated == 0, "Blocked push mutated train or silently selected charge, blocker=" + blocker); }
@@ -217,11 +217,11 @@ namespace EmberRail
 
                 GameConfig enemyMoves = Copy(config, owned); enemyMoves.enemyMoveTicks = 1;
                 RailSimulation enemySim = MeleeFixture(enemyMoves);
-                EnemyState self = new EnemyState { id = 100, position = new Vector2Int(8, 4) }; Vector2Int before = self.position; enemySim.State.enemies.Add(self);
+                EnemyState movingEnemy = new EnemyState { id = 100, position = new Vector2Int(8, 4) }; Vector2Int before = movingEnemy.position; enemySim.State.enemies.Add(movingEnemy);
                 enemySim.Step();
                 // With enemyMoveTicks 1 the marker must match the enemy's cell on the same tick it
                 // moves.
-                Require(self.position != before && enemySim.State.robot.targetId == self.id && enemySim.State.robot.targetPosition == self.position, "Enemy movement left target marker one tick behind");
+                Require(movingEnemy.position != before && enemySim.State.robot.targetId == movingEnemy.id && enemySim.State.robot.targetPosition == movingEnemy.position, "Enemy movement left target marker one tick behind");
 
                 foreach (Vector2Int d in new[] { new Vector2Int(-1, -1), new Vector2Int(-1, 1), new Vector2Int(1, -1), new Vector2Int(1, 1) })
                 {
