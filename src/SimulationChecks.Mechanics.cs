@@ -261,8 +261,8 @@ namespace EmberRail
 
         static void CheckNests(GameConfig config, List<UnityEngine.Object> owned)
         {
-            var source = Copy(config, owned);
-            source.enemySpawnTicks = 10;
+            var nestConfig = Copy(config, owned);
+            nestConfig.enemySpawnTicks = 10;
             var map = Map("Логова", owned);
             var first = new Vector2Int(20, 10);
             var second = new Vector2Int(24, 10);
@@ -275,8 +275,8 @@ namespace EmberRail
                     Vector2Int.left, Vector2Int.right })
                     map.objects.Add(new MapPlacement(MapObjectKind.Rock,
                         center.x + direction.x, center.y + direction.y));
-            source.maps = new[] { map };
-            var sim = MechanicalSimulation(source);
+            nestConfig.maps = new[] { map };
+            var sim = MechanicalSimulation(nestConfig);
             foreach (var robot in sim.State.robots) robot.boarded = true;
 
             Require(sim.State.nests.Count == 2 && sim.State.rocks.Count == 8 &&
@@ -301,7 +301,7 @@ namespace EmberRail
             Require(sim.State.nests[1].open && sim.State.nests[1].nextSpawnTick > firstClock,
                 "Independent nest clock missing");
 
-            var sealing = MechanicalSimulation(source);
+            var sealing = MechanicalSimulation(nestConfig);
             sealing.State.rocks.Remove(first + Vector2Int.left);
             sealing.State.robots[0].boarded = true;
             sealing.SelectRobot(1);
@@ -333,7 +333,7 @@ namespace EmberRail
 
         static void CheckObstacles(GameConfig config, List<UnityEngine.Object> owned)
         {
-            var source = Copy(config, owned);
+            var rockConfig = Copy(config, owned);
             var map = Map("Скалы", owned);
             map.objects.Add(new MapPlacement(MapObjectKind.Coal, 5, 3));
             map.objects.Add(new MapPlacement(MapObjectKind.Coal, 3, 6));
@@ -341,8 +341,8 @@ namespace EmberRail
             foreach (var rock in new[] { new Vector2Int(4, 3), new Vector2Int(6, 3),
                 new Vector2Int(5, 2), new Vector2Int(5, 4) })
                 map.objects.Add(new MapPlacement(MapObjectKind.Rock, rock.x, rock.y));
-            source.maps = new[] { map };
-            var sim = MechanicalSimulation(source);
+            rockConfig.maps = new[] { map };
+            var sim = MechanicalSimulation(rockConfig);
             sim.SelectRobot(1);
             sim.State.robot.position = new Vector2Int(3, 3);
             sim.SetCarrot(5, true);
@@ -370,13 +370,13 @@ namespace EmberRail
 
         static void CheckTravel(GameConfig config, List<UnityEngine.Object> owned)
         {
-            var source = Copy(config, owned);
+            var travelConfig = Copy(config, owned);
             var second = Map("Вторая", owned);
             second.width = 30;
             second.trainStartX = 9;
             second.objects.Add(new MapPlacement(MapObjectKind.Coal, 18, 5));
-            source.maps = new[] { config.maps[0], second };
-            var sim = MechanicalSimulation(source);
+            travelConfig.maps = new[] { config.maps[0], second };
+            var sim = MechanicalSimulation(travelConfig);
             sim.SetCarrot(7, true);
             sim.SelectPreset(1);
             sim.SetCarrot(8, true);
@@ -414,7 +414,7 @@ namespace EmberRail
                 "Travel lost two-robot presets/cards/upgrades");
             Require(sim.State.robots.TrueForAll(r => !r.boarded && !r.evacuating) &&
                     sim.State.robots[0].position != sim.State.robots[1].position &&
-                    sim.State.trees.Count == 1 && source.width == 30,
+                    sim.State.trees.Count == 1 && travelConfig.width == 30,
                 "New stop positions/placements incorrect");
             // A second completion must fail and charge nothing.
             Require(!sim.CompleteTravel() && sim.State.TotalFuel == 0f,
@@ -545,23 +545,23 @@ namespace EmberRail
         /// </summary>
         static void CheckMovingBoarding(GameConfig template, List<UnityEngine.Object> owned)
         {
-            var source = Copy(template, owned);
+            var config = Copy(template, owned);
             var map = Map("Посадка на движущийся состав", owned);
             map.width = 32;
             map.height = 12;
             map.trainStartX = 6;
             map.railY = 6;
             map.stopTicks = 100;
-            source.maps = new[] { map };
-            source.includeHauler = true;
-            source.initialHeat = 20f;
+            config.maps = new[] { map };
+            config.includeHauler = true;
+            config.initialHeat = 20f;
             // Zero enemies keeps enemy movement out of these fixtures.
-            source.maxEnemies = 0; // no unrelated enemy movement in these fixtures
+            config.maxEnemies = 0; // no unrelated enemy movement in these fixtures
 
             int railY = map.railY;
 
-            var arrival = MechanicalSimulation(source);
-            int firstPlatform = TrainLayout.PlatformStart(source, 0);
+            var arrival = MechanicalSimulation(config);
+            int firstPlatform = TrainLayout.PlatformStart(config, 0);
             var runner = arrival.State.robots[0];
             runner.position = new Vector2Int(firstPlatform + 4, railY - 1);
             runner.cargo = 2;
@@ -579,7 +579,7 @@ namespace EmberRail
                 "Existing rider was not carried exactly once or cargo was credited twice");
 
             // Rear edge of the first platform.
-            var departed = MechanicalSimulation(source);
+            var departed = MechanicalSimulation(config);
             var latecomer = departed.State.robots[0];
             // The rear platform cell has already moved on after the first step. The runner walks
             // one cell right instead of boarding, and its cargo of 3 stays uncredited.
@@ -592,7 +592,7 @@ namespace EmberRail
                     latecomer.cargo == 3 && departed.State.bonusFuel == 0f,
                 "Runner boarded an already departed rear platform cell or credited cargo before entry");
 
-            var carried = MechanicalSimulation(source);
+            var carried = MechanicalSimulation(config);
             var deckRider = carried.State.robots[0];
             var hitchRider = carried.State.robots[2];
             deckRider.position = new Vector2Int(firstPlatform, railY);
@@ -610,16 +610,16 @@ namespace EmberRail
                     carried.State.bonusFuel == 4f,
                 "Departure stranded an existing deck/hitch rider, carried twice, or miscounted cargo");
 
-            var hitch = MechanicalSimulation(source);
+            var hitch = MechanicalSimulation(config);
             var hauler = hitch.State.robots[2];
             // Starting one right of and one below the rear hitch, the hauler steps up once to
             // board, landing on the hitch after it moves one column right.
-            hauler.position = TrainLayout.RearHitch(source, 0) + new Vector2Int(1, -1);
+            hauler.position = TrainLayout.RearHitch(config, 0) + new Vector2Int(1, -1);
             var haulerStart = hauler.position;
             hitch.Depart();
             hitch.Step();
             Require(hauler.boarded && hauler.position == haulerStart + Vector2Int.up &&
-                    hauler.position == TrainLayout.RearHitch(source, hitch.State.trainOffset),
+                    hauler.position == TrainLayout.RearHitch(config, hitch.State.trainOffset),
                 "Hauler chased departed hitch position or received an extra movement after boarding");
         }
 
@@ -658,25 +658,25 @@ namespace EmberRail
 
         static void CheckFuelEmergency(GameConfig source, List<UnityEngine.Object> owned)
         {
-            var invisible = new RailSimulation(FuelEmergencyConfig(source, owned, true));
-            var crew = invisible.State.robot;
+            var lightRun = new RailSimulation(FuelEmergencyConfig(source, owned, true));
+            var crew = lightRun.State.robot;
             crew.cargo = 1;
-            Require(invisible.State.TotalFuel == 11f && invisible.TravelCost == 10f,
+            Require(lightRun.State.TotalFuel == 11f && lightRun.TravelCost == 10f,
                 "Light Worker has the wrong fare");
             // Before departure the carried unit is not yet counted, so 11 stays 11 and preparation
             // is refused without raising an emergency.
-            Require(!invisible.BeginPreparation() && !invisible.State.fuelEmergency &&
-                    invisible.State.TotalFuel == 11f, "Preparation checked cargo before departure");
-            LeaveStop(invisible);
+            Require(!lightRun.BeginPreparation() && !lightRun.State.fuelEmergency &&
+                    lightRun.State.TotalFuel == 11f, "Preparation checked cargo before departure");
+            LeaveStop(lightRun);
             // Worked numbers: 11 furnace heat plus 1 carried unit gives 12 once the worker boards.
             // Preparation then pays the fare of 10, leaving 2, and a repeat call must not charge
             // again.
-            Require(crew.boarded && crew.cargo == 0 && invisible.State.TotalFuel == 12f &&
-                    invisible.State.recoveredFuel == 1f, "Surviving cargo was omitted or credited twice");
-            Require(invisible.BeginPreparation() && invisible.State.TotalFuel == 2f &&
-                    invisible.State.lastTravelCost == 10f && !invisible.State.fuelEmergency,
+            Require(crew.boarded && crew.cargo == 0 && lightRun.State.TotalFuel == 12f &&
+                    lightRun.State.recoveredFuel == 1f, "Surviving cargo was omitted or credited twice");
+            Require(lightRun.BeginPreparation() && lightRun.State.TotalFuel == 2f &&
+                    lightRun.State.lastTravelCost == 10f && !lightRun.State.fuelEmergency,
                 "11 furnace +1 carried heat incorrectly lost the run");
-            Require(invisible.BeginPreparation() && invisible.State.TotalFuel == 2f,
+            Require(lightRun.BeginPreparation() && lightRun.State.TotalFuel == 2f,
                 "Repeat preparation charged travel twice");
 
             var boardedFuel = new RailSimulation(FuelEmergencyConfig(source, owned, true));
