@@ -67,9 +67,9 @@ namespace EmberRail {
             var coalSim = new RailSimulation(coal);
             coalSim.LoseRobot(coalSim.State.robots.Find(r => r.kind == RobotKind.Worker).id, "Работяга потерян");
             coalSim.LoseRobot(coalSim.State.robots.Find(r => r.kind == RobotKind.Miner).id, "Последний шахтёр потерян");
-            var wood = coalSim.State.cards.Count;
+            var cardsBefore = coalSim.State.cards.Count;
             Require(!coalSim.CanUseRecoveryKit(out missingProducer) && missingProducer.Contains("нужны деревья") &&
-                    !coalSim.UseRecoveryKit() && !coalSim.State.recoveryKitUsed && coalSim.State.cards.Count == wood &&
+                    !coalSim.UseRecoveryKit() && !coalSim.State.recoveryKitUsed && coalSim.State.cards.Count == cardsBefore &&
                     coalSim.State.robots.Count == 0 && coalSim.EvaluateRecoveryState() && coalSim.State.status == RunStatus.Playing &&
                     coalSim.Depart(), "Coal-only loss consumed incompatible insurance or refused departure before fuel settlement");
             // The step guard stops a broken journey flag from looping forever. It also applies at
@@ -440,16 +440,16 @@ namespace EmberRail {
         private static void CheckUnbiasedRouting(GameConfig template) {
             var owned = new List<Object>();
             try {
-                var tc = Copy(template, owned);
+                var config = Copy(template, owned);
                 var equal = Map("Независимость сети от мира", owned);
                 // A 20 by 9 map with the rail on row 7 and the train at x 4.
                 equal.width = 20; equal.height = 9; equal.trainStartX = 4; equal.railY = 7;
-                tc.maps = new[] { equal }; tc.tutorialMode = false; tc.includeHauler = true;
+                config.maps = new[] { equal }; config.tutorialMode = false; config.includeHauler = true;
                 // With no enemies, very slow enemy timers and a large hull, combat cannot change
                 // the sampled routes.
-                tc.haulerNodeTicks = 1; tc.carrotCount = 3; tc.maxEnemies = 0;
-                tc.enemyMoveTicks = tc.enemyAttackTicks = 10000; tc.backpackCapacity = 3;
-                tc.attackDamage = 1; tc.initialHull = 100;
+                config.haulerNodeTicks = 1; config.carrotCount = 3; config.maxEnemies = 0;
+                config.enemyMoveTicks = config.enemyAttackTicks = 10000; config.backpackCapacity = 3;
+                config.attackDamage = 1; config.initialHull = 100;
                 // Every later decision changes world RNG. The first Mark learning
                 // decision is still the same untrained distribution at every node.
                 for (int role = 0; role < 6; role++) {
@@ -462,7 +462,7 @@ namespace EmberRail {
                         // The two fixtures share role and seed and differ only in the final flag.
                         // Their first planned paths must match exactly, so an untrained plan
                         // cannot depend on that flag.
-                        var a = RoutingFixture(tc, role, seed, false); var b = RoutingFixture(tc, role, seed, true);
+                        var a = RoutingFixture(config, role, seed, false); var b = RoutingFixture(config, role, seed, true);
                         a.Step(); b.Step();
                         var planA = a.State.robot.brain.plannedPath;
                         Require(planA.Count > 0 && Same(planA, b.State.robot.brain.plannedPath),
@@ -482,15 +482,15 @@ namespace EmberRail {
                             "Equal immediate branches have a strong sampling bias: role=" + role + " count=" + count);
                 }
                 // Optional pickup branches are alternatives, not a prerequisite.
-                CheckUnavailableReward(tc, 0, 8); CheckUnavailableReward(tc, 0, 7);
-                CheckUnavailableReward(tc, 1, 6); CheckUnavailableReward(tc, 1, 7); CheckUnavailableReward(tc, 1, 5);
-                CheckUnavailableReward(tc, 2, 8);
+                CheckUnavailableReward(config, 0, 8); CheckUnavailableReward(config, 0, 7);
+                CheckUnavailableReward(config, 1, 6); CheckUnavailableReward(config, 1, 7); CheckUnavailableReward(config, 1, 5);
+                CheckUnavailableReward(config, 2, 8);
                 // Planning across many ticks must carry only the final reward back.
                 int rewardStart = 0, cargoPenaltyStart = 0;
                 for (int seed = 1; seed <= 96; seed++) {
                     // One carrot is placed and one tick is run. Both first branches, node 3 and
                     // node 2, must each be chosen more than 10 times out of 96.
-                    var sim = RoutingFixture(tc, 0, seed * 7919, false); sim.SetCarrot(7, true); sim.Step();
+                    var sim = RoutingFixture(config, 0, seed * 7919, false); sim.SetCarrot(7, true); sim.Step();
                     if (sim.State.robot.brain.plannedPath[0] == 3) rewardStart++;
                     if (sim.State.robot.brain.plannedPath[0] == 2) cargoPenaltyStart++;
                 } Require(rewardStart > 10 && cargoPenaltyStart > 10, "Final reward propagated backwards or empty first branch was hidden");
@@ -498,15 +498,15 @@ namespace EmberRail {
                 for (int seed = 1; seed <= 64 && !trained; seed++) {
                     // Seeds are tried until the untrained plan ends on a Work node next to the
                     // added tree.
-                    var sim = RoutingFixture(tc, 0, seed, false); sim.State.trees.Add(new() { id = 100, position = new(4, 3) });
-                    sim.Step(); var before = sim.State.robot.brain;
-                    if (before.nodes[before.plannedPath[before.plannedPath.Count - 1]].command == CommandKind.Work) {
+                    var sim = RoutingFixture(config, 0, seed, false); sim.State.trees.Add(new() { id = 100, position = new(4, 3) });
+                    sim.Step(); var brain = sim.State.robot.brain;
+                    if (brain.nodes[brain.plannedPath[brain.plannedPath.Count - 1]].command == CommandKind.Work) {
                         // The robot steps through the plan up to its final Work node.
-                        Step(sim, before.plannedPath.Count - 1);
+                        Step(sim, brain.plannedPath.Count - 1);
                         Require(sim.State.felledTrees == 1 && sim.State.robot.cargo == 1, "Untrained successful-work fixture did not harvest");
                         // One cycle with empty path and edge memory shows that a harvest without a
                         // carrot teaches nothing.
-                        Require(before.cycles == 1 && before.rememberedPath.Count == 0 && before.edgeMemory.Count == 0,
+                        Require(brain.cycles == 1 && brain.rememberedPath.Count == 0 && brain.edgeMemory.Count == 0,
                             "Successful work without a carrot trained the automaton");
                         trained = true;
                     }
