@@ -201,10 +201,10 @@ namespace EmberRail
                 upg.PlayCard(Give(upg, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.ExpandedPack), -1);
                 upg.PlayCard(Give(upg, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.EfficientAxe), -1);
                 upg.PlayCard(Give(upg, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.ExpandedPack), -1);
-                int id = Give(upg, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.EfficientAxe);
+                int secondAxe = Give(upg, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.EfficientAxe);
                 // Two ExpandedPacks raise capacity 3 to 5. With the axe, they fill all 3 slots, so
                 // a second axe is refused.
-                Require(upg.CargoCapacity == 5 && !upg.PlayCard(id, -1), "Upgrade capacity/slot limit broken");
+                Require(upg.CargoCapacity == 5 && !upg.PlayCard(secondAxe, -1), "Upgrade capacity/slot limit broken");
                 // With the axe fitted, four steps must yield 2 wood.
                 upg.SetCarrot(7, true); Step(upg, 4); Require(upg.State.robot.cargo == 2, "Axe did not increase wood yield");
                 messages.Add("simultaneous specialization / coal value / robot-specific cards / upgrade limits");
@@ -323,32 +323,32 @@ namespace EmberRail
                 hauling.objects.Add(new MapPlacement(MapObjectKind.Coal, 17, 5)); hauling.objects.Add(new MapPlacement(MapObjectKind.Coal, 18, 6));
                 round.maps = new[] { hauling };
                 // This is built with the constructor, unlike the other scenarios.
-                RailSimulation rigCheck = new RailSimulation(round);
-                rigCheck.SetCarrot(1, true);
+                RailSimulation naturalRun = new RailSimulation(round);
+                naturalRun.SetCarrot(1, true);
                 // Robot 0 gets carrots on slots 1 and 5, and robot 1 on slot 5. The selection
                 // returns to robot 0.
-                rigCheck.SetCarrot(5, true); rigCheck.SelectRobot(1); rigCheck.SetCarrot(5, true); rigCheck.SelectRobot(0);
+                naturalRun.SetCarrot(5, true); naturalRun.SelectRobot(1); naturalRun.SetCarrot(5, true); naturalRun.SelectRobot(0);
                 // guard caps the loop at 1000 iterations, so a stalled run ends here and fails the
                 // Won check rather than hanging. It is also reported as the tick count.
                 int guard = 0;
-                while (rigCheck.State.status == RunStatus.Playing && guard++ < 1000)
+                while (naturalRun.State.status == RunStatus.Playing && guard++ < 1000)
                 {
                     // When a journey is ready, travel is completed instead of stepping.
-                    if (rigCheck.State.journeyReady) rigCheck.CompleteTravel();
+                    if (naturalRun.State.journeyReady) naturalRun.CompleteTravel();
                     else
                     {
                         // Everyone is recalled once total fuel covers the travel cost of 10.
-                        if (rigCheck.State.TotalFuel >= 10f) rigCheck.WhistleAll();
+                        if (naturalRun.State.TotalFuel >= 10f) naturalRun.WhistleAll();
                         // Depart is called only once, when every robot has boarded.
-                        if (!rigCheck.State.departing && rigCheck.State.robots.TrueForAll(r => r.boarded)) rigCheck.Depart();
-                        rigCheck.Step();
+                        if (!naturalRun.State.departing && naturalRun.State.robots.TrueForAll(r => r.boarded)) naturalRun.Depart();
+                        naturalRun.Step();
                     }
                 }
-                Require(rigCheck.State.status == RunStatus.Won, "Natural two-robot run failed: " + rigCheck.State.resultTitle + " fuel=" + rigCheck.State.TotalFuel);
-                rigCheck.Restart(round.randomSeed);
+                Require(naturalRun.State.status == RunStatus.Won, "Natural two-robot run failed: " + naturalRun.State.resultTitle + " fuel=" + naturalRun.State.TotalFuel);
+                naturalRun.Restart(round.randomSeed);
                 // After Restart, experience, upgrades, carrots and earned cards must reset,
                 // leaving the 3 starting cards.
-                Require(rigCheck.State.robots.TrueForAll(r => r.experience == 0 && r.upgrades.Count == 0 && r.presets.TrueForAll(b => !b.nodes.Exists(n => n.reward || n.desiredReward))) && rigCheck.State.cardsEarned == 0 && rigCheck.State.cards.Count == 3, "Restart leaked progression");
+                Require(naturalRun.State.robots.TrueForAll(r => r.experience == 0 && r.upgrades.Count == 0 && r.presets.TrueForAll(b => !b.nodes.Exists(n => n.reward || n.desiredReward))) && naturalRun.State.cardsEarned == 0 && naturalRun.State.cards.Count == 3, "Restart leaked progression");
                 messages.Add("natural two-robot supply/boarding run: " + guard + " ticks / clean restart");
                 messages.Add(RunSpecialists(c));
                 return "PASS: " + string.Join("; ", messages);
