@@ -146,15 +146,15 @@ namespace EmberRail
             Require(retained.position == tripStart && retained.cargo == cargo && timed.State.enemiesDefeated == destroyed && retained.experience == xp + 1, "Worker empty socket performed an action or awarded completion XP instead of only its carrot XP");
             timed.Step(); Require(retained.brain.activeNode == 5 && retained.brain.cycles == 0 && retained.position != tripStart, "Worker did not resume movement on the tick after the empty socket");
             timed.Step(); Require(retained.brain.activeNode == 7 && retained.brain.cycles == 1 && timed.State.tick == 4, "Worker socket route did not take four ticks");
-            RobotState command; var filled = SpecialistFixture(source, owned, RobotKind.Worker, out command);
+            RobotState filledWorker; var filled = SpecialistFixture(source, owned, RobotKind.Worker, out filledWorker);
             Require(filled.SetCarrot(1, true) && filled.SetCarrot(4, true) && filled.SetCarrot(5, true) && filled.PlayCard(Give(filled, CardKind.Command, CommandKind.Move, UpgradeKind.ExpandedPack), 4), "Could not fill Worker socket with a movement command");
-            filled.Step(); Require(Same(command.brain.plannedPath, retainedRoute), "Filling a socket changed the authored route");
-            var filledStart = command.position; filled.Step();
-            Require(command.brain.activeNode == 4 && command.brain.cycles == 0 && Math.Abs(command.position.x - filledStart.x) + Math.Abs(command.position.y - filledStart.y) == 1, "Filled socket did not replace the waiting tick with exactly one useful step");
+            filled.Step(); Require(Same(filledWorker.brain.plannedPath, retainedRoute), "Filling a socket changed the authored route");
+            var filledStart = filledWorker.position; filled.Step();
+            Require(filledWorker.brain.activeNode == 4 && filledWorker.brain.cycles == 0 && Math.Abs(filledWorker.position.x - filledStart.x) + Math.Abs(filledWorker.position.y - filledStart.y) == 1, "Filled socket did not replace the waiting tick with exactly one useful step");
             // Both runs have taken four ticks, so the filled socket must match the empty route's
             // cycle length and experience.
-            filled.Step(); filled.Step(); Require(command.brain.cycles == 1 && filled.State.tick == timed.State.tick && command.experience == retained.experience, "Installing a command changed cycle duration or reward/cycle XP");
-            Require(command.position != retained.position, "Filled socket provided no extra movement during the same four-tick cycle");
+            filled.Step(); filled.Step(); Require(filledWorker.brain.cycles == 1 && filled.State.tick == timed.State.tick && filledWorker.experience == retained.experience, "Installing a command changed cycle duration or reward/cycle XP");
+            Require(filledWorker.position != retained.position, "Filled socket provided no extra movement during the same four-tick cycle");
         }
 
         private static void CheckCrawlerScenario(GameConfig source, List<UnityEngine.Object> owned)
@@ -246,25 +246,25 @@ namespace EmberRail
 
         private static void CheckRollerNestCrushing(GameConfig source, List<UnityEngine.Object> owned)
         {
-            RobotState her; var sim = SpecialistFixture(source, owned, RobotKind.Roller, out her);
+            RobotState roller; var sim = SpecialistFixture(source, owned, RobotKind.Roller, out roller);
             // There are three adjacent nests: closed, open and permanently sealed. nextSpawnTick 1
             // means any surviving nest would spawn at once.
             for (int index = 0; index < 3; index++) sim.State.nests.Add(new NestState { id = 300 + index, position = new Vector2Int(5 + index, 4), open = index == 1, sealedPermanently = index == 2, nextSpawnTick = 1 });
             sim.State.nest = sim.State.nests[0];
             var distant = new EnemyState { id = 300, position = new Vector2Int(20, 10) }; sim.State.enemies.Add(distant);
-            int xp = her.experience, cards = sim.State.cards.Count; float fuel = sim.State.TotalFuel;
-            sim.ExecuteSpecialist(her, CommandKind.AimEast);
-            foreach (var command in new[] { CommandKind.Roll, CommandKind.Move, CommandKind.RollContinue }) sim.ExecuteSpecialist(her, command);
-            Require(her.position == new Vector2Int(7, 4) && sim.State.nests.Count == 0 && !sim.State.nest.enabled, "Roller did not cross and remove closed, open and miner-sealed nests");
-            Require(distant.alive && sim.State.enemies.Count == 1 && her.cargo == 0 && her.experience == xp && sim.State.cards.Count == cards && sim.State.TotalFuel == fuel, "Nest crushing removed an existing distant enemy or invented repeatable rewards");
+            int xp = roller.experience, cards = sim.State.cards.Count; float fuel = sim.State.TotalFuel;
+            sim.ExecuteSpecialist(roller, CommandKind.AimEast);
+            foreach (var command in new[] { CommandKind.Roll, CommandKind.Move, CommandKind.RollContinue }) sim.ExecuteSpecialist(roller, command);
+            Require(roller.position == new Vector2Int(7, 4) && sim.State.nests.Count == 0 && !sim.State.nest.enabled, "Roller did not cross and remove closed, open and miner-sealed nests");
+            Require(distant.alive && sim.State.enemies.Count == 1 && roller.cargo == 0 && roller.experience == xp && sim.State.cards.Count == cards && sim.State.TotalFuel == fuel, "Nest crushing removed an existing distant enemy or invented repeatable rewards");
             var checkpoint = sim.CaptureCheckpoint(); var copy = new RailSimulation(sim.Config); Require(copy.RestoreCheckpoint(checkpoint) && copy.State.nests.Count == 0 && !copy.State.nest.enabled, "Destroyed nests returned after restoring a checkpoint");
             // Forty ticks with every robot boarded would let a surviving nest spawn, so exactly
             // one enemy must remain.
             foreach (var robot in copy.State.robots) robot.boarded = true; for (int i = 0; i < 40; i++) copy.Step(); Require(copy.State.nests.Count == 0 && copy.State.enemies.Count == 1, "A crushed nest continued spawning enemies");
             // The sealed nest lies on the return path at (5,5) and must be crushed rather than
             // treated as a wall.
-            RobotState returningHer; var sealedSim = SpecialistFixture(source, owned, RobotKind.Roller, out returningHer); returningHer.position = new Vector2Int(4, 5); returningHer.cargo = 1; var sealedNest = new NestState { id = 400, position = new Vector2Int(5, 5), sealedPermanently = true }; sealedSim.State.nests.Add(sealedNest); sealedSim.State.nest = sealedNest;
-            sealedSim.ExecuteSpecialist(returningHer, CommandKind.RollReturn); sealedSim.ExecuteSpecialist(returningHer, CommandKind.Roll); Require(returningHer.position == sealedNest.position && sealedSim.State.nests.Count == 0 && returningHer.rollerReturning, "Explicit return treated a crushable nest as an impassable wall");
+            RobotState returningRoller; var sealedSim = SpecialistFixture(source, owned, RobotKind.Roller, out returningRoller); returningRoller.position = new Vector2Int(4, 5); returningRoller.cargo = 1; var sealedNest = new NestState { id = 400, position = new Vector2Int(5, 5), sealedPermanently = true }; sealedSim.State.nests.Add(sealedNest); sealedSim.State.nest = sealedNest;
+            sealedSim.ExecuteSpecialist(returningRoller, CommandKind.RollReturn); sealedSim.ExecuteSpecialist(returningRoller, CommandKind.Roll); Require(returningRoller.position == sealedNest.position && sealedSim.State.nests.Count == 0 && returningRoller.rollerReturning, "Explicit return treated a crushable nest as an impassable wall");
         }
 
         private static void CheckRollerEvacuation(GameConfig source, List<UnityEngine.Object> owned)
