@@ -19,16 +19,16 @@ namespace EmberRail
                 // A refused third upgrade must stay in the hand.
                 Require(!expander.PlayCard(third) && expander.GetAvailableCards().Exists(c => c.id == third) && robot.upgrades.Count == 2, kind + " accepted or consumed a third upgrade");
             }
-            foreach (bool doubled in new[] { false, true })
+            foreach (bool withLens in new[] { false, true })
             {
                 RobotState worker; RailSimulation range = SpecialistFixture(source, owned, RobotKind.Worker, out worker);
                 PinPath(worker, worker.brain, 2, 6, 7);
                 Require(range.PlayCard(Give(range, CardKind.Command, CommandKind.Ranged, UpgradeKind.ExpandedPack), 2), "Could not fit universal ranged card");
-                if (doubled) Require(range.PlayCard(Give(range, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.LongLens)), "Lens rejected");
+                if (withLens) Require(range.PlayCard(Give(range, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.LongLens)), "Lens rejected");
                 EnemyState target = new EnemyState { id = 801, position = worker.position + Vector2Int.right * 4 }; range.State.enemies.Add(target);
                 // The enemy sits four cells right. It must survive without the lens and die with
                 // it, and shooting must not change the tree target.
-                range.Step(); Require(target.alive != doubled && worker.targetKind == TargetKind.Tree, "Lens did not add exactly one shot-range cell or shooting replaced the work intention");
+                range.Step(); Require(target.alive != withLens && worker.targetKind == TargetKind.Tree, "Lens did not add exactly one shot-range cell or shooting replaced the work intention");
             }
             RobotState student; RailSimulation learner = SpecialistFixture(source, owned, RobotKind.Worker, out student); PinPath(student, student.brain, 2, 6, 7);
             Require(learner.PlayCard(Give(learner, CardKind.Upgrade, CommandKind.Empty, UpgradeKind.LearningModule)), "Learning module rejected");
