@@ -29,7 +29,7 @@ namespace EmberRail
         private readonly Dictionary<int, int> equippedCardCount = new Dictionary<int, int>();
         private int previousTick = -1;
         private int previousStop = -1;
-        private static readonly Vector2Int[] PlayerDirections = { Vector2Int.left, Vector2Int.right, Vector2Int.up, Vector2Int.down };
+        private static readonly Vector2Int[] StepDirections = { Vector2Int.left, Vector2Int.right, Vector2Int.up, Vector2Int.down };
 
         /// <summary>
         /// Only an exact match of the argument counts.
@@ -215,44 +215,44 @@ namespace EmberRail
                     if (configured.Add(robot.id) || (robot.kind == RobotKind.Worker && state.stopIndex > 0 && configured.Add(~robot.id))) Configure(index, robot.kind);
                     EquipEarnedCommands(index, robot);
                     // Holds the preset index to select: 0 is the default plan, 1 the alternate.
-                    var safe = 0;
+                    var preset = 0;
                     if (robot.kind == RobotKind.Worker)
                     {
                         // Farm while the stop is calm; switch to the combat plan only for a
                         // reachable enemy near the worker or the passenger car.
-                        safe = HasUrgentEnemy(controller.Simulation, robot) ? 1 : 0;
+                        preset = HasUrgentEnemy(controller.Simulation, robot) ? 1 : 0;
                     }
                     if (robot.kind == RobotKind.Miner)
                     {
                         // Retarget only when the work can be reached (nest preferred over ore
                         // when the coal trees are out of reach).
                         bool nest = CanReachAdjacent(controller.Simulation, robot, p => state.nests.Exists(n => n.position == p && n.enabled && n.open && !n.sealedPermanently));
-                        bool tree = state.trees.Exists(t => t.alive && t.resource == ResourceKind.Coal)
+                        bool coalOutOfReach = state.trees.Exists(t => t.alive && t.resource == ResourceKind.Coal)
                                     && !CanReachAdjacent(controller.Simulation, robot, p => state.trees.Exists(t => t.alive && t.resource == ResourceKind.Coal && t.position == p));
                         // Ore is the fallback only when no nest is reachable, coal trees exist but
                         // none can be reached, and rocks remain.
-                        bool ore = !nest && tree && state.rocks.Count > 0;
+                        bool ore = !nest && coalOutOfReach && state.rocks.Count > 0;
                         if (nest || ore)
                         {
                             // The helpers below act on State.robot, not this loop's robot, so the
                             // miner and its second plan are selected first.
                             controller.SelectRobot(index); controller.SelectPreset(1);
-                            if (TryRetargetMiner(controller.Simulation, ore ? 7 : 6)) safe = 1;
+                            if (TryRetargetMiner(controller.Simulation, ore ? 7 : 6)) preset = 1;
                         }
                     }
                     controller.SelectRobot(index);
                     // Only switch presets when the choice changes, so edits are not overwritten every tick.
-                    if (robot.activePreset != safe) controller.SelectPreset(safe);
+                    if (robot.activePreset != preset) controller.SelectPreset(preset);
                 }
 
-                var train = controller.Simulation.DepartureCost;
+                var departureCost = controller.Simulation.DepartureCost;
                 // Boarding waits for the departure cost plus a margin of 4 at the first stop, 6 in
                 // the middle and 0 at the last. Example: cost 10 at stop 2 needs 16. Under 35
                 // seconds left, the bare 10 is enough.
-                var injury = train + (state.stopIndex == 4 ? 0 : state.stopIndex == 0 ? 4 : 6);
+                var boardingFuel = departureCost + (state.stopIndex == 4 ? 0 : state.stopIndex == 0 ? 4 : 6);
                 var ready = ReadyFuel(controller.Simulation);
                 // The .001 tolerance keeps float rounding from blocking an exact match.
-                if (ready + .001f >= injury || (state.timeLeft < 35 && ready + .001f >= train))
+                if (ready + .001f >= boardingFuel || (state.timeLeft < 35 && ready + .001f >= departureCost))
                 {
                     for (var i = 0; i < state.robots.Count; i++) controller.WhistleRobot(i);
                     // Whistling repeats every tick until all robots are aboard; departure happens
@@ -364,11 +364,11 @@ namespace EmberRail
                     var cards = controller.Simulation.GetAvailableCards();
                     // Command priority is Dash, then Move, Ranged, Sweep. The hand is re-read for
                     // each slot because the last play used a card.
-                    var command = cards.Find(c => c.kind == CardKind.Command && c.command == CommandKind.Dash)
+                    var commandCard = cards.Find(c => c.kind == CardKind.Command && c.command == CommandKind.Dash)
                         ?? cards.Find(c => c.kind == CardKind.Command && c.command == CommandKind.Move)
                         ?? cards.Find(c => c.kind == CardKind.Command && c.command == CommandKind.Ranged)
                         ?? cards.Find(c => c.kind == CardKind.Command && c.command == CommandKind.Sweep);
-                    if (command != null) Require(controller.Simulation.PlayCard(command.id, slot), "Earned command card rejected");
+                    if (commandCard != null) Require(controller.Simulation.PlayCard(commandCard.id, slot), "Earned command card rejected");
                 }
                 // A failed carrot play just leaves that work bare.
                 if (robot.kind == RobotKind.Miner) foreach (var slot in new[] { 1, 3 }) TryPlaceCarrot(controller.Simulation, slot);
@@ -417,7 +417,7 @@ namespace EmberRail
                         if (!diagonal && Mathf.Abs(ox) + Mathf.Abs(oy) > 1) continue;
                         if (target(here + new Vector2Int(ox, oy))) return true;
                     }
-                foreach (var step in PlayerDirections)
+                foreach (var step in StepDirections)
                 {
                     var next = here + step;
                     if (next.x < 0 || next.y < 0 || next.x >= config.width || next.y >= config.height || visited.Contains(next)) continue;
@@ -450,10 +450,10 @@ namespace EmberRail
             var output = kind == RobotKind.Miner ? 5 : kind == RobotKind.Worker ? 7 : 8;
             Require(TryPlaceCarrot(controller.Simulation, output), "Cannot configure work output from the hand");
             controller.SelectPreset(1);
-            var missing = kind == RobotKind.Miner ? 6 : kind == RobotKind.Worker ? 8 : 7;
+            var secondOutput = kind == RobotKind.Miner ? 6 : kind == RobotKind.Worker ? 8 : 7;
             // Only miners must have the second carrot; for others a failed placement is ignored.
-            if (kind == RobotKind.Miner) Require(TryPlaceCarrot(controller.Simulation, missing), "Miner kit lacks its two physical carrots");
-            else TryPlaceCarrot(controller.Simulation, missing);
+            if (kind == RobotKind.Miner) Require(TryPlaceCarrot(controller.Simulation, secondOutput), "Miner kit lacks its two physical carrots");
+            else TryPlaceCarrot(controller.Simulation, secondOutput);
             controller.SelectPreset(0);
         }
 
@@ -499,7 +499,7 @@ namespace EmberRail
             {
                 var here = frontier.Dequeue();
                 if (state.enemies.Exists(enemy => enemy.alive && enemy.position.x >= state.collapsedColumns && Mathf.Max(Mathf.Abs(enemy.position.x - here.x), Mathf.Abs(enemy.position.y - here.y)) <= 1)) return true;
-                foreach (var step in PlayerDirections)
+                foreach (var step in StepDirections)
                 {
                     var next = here + step;
                     if (next.x < 0 || next.y < 0 || next.x >= config.width || next.y >= config.height || visited.Contains(next)) continue;
