@@ -145,22 +145,22 @@ namespace EmberRail
             // offset baseline.
             if (phase == previousPhase && delta > .0001f)
             {
-                float cell = (offset - previousOffset) / delta;
+                float speed = (offset - previousOffset) / delta;
                 // The first tick after boarding is intentionally ignored; after
                 // that, one rendered cell is one simulation cell per tick.
                 if ((phase == JourneyPhase.Departure && controller.DeparturePlaybackMultiplier > 2.999f && controller.Simulation.State.trainOffset > 2)
                     || (phase == JourneyPhase.Travel && progress < .95f) || phase == JourneyPhase.Preparation)
                 {
                     if (!speedSums.ContainsKey(phase)) { speedSums[phase] = 0; speedCounts[phase] = 0; }
-                    speedSums[phase] += cell; speedCounts[phase]++;
+                    speedSums[phase] += speed; speedCounts[phase]++;
                 }
                 if (phase == JourneyPhase.Arrival)
                 {
                     // Expected arrival speed is cruise × (1 − p)², using p from the middle of the
                     // frame. At cruise 4 and p 0.5 that gives 1.
-                    float eased = (progress + previousProgress) * .5f;
-                    float expected = controller.CruiseVisualSpeed * Mathf.Pow(1 - eased, 2);
-                    maxArrivalSpeedError = Mathf.Max(maxArrivalSpeedError, Mathf.Abs(cell - expected));
+                    float midProgress = (progress + previousProgress) * .5f;
+                    float expected = controller.CruiseVisualSpeed * Mathf.Pow(1 - midProgress, 2);
+                    maxArrivalSpeedError = Mathf.Max(maxArrivalSpeedError, Mathf.Abs(speed - expected));
                 }
             }
             maxSmoke = Mathf.Max(maxSmoke, view.VisibleSmokePuffs);
