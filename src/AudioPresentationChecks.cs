@@ -86,9 +86,8 @@ namespace EmberRail
             if (!Check(whistlePlaying, "Train whistle did not play")) yield break;
             yield return new WaitForSecondsRealtime(2.5f);
 
-            int first = audioView.PlayedCues;
-            PropertyInfo showNetwork = typeof(PrototypeController).GetProperty("NetworkVisible");
-            showNetwork.GetSetMethod(true).Invoke(controller, new object[] { true });
+            int playedBefore = audioView.PlayedCues;
+            typeof(PrototypeController).GetProperty("NetworkVisible").GetSetMethod(true).Invoke(controller, new object[] { true });
             SimSnapshot snapshot = controller.Simulation.State;
             RobotState primary = snapshot.robot;
             foreach (GameSoundCue cue in Enum.GetValues(typeof(GameSoundCue)))
@@ -105,7 +104,7 @@ namespace EmberRail
             }
             // At least one played cue is expected per GameSoundCue value plus one Step per
             // RobotKind. Extra plays do not fail.
-            if (!Check(audioView.PlayedCues - first >= Enum.GetValues(typeof(GameSoundCue)).Length + Enum.GetValues(typeof(RobotKind)).Length, "Some action/role sounds did not reach the mixer")) yield break;
+            if (!Check(audioView.PlayedCues - playedBefore >= Enum.GetValues(typeof(GameSoundCue)).Length + Enum.GetValues(typeof(RobotKind)).Length, "Some action/role sounds did not reach the mixer")) yield break;
 
             // These are baselines for the burst below. It sends 4 frames × 160 auditions = 640
             // requests cycling through every cue, and the pool must neither grow nor take them
@@ -113,8 +112,8 @@ namespace EmberRail
             int sourcesBefore = audioView.SourceCount, dropsBefore = audioView.DroppedCues;
             for (int frame = 0; frame < 4; frame++)
             {
-                for (int independentHearer = 0; independentHearer < 160; independentHearer++)
-                    audioView.Audition(new SimulationSoundEvent((GameSoundCue)(independentHearer % Enum.GetValues(typeof(GameSoundCue)).Length), primary.id, primary.kind, primary.position, snapshot.tick));
+                for (int audition = 0; audition < 160; audition++)
+                    audioView.Audition(new SimulationSoundEvent((GameSoundCue)(audition % Enum.GetValues(typeof(GameSoundCue)).Length), primary.id, primary.kind, primary.position, snapshot.tick));
                 yield return null;
             }
             yield return new WaitForSecondsRealtime(1.5f);
