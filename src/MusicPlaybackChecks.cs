@@ -365,11 +365,11 @@ namespace EmberRail
                 " " + source;
         }
 
-        private bool Check(bool condition, string message, string expected = "")
+        private bool Check(bool condition, string message, string details = "")
         {
             // Every check is logged with a snapshot, whether it passes or fails.
             Debug.Log("EMBER_RAIL_MUSIC_CHECK " + (condition ? "PASS" : "FAIL") +
-                      " " + message + "; " + expected + " " + Snapshot());
+                      " " + message + "; " + details + " " + Snapshot());
             if (!condition) Finish(false, message);
             return condition;
         }
