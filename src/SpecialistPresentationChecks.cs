@@ -264,7 +264,7 @@ namespace EmberRail
             // Holds the visual of index 1 of the outgoing seven-robot crew before SetCrew replaces
             // the list. The Roller scene then expects that object to be hidden once its id is
             // gone.
-            Transform departedCrawler = GetVisualRoot(state.robots[1].id);
+            Transform departedVisual = GetVisualRoot(state.robots[1].id);
             SetCrew(RobotKind.Worker, RobotKind.Miner, RobotKind.Roller);
             state.robots[0].position = new Vector2Int(platform, rail - 1);
             state.robots[1].position = new Vector2Int(platform + 2, rail - 1);
@@ -275,7 +275,7 @@ namespace EmberRail
             controller.SelectRobotPreset(2, 3);
             yield return Capture("05-roller-four-presets");
             Require(state.robot.presets.Count == 4 && state.robot.activePreset == 3, "Roller fourth preset was not available");
-            Require(!departedCrawler.gameObject.activeSelf, "Removed automaton remained visible");
+            Require(!departedVisual.gameObject.activeSelf, "Removed automaton remained visible");
             state.robot.position += Vector2Int.right * 2;
             SetProperty(controller, "Paused", false);
             yield return Capture("06-roller-motion");
@@ -416,7 +416,7 @@ namespace EmberRail
             yield return null;
             yield return new WaitForEndOfFrame();
             Camera worldCamera = Camera.main;
-            Texture2D world = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            Texture2D worldImage = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
             RenderTexture target = RenderTexture.GetTemporary(Screen.width, Screen.height, 24);
             RenderTexture previous = RenderTexture.active;
             RenderTexture previousTarget = worldCamera.targetTexture;
@@ -427,9 +427,9 @@ namespace EmberRail
                 worldCamera.targetTexture = target;
                 worldCamera.Render();
                 RenderTexture.active = target;
-                world.ReadPixels(new Rect(0f, 0f, Screen.width, Screen.height), 0, 0);
-                world.Apply();
-                File.WriteAllBytes(Path.Combine(directory, name + "-world.png"), world.EncodeToPNG());
+                worldImage.ReadPixels(new Rect(0f, 0f, Screen.width, Screen.height), 0, 0);
+                worldImage.Apply();
+                File.WriteAllBytes(Path.Combine(directory, name + "-world.png"), worldImage.EncodeToPNG());
             }
             finally
             {
@@ -438,7 +438,7 @@ namespace EmberRail
                 worldCamera.targetTexture = previousTarget;
                 RenderTexture.active = previous;
                 RenderTexture.ReleaseTemporary(target);
-                Destroy(world);
+                Destroy(worldImage);
             }
             ScreenCapture.CaptureScreenshot(Path.Combine(directory, name + "-ui.png"));
             // CaptureScreenshot writes at end of frame, so this yield keeps the caller from
