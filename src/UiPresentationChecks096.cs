@@ -39,19 +39,19 @@ namespace EmberRail
             if (!Check(sim.BeginPreparation(), "Cannot prepare funded fixture")) yield break;
             SetPhase(controller, JourneyPhase.Preparation);
             state.robot.boarded = true;
-            RobotKind[] seven = { RobotKind.Miner, RobotKind.Cultivator, RobotKind.Roller, RobotKind.Hauler, RobotKind.Crawler, RobotKind.Crawler };
+            RobotKind[] builtKinds = { RobotKind.Miner, RobotKind.Cultivator, RobotKind.Roller, RobotKind.Hauler, RobotKind.Crawler, RobotKind.Crawler };
             // Action counters are reset and the offer list holds only this kind, so each
             // BuildRobot call is allowed.
-            foreach (RobotKind k in seven) { state.wagonActionsUsed = 0; state.wagonActionUsed = false; state.constructionOffers = new List<RobotKind> { k }; if (!Check(controller.BuildRobot(k), "Cannot build fixture robot " + k)) yield break; }
+            foreach (RobotKind k in builtKinds) { state.wagonActionsUsed = 0; state.wagonActionUsed = false; state.constructionOffers = new List<RobotKind> { k }; if (!Check(controller.BuildRobot(k), "Cannot build fixture robot " + k)) yield break; }
             state.wagonActionsUsed = 0; state.wagonActionUsed = false; controller.SelectRobot(0);
             foreach (RobotState r in state.robots) r.experience = 17;
             // The roster must show six entries, and the sixth selector (index 5) must end inside
             // the roster area.
             if (!Check(PrototypeHUD.RosterVisibleCount(state, 0) == 6 && PrototypeHUD.RobotSelectorRect(5, state, 0).yMax <= PrototypeHUD.RosterArea.yMax, "Compact roster exceeds its area")) yield break;
-            Rect six = PrototypeHUD.RobotSelectorRect(3, state, 0);
+            Rect rollerSelector = PrototypeHUD.RobotSelectorRect(3, state, 0);
             // Four preset controls share the height after 12 of padding, each losing 1. A rect 88
             // high gives (88-12)/4-1 = 18, the smallest size that passes.
-            if (!Check((six.height - 12f) / 4f - 1f >= 18f, "Roller preset controls are too small")) yield break;
+            if (!Check((rollerSelector.height - 12f) / 4f - 1f >= 18f, "Roller preset controls are too small")) yield break;
             string dir = Path.Combine(Environment.CurrentDirectory, "Logs", "ui-v" + Application.version.Replace(".", ""));
             Directory.CreateDirectory(dir);
             yield return Capture(dir, "01-seven-crew-xp.png");
