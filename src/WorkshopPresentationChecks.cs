@@ -97,12 +97,12 @@ namespace EmberRail
             state.robot.boarded = true;
             // Five distinct kinds fill the berths, plus a second crawler to check that both go to
             // the roof.
-            RobotKind[] feeds =
+            RobotKind[] builtKinds =
             {
                 RobotKind.Miner, RobotKind.Cultivator, RobotKind.Roller, RobotKind.Hauler,
                 RobotKind.Crawler, RobotKind.Crawler
             };
-            foreach (RobotKind kind in feeds)
+            foreach (RobotKind kind in builtKinds)
             {
                 // Clears the per-action counters and offers only this kind, so each build is
                 // judged on berth space alone.
@@ -117,12 +117,12 @@ namespace EmberRail
                 { RobotKind.Worker, RobotKind.Miner, RobotKind.Crawler };
             // Captured before the build attempt. A refused build must leave the checkpoint string
             // identical.
-            string full = sim.CaptureCheckpoint();
-            if (!Check(!controller.BuildRobot(RobotKind.Worker) && full == sim.CaptureCheckpoint(),
+            string checkpointBefore = sim.CaptureCheckpoint();
+            if (!Check(!controller.BuildRobot(RobotKind.Worker) && checkpointBefore == sim.CaptureCheckpoint(),
                 "Full platform creation changed state")) yield break;
-            foreach (RobotState crawler in state.robots)
-                if (!Check(crawler.kind != RobotKind.Crawler ||
-                           !TrainLayout.IsPlatform(sim.Config, crawler.position, state.trainOffset),
+            foreach (RobotState robot in state.robots)
+                if (!Check(robot.kind != RobotKind.Crawler ||
+                           !TrainLayout.IsPlatform(sim.Config, robot.position, state.trainOffset),
                     "Crawler occupies a platform berth")) yield break;
 
             // Version dots are stripped, so "1.2.3" becomes "workshop-v123".
