@@ -306,20 +306,20 @@ namespace EmberRail
 
         private void ConfigureHaulerPushRoute(SimSnapshot state)
         {
-            RobotState worker = state.robot;
-            Require(worker.kind == RobotKind.Hauler && worker.brain.nodes.Count == 10, "Hauler fixture no longer matches the authored ten-node network");
+            RobotState hauler = state.robot;
+            Require(hauler.kind == RobotKind.Hauler && hauler.brain.nodes.Count == 10, "Hauler fixture no longer matches the authored ten-node network");
             // Route and commands are paired by index. Only the last node is not checked for a link
             // onward.
             int[] route = new[] { 0, 1, 3, 5, 9, 7 };
             CommandKind[] commands = new[] { CommandKind.Start, CommandKind.Move, CommandKind.Move, CommandKind.Move, CommandKind.Empty, CommandKind.PushTrain };
             for (int i = 0; i < route.Length; i++)
             {
-                BrainNode node = worker.brain.nodes.Find(delegate(BrainNode n) { return n.id == route[i]; });
+                BrainNode node = hauler.brain.nodes.Find(delegate(BrainNode n) { return n.id == route[i]; });
                 Require(node != null && node.command == commands[i] && (i == route.Length - 1 || Array.IndexOf(node.next, route[i + 1]) >= 0), "Authored hauler push route changed at node " + route[i]);
             }
             // Four reinforced nodes, matching carrotCount 4 set in Configure.
             foreach (int nodeId in new[] { 1, 3, 5, 7 }) Require(controller.Simulation.SetCarrot(nodeId, true), "Could not reinforce hauler route node " + nodeId);
-            worker.position = new Vector2Int(0, TrainLayout.RailY(controller.Simulation.Config) - 3);
+            hauler.position = new Vector2Int(0, TrainLayout.RailY(controller.Simulation.Config) - 3);
             // With offset 0 the rear hitch lies at x -1, outside the grid, where the hauler must
             // stand to push.
             Require(TrainLayout.RearHitch(controller.Simulation.Config, 0).x == -1, "Hauler fixture lost the outside-grid rear hitch");
@@ -328,7 +328,7 @@ namespace EmberRail
         private void CheckLateBoarding(SimSnapshot state)
         {
             RobotState late = state.robots[0];
-            object visual = ((IDictionary)GetViewField<object>("robots"))[late.id];
+            object visual = GetViewField<IDictionary>("robots")[late.id];
             Transform root = VisualField<Transform>(visual, "root");
             Renderer[] renderers = VisualField<Renderer[]>(visual, "renderers");
             bool jumping = VisualField<bool>(visual, "boardingJump");
@@ -460,7 +460,7 @@ namespace EmberRail
         {
             RobotState late = controller.Simulation.State.robots[0];
             Require(!late.boarded, "Visibility capture missed the running robot");
-            object visual = ((IDictionary)GetViewField<object>("robots"))[late.id];
+            object visual = GetViewField<IDictionary>("robots")[late.id];
             Transform root = VisualField<Transform>(visual, "root");
             bool wasActive = root.gameObject.activeSelf;
             try
