@@ -120,18 +120,18 @@ namespace EmberRail
                 }
                 // The neighbour list includes the current cell, so waiting in place is a valid
                 // move.
-                foreach (var direction in BoardingNeighbours(robot, cell, offset))
+                foreach (var neighbour in BoardingNeighbours(robot, cell, offset))
                 {
-                    if (BoardingBlockedAt(robot, direction, offset, time, collapse)) continue;
+                    if (BoardingBlockedAt(robot, neighbour, offset, time, collapse)) continue;
                     // Neighbours of the start are themselves the first step. Deeper states inherit
                     // the first step of the state they came from.
-                    var first = time == 0 ? direction : firsts[current];
+                    var first = time == 0 ? neighbour : firsts[current];
                     // A neighbour that is already a free boarding cell in this time slice is
                     // reached by this move, so the search ends without enqueuing it.
-                    if (BoardingCellAt(robot, direction, offset) && !BoardingAlliesBlock(robot, direction, offset, time)) { next = first; return true; }
+                    if (BoardingCellAt(robot, neighbour, offset) && !BoardingAlliesBlock(robot, neighbour, offset, time)) { next = first; return true; }
                     // No state is enqueued past the look-ahead limit.
                     if (time + 1 >= maximumTicks) continue;
-                    var candidate = new Vector3Int(direction.x, direction.y, time + 1);
+                    var candidate = new Vector3Int(neighbour.x, neighbour.y, time + 1);
                     // Each (cell, tick) pair is visited once, and breadth-first order keeps the
                     // earliest arrival.
                     if (!firsts.ContainsKey(candidate)) { firsts.Add(candidate, first); frontier.Enqueue(candidate); }
