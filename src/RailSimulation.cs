@@ -2320,19 +2320,19 @@ namespace EmberRail
         {
             next = start;
             if (isGoal(start)) return true;
-            var frontier = new Queue<Vector2Int>(); var firsts = new Dictionary<Vector2Int, Vector2Int>();
-            frontier.Enqueue(start); firsts[start] = start;
+            var frontier = new Queue<Vector2Int>(); var cameFrom = new Dictionary<Vector2Int, Vector2Int>();
+            frontier.Enqueue(start); cameFrom[start] = start;
             while (frontier.Count > 0)
             {
                 var current = frontier.Dequeue();
                 foreach (var candidate in WalkNeighbours(current, robotId))
                 {
-                    if (firsts.ContainsKey(candidate) || Blocked(candidate, robotId, enemyId)) continue;
-                    firsts[candidate] = current;
+                    if (cameFrom.ContainsKey(candidate) || Blocked(candidate, robotId, enemyId)) continue;
+                    cameFrom[candidate] = current;
                     if (isGoal(candidate))
                     {
                         next = candidate;
-                        while (firsts[next] != start) next = firsts[next];
+                        while (cameFrom[next] != start) next = cameFrom[next];
                         return true;
                     }
                     frontier.Enqueue(candidate);
@@ -3569,7 +3569,7 @@ namespace EmberRail
         {
             next = robot.position;
             var frontier = new Queue<Vector2Int>();
-            var firsts = new Dictionary<Vector2Int, Vector2Int> { [robot.position] = robot.position };
+            var cameFrom = new Dictionary<Vector2Int, Vector2Int> { [robot.position] = robot.position };
             frontier.Enqueue(robot.position);
             while (frontier.Count > 0)
             {
@@ -3577,12 +3577,12 @@ namespace EmberRail
                 foreach (var direction in Directions)
                 {
                     var candidate = current + direction;
-                    if (firsts.ContainsKey(candidate) || RollerPathBlocked(candidate, robot.id, boarding)) continue;
-                    firsts[candidate] = current;
+                    if (cameFrom.ContainsKey(candidate) || RollerPathBlocked(candidate, robot.id, boarding)) continue;
+                    cameFrom[candidate] = current;
                     if (isGoal(candidate))
                     {
                         next = candidate;
-                        while (firsts[next] != robot.position) next = firsts[next];
+                        while (cameFrom[next] != robot.position) next = cameFrom[next];
                         return true;
                     }
                     frontier.Enqueue(candidate);
