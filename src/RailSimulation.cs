@@ -696,12 +696,12 @@ namespace EmberRail
                 // Two entries for the same preset reject the save.
                 if (restoredRuntimes.ContainsKey(brain)) return false;
                 brain.edgeMemory = new Dictionary<string, float>();
-                foreach (var route in entry.edges)
+                foreach (var edge in entry.edges)
                 {
                     // An empty key or a non-finite weight rejects the whole save.
-                    if (route == null || string.IsNullOrEmpty(route.key) ||
-                        float.IsNaN(route.value) || float.IsInfinity(route.value)) return false;
-                    brain.edgeMemory[route.key] = route.value;
+                    if (edge == null || string.IsNullOrEmpty(edge.key) ||
+                        float.IsNaN(edge.value) || float.IsInfinity(edge.value)) return false;
+                    brain.edgeMemory[edge.key] = edge.value;
                 }
                 var runtime = new BrainRuntime
                 {
@@ -895,13 +895,13 @@ namespace EmberRail
             }
             // At most one recovery-built robot may exist across the active and lost crew, and only
             // once the kit is marked used.
-            int platformCrew = state.robots.FindAll(r => r.recoveryBuilt).Count;
+            int recoveryBuiltCount = state.robots.FindAll(r => r.recoveryBuilt).Count;
             foreach (var robot in state.lostRobots)
             {
                 if (!ValidSavedRobot(robot, true, robotIds)) return false;
-                if (robot.recoveryBuilt) platformCrew++;
+                if (robot.recoveryBuilt) recoveryBuiltCount++;
             }
-            if (platformCrew > 1 || (platformCrew > 0 && !state.recoveryKitUsed)) return false;
+            if (recoveryBuiltCount > 1 || (recoveryBuiltCount > 0 && !state.recoveryKitUsed)) return false;
             var cardIds = new HashSet<int>();
             // Card ids are unique and start at 1, matching NewCard's pre-increment. An owner must
             // be an active robot.
@@ -2342,15 +2342,15 @@ namespace EmberRail
         }
 
         /// <summary>
-        /// robot = true lets robots stand on platform cells, even collapsed ones or ones that are
+        /// forRobot = true lets robots stand on platform cells, even collapsed ones or ones that are
         /// part of the train.
         /// </summary>
-        bool StaticBlocked(Vector2Int p, bool robot)
+        bool StaticBlocked(Vector2Int p, bool forRobot)
         {
             if (!Inside(p)) return true;
-            if (Collapsed(p) && (!robot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
+            if (Collapsed(p) && (!forRobot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
             if (TrainLayout.IsTrain(Config, p, State.trainOffset) &&
-                (!robot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
+                (!forRobot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
             if (State.rocks.Contains(p) || State.nests.Exists(n => n.position == p)) return true;
             return State.trees.Exists(t => t.alive && t.position == p);
         }
