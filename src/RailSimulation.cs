@@ -509,7 +509,7 @@ namespace EmberRail
             // Even the free kit is refused while the next stop still lacks a usable gatherer and
             // the recovery kit cannot supply one.
             if (kit && !NoFurtherStop && !HasCompatibleFuelRobot() && !CompatibleFuelRole(kind) &&
-                !CanUseRecoveryKit(out string worker))
+                !CanUseRecoveryKit(out _))
             { reason = "Сначала восстановите Работягу: шахтёр не добывает дерево"; return false; }
             // The berth must exist now, because BuildRobot places the robot there without checking
             // again.
