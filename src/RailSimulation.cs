@@ -120,18 +120,18 @@ namespace EmberRail
                 }
                 // The neighbour list includes the current cell, so waiting in place is a valid
                 // move.
-                foreach (var direction in BoardingNeighbours(robot, cell, offset))
+                foreach (var neighbour in BoardingNeighbours(robot, cell, offset))
                 {
-                    if (BoardingBlockedAt(robot, direction, offset, time, collapse)) continue;
+                    if (BoardingBlockedAt(robot, neighbour, offset, time, collapse)) continue;
                     // Neighbours of the start are themselves the first step. Deeper states inherit
                     // the first step of the state they came from.
-                    var first = time == 0 ? direction : firsts[current];
+                    var first = time == 0 ? neighbour : firsts[current];
                     // A neighbour that is already a free boarding cell in this time slice is
                     // reached by this move, so the search ends without enqueuing it.
-                    if (BoardingCellAt(robot, direction, offset) && !BoardingAlliesBlock(robot, direction, offset, time)) { next = first; return true; }
+                    if (BoardingCellAt(robot, neighbour, offset) && !BoardingAlliesBlock(robot, neighbour, offset, time)) { next = first; return true; }
                     // No state is enqueued past the look-ahead limit.
                     if (time + 1 >= maximumTicks) continue;
-                    var candidate = new Vector3Int(direction.x, direction.y, time + 1);
+                    var candidate = new Vector3Int(neighbour.x, neighbour.y, time + 1);
                     // Each (cell, tick) pair is visited once, and breadth-first order keeps the
                     // earliest arrival.
                     if (!firsts.ContainsKey(candidate)) { firsts.Add(candidate, first); frontier.Enqueue(candidate); }
@@ -509,7 +509,7 @@ namespace EmberRail
             // Even the free kit is refused while the next stop still lacks a usable gatherer and
             // the recovery kit cannot supply one.
             if (kit && !NoFurtherStop && !HasCompatibleFuelRobot() && !CompatibleFuelRole(kind) &&
-                !CanUseRecoveryKit(out string worker))
+                !CanUseRecoveryKit(out _))
             { reason = "Сначала восстановите Работягу: шахтёр не добывает дерево"; return false; }
             // The berth must exist now, because BuildRobot places the robot there without checking
             // again.
@@ -696,12 +696,12 @@ namespace EmberRail
                 // Two entries for the same preset reject the save.
                 if (restoredRuntimes.ContainsKey(brain)) return false;
                 brain.edgeMemory = new Dictionary<string, float>();
-                foreach (var route in entry.edges)
+                foreach (var edge in entry.edges)
                 {
                     // An empty key or a non-finite weight rejects the whole save.
-                    if (route == null || string.IsNullOrEmpty(route.key) ||
-                        float.IsNaN(route.value) || float.IsInfinity(route.value)) return false;
-                    brain.edgeMemory[route.key] = route.value;
+                    if (edge == null || string.IsNullOrEmpty(edge.key) ||
+                        float.IsNaN(edge.value) || float.IsInfinity(edge.value)) return false;
+                    brain.edgeMemory[edge.key] = edge.value;
                 }
                 var runtime = new BrainRuntime
                 {
@@ -895,13 +895,13 @@ namespace EmberRail
             }
             // At most one recovery-built robot may exist across the active and lost crew, and only
             // once the kit is marked used.
-            int platformCrew = state.robots.FindAll(r => r.recoveryBuilt).Count;
+            int recoveryBuiltCount = state.robots.FindAll(r => r.recoveryBuilt).Count;
             foreach (var robot in state.lostRobots)
             {
                 if (!ValidSavedRobot(robot, true, robotIds)) return false;
-                if (robot.recoveryBuilt) platformCrew++;
+                if (robot.recoveryBuilt) recoveryBuiltCount++;
             }
-            if (platformCrew > 1 || (platformCrew > 0 && !state.recoveryKitUsed)) return false;
+            if (recoveryBuiltCount > 1 || (recoveryBuiltCount > 0 && !state.recoveryKitUsed)) return false;
             var cardIds = new HashSet<int>();
             // Card ids are unique and start at 1, matching NewCard's pre-increment. An owner must
             // be an active robot.
@@ -2320,19 +2320,19 @@ namespace EmberRail
         {
             next = start;
             if (isGoal(start)) return true;
-            var frontier = new Queue<Vector2Int>(); var firsts = new Dictionary<Vector2Int, Vector2Int>();
-            frontier.Enqueue(start); firsts[start] = start;
+            var frontier = new Queue<Vector2Int>(); var cameFrom = new Dictionary<Vector2Int, Vector2Int>();
+            frontier.Enqueue(start); cameFrom[start] = start;
             while (frontier.Count > 0)
             {
                 var current = frontier.Dequeue();
                 foreach (var candidate in WalkNeighbours(current, robotId))
                 {
-                    if (firsts.ContainsKey(candidate) || Blocked(candidate, robotId, enemyId)) continue;
-                    firsts[candidate] = current;
+                    if (cameFrom.ContainsKey(candidate) || Blocked(candidate, robotId, enemyId)) continue;
+                    cameFrom[candidate] = current;
                     if (isGoal(candidate))
                     {
                         next = candidate;
-                        while (firsts[next] != start) next = firsts[next];
+                        while (cameFrom[next] != start) next = cameFrom[next];
                         return true;
                     }
                     frontier.Enqueue(candidate);
@@ -2342,15 +2342,15 @@ namespace EmberRail
         }
 
         /// <summary>
-        /// robot = true lets robots stand on platform cells, even collapsed ones or ones that are
+        /// forRobot = true lets robots stand on platform cells, even collapsed ones or ones that are
         /// part of the train.
         /// </summary>
-        bool StaticBlocked(Vector2Int p, bool robot)
+        bool StaticBlocked(Vector2Int p, bool forRobot)
         {
             if (!Inside(p)) return true;
-            if (Collapsed(p) && (!robot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
+            if (Collapsed(p) && (!forRobot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
             if (TrainLayout.IsTrain(Config, p, State.trainOffset) &&
-                (!robot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
+                (!forRobot || !TrainLayout.IsPlatform(Config, p, State.trainOffset))) return true;
             if (State.rocks.Contains(p) || State.nests.Exists(n => n.position == p)) return true;
             return State.trees.Exists(t => t.alive && t.position == p);
         }
@@ -3569,7 +3569,7 @@ namespace EmberRail
         {
             next = robot.position;
             var frontier = new Queue<Vector2Int>();
-            var firsts = new Dictionary<Vector2Int, Vector2Int> { [robot.position] = robot.position };
+            var cameFrom = new Dictionary<Vector2Int, Vector2Int> { [robot.position] = robot.position };
             frontier.Enqueue(robot.position);
             while (frontier.Count > 0)
             {
@@ -3577,12 +3577,12 @@ namespace EmberRail
                 foreach (var direction in Directions)
                 {
                     var candidate = current + direction;
-                    if (firsts.ContainsKey(candidate) || RollerPathBlocked(candidate, robot.id, boarding)) continue;
-                    firsts[candidate] = current;
+                    if (cameFrom.ContainsKey(candidate) || RollerPathBlocked(candidate, robot.id, boarding)) continue;
+                    cameFrom[candidate] = current;
                     if (isGoal(candidate))
                     {
                         next = candidate;
-                        while (firsts[next] != robot.position) next = firsts[next];
+                        while (cameFrom[next] != robot.position) next = cameFrom[next];
                         return true;
                     }
                     frontier.Enqueue(candidate);
