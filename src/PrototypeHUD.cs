@@ -753,7 +753,7 @@ namespace EmberRail
 		/// </summary>
 		public static Rect RobotPortraitRect(Rect row, int count)
 		{
-			float size = Mathf.Min(row.height - 10f, (float)(count > 4 ? 54 : 58));
+			float size = Mathf.Min(row.height - 10f, count > 4 ? 54 : 58);
 			return new Rect(row.x + 6f, row.y + 5f, size, size);
 		}
 
@@ -1092,8 +1092,7 @@ namespace EmberRail
             GUI.enabled = wasEnabled && HasCrew(state) && !state.robot.evacuating && !state.robot.boarded;
             if (Button(new Rect(1388f, 742f, 180f, 42f), "СВИСТОК  ·  F", Raised, Cream, 14)) controller.Whistle();
 			GUI.enabled = wasEnabled;
-			float nextCost = controller.Simulation.DepartureCost;
-			Text(new Rect(1330f, 802f, 238f, 22f), "Перегон: " + nextCost.ToString("0.#") + " жара · груз после посадки", 11, Muted);
+			Text(new Rect(1330f, 802f, 238f, 22f), "Перегон: " + controller.Simulation.DepartureCost.ToString("0.#") + " жара · груз после посадки", 11, Muted);
             GUI.enabled = wasEnabled && !state.departing;
             if (Button(new Rect(1330f, 834f, 238f, 38f), state.departing ? "ПОЕЗД УХОДИТ" : "ОТПРАВИТЬ ПОЕЗД", Amber, Ink, 14)) controller.Depart();
 			GUI.enabled = wasEnabled;
