@@ -24,7 +24,7 @@ namespace EmberRail
         private Texture2D circle;
 		private Texture2D carrot;
         private GUIStyle buttonStyle;
-        private readonly Dictionary<int, GUIStyle> labels = new Dictionary<int, GUIStyle>();
+        private readonly Dictionary<int, GUIStyle> labelStyles = new Dictionary<int, GUIStyle>();
 
         private bool introDismissed;
         private SimSnapshot observedState;
@@ -100,11 +100,11 @@ namespace EmberRail
 
 		private void DrawConductorPortrait(Rect area)
 		{
-			ArtPalette _art = controller != null ? controller.art : null;
-			if (!_art || !_art.conductorPortrait) return;
+			ArtPalette art = controller != null ? controller.art : null;
+			if (!art || !art.conductorPortrait) return;
 			Box(area, Ink);
 			Frame(area, Line);
-			DrawAuthoredSprite(new Rect(area.x + 5f, area.y + 5f, area.width - 10f, area.height - 10f), _art.conductorPortrait, 1f);
+			DrawAuthoredSprite(new Rect(area.x + 5f, area.y + 5f, area.width - 10f, area.height - 10f), art.conductorPortrait, 1f);
 		}
 
 		/// <summary>
@@ -115,11 +115,11 @@ namespace EmberRail
 		{
 			Box(area, Ink);
 			Frame(area, selected ? Cream : Line);
-			ArtPalette _art = controller != null ? controller.art : null;
-			Sprite robot = _art ? _art.RobotSprite(kind) : null;
+			ArtPalette art = controller != null ? controller.art : null;
+			Sprite robot = art ? art.RobotSprite(kind) : null;
 			if (!robot || !robot.texture) return;
 			Rect source = robot.textureRect;
-			Rect crop = _art.RobotPortraitCrop(kind);
+			Rect crop = art.RobotPortraitCrop(kind);
 			float left = Mathf.Clamp01(crop.xMin), right = Mathf.Clamp01(crop.xMax), bottom = Mathf.Clamp01(crop.yMin), top = Mathf.Clamp01(crop.yMax);
 			if (right <= left || top <= bottom || source.width <= 0f || source.height <= 0f) return;
 			// The crop is applied inside the sprite's texture rect, with y counted from the bottom
@@ -131,7 +131,7 @@ namespace EmberRail
 			Rect rect = new Rect(inner.center.x - visible.width * scale * .5f, inner.center.y - visible.height * scale * .5f, visible.width * scale, visible.height * scale);
 			Rect uv = new Rect(visible.x / robot.texture.width, visible.y / robot.texture.height, visible.width / robot.texture.width, visible.height / robot.texture.height);
 			// Mirrors the hauler by starting the UV rect at its right edge with a negative width.
-			if (kind == RobotKind.Hauler && _art.haulerFlipX) { uv.x += uv.width; uv.width = -uv.width; }
+			if (kind == RobotKind.Hauler && art.haulerFlipX) { uv.x += uv.width; uv.width = -uv.width; }
 			Color previous = GUI.color;
 			GUI.color = new Color(1f, 1f, 1f, previous.a);
 			GUI.DrawTextureWithTexCoords(rect, robot.texture, uv, true);
@@ -851,20 +851,20 @@ namespace EmberRail
             if (state.robot.kind != RobotKind.Crawler && state.robot.kind != RobotKind.Cultivator) DrawCargoCells(new Rect(244f, 843f, 125f, 24f), state.robot, controller.Simulation.CargoCapacity);
 			Text(new Rect(80f, 871f, 650f, 19f), "TAB — сеть · Пробел — пауза · F — вернуть выбранного", 13, Muted);
 			Text(new Rect(385f, 846f, 536f, 29f), state.robot.action, 16, Mint);
-			bool enabled = GUI.enabled;
+			bool wasEnabled = GUI.enabled;
 			if (controller.Phase == JourneyPhase.Preparation)
 			{
 				if (Button(new Rect(944f, 845f, 302f, 39f), "ПАССАЖИРСКИЙ ВАГОН", Raised, Cream, 14)) controller.OpenPassengerWorkshop();
-				GUI.enabled = enabled && controller.CanContinueJourney;
+				GUI.enabled = wasEnabled && controller.CanContinueJourney;
 				if (Button(new Rect(1260f, 845f, 314f, 39f), "К СЛЕДУЮЩЕЙ ОСТАНОВКЕ", Amber, Ink, 14)) controller.ContinueJourney();
-				GUI.enabled = enabled;
+				GUI.enabled = wasEnabled;
 				return;
 			}
-			GUI.enabled = enabled && !state.robot.evacuating && !state.robot.boarded;
+			GUI.enabled = wasEnabled && !state.robot.evacuating && !state.robot.boarded;
 			if (Button(new Rect(944f, 845f, 302f, 39f), "СВИСТОК · " + state.robot.displayName.ToUpperInvariant(), Raised, Cream, 13)) controller.Whistle();
-			GUI.enabled = enabled && !state.departing;
+			GUI.enabled = wasEnabled && !state.departing;
 			if (Button(new Rect(1260f, 845f, 314f, 39f), "ОТПРАВИТЬ ПОЕЗД", Amber, Ink, 16)) controller.Depart();
-			GUI.enabled = enabled;
+			GUI.enabled = wasEnabled;
 		}
 
 		private void DrawJourney(SimSnapshot state)
@@ -951,9 +951,9 @@ namespace EmberRail
 					bool remembered = ContainsEdge(brain.rememberedPath, node.id, nextId);
 					bool active = ContainsEdge(brain.currentPath, node.id, nextId);
 					bool planned = ContainsEdge(brain.plannedPath, node.id, nextId);
-					bool changing = node.command == CommandKind.Empty || next.command == CommandKind.Empty;
+					bool touchesEmpty = node.command == CommandKind.Empty || next.command == CommandKind.Empty;
 					DrawConnection(from, control, to,
-						active ? SignalGold : planned ? new Color(CommandBlue.r, CommandBlue.g, CommandBlue.b, .52f) : remembered ? new Color(Memory.r, Memory.g, Memory.b, .45f) : changing ? new Color(Line.r, Line.g, Line.b, .8f) : Line,
+						active ? SignalGold : planned ? new Color(CommandBlue.r, CommandBlue.g, CommandBlue.b, .52f) : remembered ? new Color(Memory.r, Memory.g, Memory.b, .45f) : touchesEmpty ? new Color(Line.r, Line.g, Line.b, .8f) : Line,
 						active ? 3f : planned || remembered ? 2f : 1.5f);
 					// The pulse runs only along the edge just taken and stops at the target node.
 					// Crossing takes 0.4 s per node tick divided by game speed. A hauler with
@@ -1129,10 +1129,10 @@ namespace EmberRail
 		private GUIStyle LabelStyle(int size)
 		{
 			GUIStyle style;
-			if (!labels.TryGetValue(size, out style))
+			if (!labelStyles.TryGetValue(size, out style))
 			{
 				style = new GUIStyle(GUI.skin.label) { font = font, fontSize = size, wordWrap = true, richText = false, padding = new RectOffset(0,0,0,0) };
-				labels.Add(size, style);
+				labelStyles.Add(size, style);
 			}
 			return style;
 		}
@@ -1184,13 +1184,13 @@ namespace EmberRail
 
 		private void DrawCarrot(Rect rect, float opacity)
 		{
-			ArtPalette _art = controller != null ? controller.art : null;
-			if (_art && _art.carrot)
+			ArtPalette art = controller != null ? controller.art : null;
+			if (art && art.carrot)
 			{
 				Rect halo = new Rect(rect.x - 1f, rect.y - 1f, rect.width + 2f, rect.height + 2f);
 				Box(halo, new Color(CarrotOrange.r, CarrotOrange.g, CarrotOrange.b, 0.11f * opacity));
 				Box(new Rect(halo.x, halo.yMax-2f, halo.width, 2f), new Color(CarrotOrange.r, CarrotOrange.g, CarrotOrange.b, 0.85f * opacity));
-				if (DrawAuthoredSprite(rect, _art.carrot, opacity)) return;
+				if (DrawAuthoredSprite(rect, art.carrot, opacity)) return;
 			}
 			Color p=GUI.color; GUI.color=new Color(1f,1f,1f,opacity); GUI.DrawTexture(rect,carrot); GUI.color=p;
 		}
@@ -1563,11 +1563,11 @@ namespace EmberRail
 		/// </summary>
 		private void DrawFinalNodeLabel(BrainNode node, BrainState brain, Vector2 center, float radius)
 		{
-			Color label = node.id == brain.activeNode && !controller.WorkshopOpen ? SignalGold : ActionColor(node.command);
+			Color labelColor = node.id == brain.activeNode && !controller.WorkshopOpen ? SignalGold : ActionColor(node.command);
 			int count = 0; float minimumGap = float.MaxValue; 
 			foreach (BrainNode other in brain.nodes) if (other.fixedCommand) { count++; if (other.id != node.id && other.authoredLayout && node.authoredLayout) minimumGap = Mathf.Min(minimumGap, Mathf.Abs(other.layoutPosition.y - node.layoutPosition.y) * 124f); }
-			if (count >= 3 || minimumGap < 78f) { if (center.x > 1130f) { float x = center.x + radius + 6f; string alignedLabel = node.command == CommandKind.Contemplate ? "Созерцать" : node.command == CommandKind.RollContinue ? "Дальше" : node.command == CommandKind.RollReturn ? "К печи" : FinalNodeCaption(node); Text(new Rect(x, center.y-23f, Mathf.Max(40f, 1297f-x), 46f), alignedLabel, 10, label, TextAnchor.MiddleLeft); return; } }
-			Text(new Rect(center.x - 79f, center.y + radius + 3f, 158f, 20f), FinalNodeCaption(node), 11, label, TextAnchor.MiddleCenter);
+			if (count >= 3 || minimumGap < 78f) { if (center.x > 1130f) { float x = center.x + radius + 6f; string alignedLabel = node.command == CommandKind.Contemplate ? "Созерцать" : node.command == CommandKind.RollContinue ? "Дальше" : node.command == CommandKind.RollReturn ? "К печи" : FinalNodeCaption(node); Text(new Rect(x, center.y-23f, Mathf.Max(40f, 1297f-x), 46f), alignedLabel, 10, labelColor, TextAnchor.MiddleLeft); return; } }
+			Text(new Rect(center.x - 79f, center.y + radius + 3f, 158f, 20f), FinalNodeCaption(node), 11, labelColor, TextAnchor.MiddleCenter);
 		}
 
         /// <summary>
@@ -1981,7 +1981,7 @@ namespace EmberRail
 
         private void DrawRecoveryButton(SimSnapshot state, Rect rect)
         {
-            bool enabled = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             string blocked;
             bool usableNow = controller.Simulation.CanUseRecoveryKit(out blocked);
 			// When the kit cannot be used as is, it is still offered if some robot could be
@@ -1989,9 +1989,9 @@ namespace EmberRail
 			// instead.
 			bool replaceWithoutSpace = !usableNow && state.robots.Exists(r => { string _; return controller.Simulation.CanUseRecoveryKit(r.id, out _); });
 			bool allowed = usableNow || replaceWithoutSpace;
-            GUI.enabled = enabled && !controller.SettingsOpen && !controller.TutorialVisible && allowed;
+            GUI.enabled = wasEnabled && !controller.SettingsOpen && !controller.TutorialVisible && allowed;
 			if (Button(rect,"АВАРИЙНЫЙ КОМПЛЕКТ",Raised,Amber,12)) { if (usableNow) controller.UseRecoveryKit(-1); else recoveryReplacement = true; }
-            GUI.enabled = enabled;
+            GUI.enabled = wasEnabled;
             if (rect.Contains(VirtualMouse())) hoverHint = replaceWithoutSpace ? "Нет свободного места. Можно заменить одного из автоматонов аварийным Работягой." : allowed ? "Один бесплатный работяга за забег после потери автоматона." : blocked;
         }
 
@@ -2097,9 +2097,9 @@ namespace EmberRail
 		private void DrawMapResources(Rect area, MapDefinition map, Color color)
 		{
 			if (!map) return;
-			bool tree = false, coal = false, fuelGoal = false, rock = false, carrot = false;
-			foreach (MapPlacement placement in map.objects) { tree |= placement.kind == MapObjectKind.Tree; coal |= placement.kind == MapObjectKind.Coal; fuelGoal |= placement.kind==MapObjectKind.Nest||placement.kind==MapObjectKind.Enemy; rock |= placement.kind == MapObjectKind.Rock; carrot |= placement.kind == MapObjectKind.Carrot; }
-			List<int> symbols = new List<int>(); if (tree) symbols.Add(0); if (coal) symbols.Add(1); if (fuelGoal) symbols.Add(2); if (rock && symbols.Count < 3) symbols.Add(3); if (carrot) symbols.Add(4);
+			bool tree = false, coal = false, hostile = false, rock = false, carrot = false;
+			foreach (MapPlacement placement in map.objects) { tree |= placement.kind == MapObjectKind.Tree; coal |= placement.kind == MapObjectKind.Coal; hostile |= placement.kind==MapObjectKind.Nest||placement.kind==MapObjectKind.Enemy; rock |= placement.kind == MapObjectKind.Rock; carrot |= placement.kind == MapObjectKind.Carrot; }
+			List<int> symbols = new List<int>(); if (tree) symbols.Add(0); if (coal) symbols.Add(1); if (hostile) symbols.Add(2); if (rock && symbols.Count < 3) symbols.Add(3); if (carrot) symbols.Add(4);
 			float first = area.center.x - (symbols.Count - 1) * 12f;
 			for (int i = 0; i < symbols.Count; i++) { Vector2 p = new Vector2(first + i * 24f, area.center.y); if (symbols[i]==0){ DrawLine(p+new Vector2(0,-6),p+new Vector2(-6,3),color,1);DrawLine(p+new Vector2(0,-6),p+new Vector2(6,3),color,1);DrawLine(p+new Vector2(-6,3),p+new Vector2(6,3),color,1);DrawLine(p,p+new Vector2(0,7),color,1);} else if(symbols[i]==1){ Box(new Rect(p.x-5,p.y-4,10,8),color);Box(new Rect(p.x-3,p.y-6,6,2),color);} else if(symbols[i]==2){DrawLine(p+new Vector2(-5,-5),p+new Vector2(5,5),color,1);DrawLine(p+new Vector2(5,-5),p+new Vector2(-5,5),color,1);} else if(symbols[i]==3){Box(new Rect(p.x-6,p.y-1,12,7),color);Box(new Rect(p.x-3,p.y-6,7,6),color);} else DrawCarrot(new Rect(p.x-7,p.y-9,14,18),.8f); }
 		}
