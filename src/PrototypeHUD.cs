@@ -70,7 +70,7 @@ namespace EmberRail
 		private static readonly Color SignalGold = new Color(1.000f, 0.840f, 0.390f);
 
 		public static readonly Rect RosterArea = new Rect(16f, 88f, 252f, 392f);
-		public static readonly Rect CardDock = new Rect(0f, 536f, 1600f, 114f);
+		public static readonly Rect CardDock = new Rect(0f, 536f, CanvasWidth, 114f);
 		public static readonly Rect TutorialGuidePanelRect = new Rect(274f, 96f, 958f, 121f);
 		public static readonly Rect TutorialGuideSkipRect = new Rect(1102f, 225f, 130f, 27f);
 
@@ -2142,13 +2142,13 @@ namespace EmberRail
             // The focus key only chooses which area gets a thin frame. Unknown keys frame the
             // network panel.
             string focus = controller.TutorialFocus ?? "";
-            if (focus == "carrot" || focus == "hand") Frame(new Rect(0f, 536f, CanvasWidth, 114f), Line);
+            if (focus == "carrot" || focus == "hand") Frame(CardDock, Line);
 			else if (focus == "upgrade" || focus=="upgrades") Frame(new Rect(30f,840f,224f,39f), Line);
 			else if (focus=="preset"||focus=="presets") Frame(new Rect(1330f,682f,44f,112f), Line);
 			else if (focus=="recall") Frame(new Rect(1388f,742f,180f,42f), Line);
 			else if (focus=="depart"||focus=="departure") Frame(new Rect(1330f,834f,238f,38f), Line);
 			else if (focus=="workshop"||focus=="wagon") Frame(new Rect(1388f,742f,180f,42f), Line);
-			else if (focus=="roster") Frame(new Rect(16f,88f,252f,392f), Line);
+			else if (focus=="roster") Frame(RosterArea, Line);
 			else if (focus=="fuel") Frame(new Rect(16f,8f,300f,54f), Line);
 			else if (focus == "world") Frame(new Rect(300f, 90f, 1280f, 435f), Line);
 			else Frame(new Rect(284f, 668f, 1016f, 214f), Line);
