@@ -77,11 +77,11 @@ namespace EmberRail.Player
         {
             var c = controller;
             SimSnapshot s = c.Simulation.State;
-            var robots = new System.Text.StringBuilder();
+            var robots = new StringBuilder();
             foreach (RobotState r in s.robots) robots.Append(r.kind).Append('#').Append(r.id).Append('[').Append(string.Join(",", r.upgrades)).Append("] ");
-            var cards = new System.Text.StringBuilder();
+            var cards = new StringBuilder();
             foreach (CardState card in s.cards) cards.Append(card.id).Append(':').Append(card.kind == CardKind.Upgrade ? card.upgrade.ToString() : card.kind == CardKind.Command ? card.command.ToString() : card.kind.ToString()).Append(' ');
-            var nodes = new System.Text.StringBuilder();
+            var nodes = new StringBuilder();
             foreach (BrainNode n in s.robot.brain.nodes) if (n.desiredCommand != CommandKind.Empty || n.desiredReward) nodes.Append(n.id).Append(':').Append(n.desiredCommand).Append(n.desiredReward ? "+carrot " : " ");
             return string.Format(CultureInfo.InvariantCulture,
                 "state phase={0} mode={1} stop={2} status={3} paused={4} network={5} workshop={6} settings={7} robot={8} preset={9} card={10} fuel={11:0.#} hull={12} actions={13} cars={14} kit={15} offers={16} robots={17} cards={18} nodes={19}",
@@ -93,7 +93,7 @@ namespace EmberRail.Player
         /// the public counters of PrototypeAudio and PrototypeMusic.</summary>
         static string DescribeAudio()
         {
-            var text = new System.Text.StringBuilder();
+            var text = new StringBuilder();
             var sound = UnityEngine.Object.FindFirstObjectByType<PrototypeAudio>();
             var music = UnityEngine.Object.FindFirstObjectByType<PrototypeMusic>();
             if (sound)

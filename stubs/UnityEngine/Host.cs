@@ -90,7 +90,8 @@ namespace UnityEngine
         internal static void DestroyNow(Object target)
         {
             if (target.destroyed) return;
-            Count(target, -1);
+            // A Transform goes with its GameObject, which counts it below.
+            if (!(target is Transform)) Count(target, -1);
             switch (target)
             {
                 case GameObject go:
