@@ -22,6 +22,10 @@ namespace EmberRail.Tests
         [Fact] public void Continuity() => Passes("EMBER_RAIL_CONTINUITY_OK", "--jam-continuity-check");
         [Fact] public void Workshop() => Passes("EMBER_RAIL_WORKSHOP_OK", "--jam-workshop-check");
         [Fact] public void Ui096() => Passes("EMBER_RAIL_UI096_OK", "--jam-ui096-check", "--jam-silent", "--jam-no-save");
+        [Fact] public void Art() => Passes("EMBER_RAIL_ART_PRESENTATION_OK", "--jam-art-check", "--jam-silent", "--jam-no-save");
+        [Fact] public void Specialist() => Passes("EMBER_RAIL_SPECIALIST_PRESENTATION_OK", "--jam-specialist-check");
+        [Fact] public void AudioGain() => Passes("EMBER_RAIL_AUDIO_GAIN_OK", "--jam-audio-gain-check");
+        [Fact] public void Music() => Passes("EMBER_RAIL_MUSIC_PLAYBACK_OK", "--jam-music-check");
 
         /// <summary>No renderer here: every capture is uniform (JourneyPresentationChecks.cs:435), so the
         /// runner's pixels stay 0 and the win check fails on them (:288). Every check before must pass, and the

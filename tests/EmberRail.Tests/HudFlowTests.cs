@@ -19,7 +19,20 @@ namespace EmberRail.Tests
         static string Fact(Start game, string name) => Regex.Match(State(game), name + "=(\\S*)").Groups[1].Value;
 
         /// <summary>How many nodes of the selected robot's network hold a command or a carrot.</summary>
-        static int Nodes(Start game) => Fact(game, "nodes").Length == 0 ? 0 : State(game).Substring(State(game).IndexOf("nodes=") + 6).Split(' ').Length;
+        static int Nodes(Start game)
+        {
+            string state = State(game), nodes = state.Substring(state.IndexOf("nodes=") + 6);
+            return nodes.Length == 0 ? 0 : nodes.Split(' ').Length;
+        }
+
+        /// <summary>A second home that holds a copy of this home's saved settings and run.</summary>
+        static string CopyOf(string home, string suffix)
+        {
+            string copy = home + suffix;
+            Directory.CreateDirectory(Path.Combine(copy, ".config", "EmberRail"));
+            File.Copy(Path.Combine(home, ".config", "EmberRail", "PlayerPrefs.json"), Path.Combine(copy, ".config", "EmberRail", "PlayerPrefs.json"));
+            return copy;
+        }
 
         /// <summary>Clicks the middle of the drawn text that reads exactly this (a card's title).</summary>
         static Start ClickCard(Start game, string title)
@@ -279,9 +292,7 @@ namespace EmberRail.Tests
         [Fact]
         public void JourneyEventAttachesOrPassesTheWagon()
         {
-            string home = TutorialToTheWagonEvent(), copy = home + "-pass";
-            Directory.CreateDirectory(Path.Combine(copy, ".config", "EmberRail"));
-            File.Copy(Path.Combine(home, ".config", "EmberRail", "PlayerPrefs.json"), Path.Combine(copy, ".config", "EmberRail", "PlayerPrefs.json"));
+            string home = TutorialToTheWagonEvent(), copy = CopyOf(home, "-pass");
             foreach (var (start, choice, cars) in new[] { (home, "ПРИЦЕПИТЬ ВАГОН", "2"), (copy, "ПРОЕХАТЬ МИМО", "1") })
             {
                 using var game = new Start(start);
@@ -325,10 +336,8 @@ namespace EmberRail.Tests
                 game.Click("ОТПРАВИТЬ ПОЕЗД");
                 WaitFor(game, () => Fact(game, "phase") == "Preparation", 60, 30);
                 game.Send("quit").End();
-                home = game.Home; copy = home + "-expand";
+                home = game.Home; copy = CopyOf(home, "-expand");
             }
-            Directory.CreateDirectory(Path.Combine(copy, ".config", "EmberRail"));
-            File.Copy(Path.Combine(home, ".config", "EmberRail", "PlayerPrefs.json"), Path.Combine(copy, ".config", "EmberRail", "PlayerPrefs.json"));
             using (var game = new Start(home))
             {
                 game.Send("wait 3").Click("ПРОДОЛЖИТЬ МАРШРУТ").Send("wait 5");

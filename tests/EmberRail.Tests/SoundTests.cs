@@ -124,15 +124,6 @@ namespace EmberRail.Tests
             Assert.DoesNotContain(stop.Sources, s => s.Name.StartsWith("Music · Journey") && s.Playing);
         }
 
-        [Theory]
-        [InlineData("--jam-audio-gain-check", "EMBER_RAIL_AUDIO_GAIN_OK")]
-        [InlineData("--jam-music-check", "EMBER_RAIL_MUSIC_PLAYBACK_OK")]
-        public void AudioFixturePasses(string flag, string marker)
-        {
-            Start run = Start.Run("", flag);
-            Assert.True(run.ExitCode == 0 && run.Output.Contains(marker), run.Tail());
-        }
-
         /// <summary>Without an audio device the mix is silence, so the check's mixer-level assertion
         /// fails; every step before it (loops, whistle, auditions, crowd burst) must have held.</summary>
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 namespace EmberRail.Tests
 {
     /// <summary>The world view through the start: its visuals (read with the `world` command), world
-    /// clicks, the camera and the art fixtures.</summary>
+    /// clicks and the camera.</summary>
     public class WorldViewTests
     {
         /// <summary>One reading of the `world` command: each line split into words (an actor's name,
@@ -177,22 +177,6 @@ namespace EmberRail.Tests
                 meshes.Add(int.Parse(Read(start).Of("meshes").First()[1]));
             }
             Assert.Equal(meshes[1], meshes[2]);
-        }
-
-        [Fact]
-        public void ArtCheckPasses()
-        {
-            var start = Start.Run("", "--jam-art-check", "--jam-silent", "--jam-no-save");
-            Assert.Contains("EMBER_RAIL_ART_PRESENTATION_OK", start.Output);
-            Assert.Equal(0, start.ExitCode);
-        }
-
-        [Fact]
-        public void SpecialistCheckPasses()
-        {
-            var start = Start.Run("", "--jam-specialist-check");
-            Assert.Contains("EMBER_RAIL_SPECIALIST_PRESENTATION_OK", start.Output);
-            Assert.Equal(0, start.ExitCode);
         }
     }
 }
